@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Garvivo.Network
+{
+    public sealed class OrderedTaskScheduler : LimitedConcurrencyLevelTaskScheduler
+    {
+        public OrderedTaskScheduler(TaskFactory wrappedFactory) : base(1, wrappedFactory)
+        {
+        }
+    }
+}

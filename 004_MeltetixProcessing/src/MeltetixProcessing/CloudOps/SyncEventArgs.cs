@@ -1,0 +1,5 @@
+namespace Garvivo.Processing;
+
+public class SyncEventArgs(string id) : EventArgs {
+    public readonly string Id = id;
+}

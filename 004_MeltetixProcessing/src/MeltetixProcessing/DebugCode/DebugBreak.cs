@@ -1,0 +1,11 @@
+using System.Diagnostics;
+
+namespace Garvivo.Processing.DebugCode;
+
+public static class DebugBreak {
+    public static void TryBreak() {
+        if (Debugger.IsAttached) {
+            Debugger.Break();
+        }
+    }
+}

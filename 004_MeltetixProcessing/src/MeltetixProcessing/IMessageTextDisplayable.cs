@@ -1,0 +1,7 @@
+namespace Garvivo.Processing;
+
+public interface IMessageTextDisplayable {
+    void SetMessageText(string title, string body);
+
+    void ClearMessageText();
+}

@@ -1,0 +1,7 @@
+using Garvivo.Network;
+
+namespace Garvivo.Processing;
+
+public static class MeltetixIoTaskScheduler {
+    public static TaskFactory TaskFactory { get; } = new(new LimitedConcurrencyLevelTaskScheduler(4));
+}

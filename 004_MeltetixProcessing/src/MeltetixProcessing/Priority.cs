@@ -1,0 +1,7 @@
+namespace Garvivo.Processing;
+
+
+public enum Priority {
+    Low,
+    High
+}

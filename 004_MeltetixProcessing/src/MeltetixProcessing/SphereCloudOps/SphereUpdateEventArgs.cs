@@ -1,0 +1,5 @@
+namespace Garvivo.Processing;
+
+public class SphereUpdateEventArgs(string sphereID) : EventArgs {
+    public readonly string SphereID = sphereID;
+}

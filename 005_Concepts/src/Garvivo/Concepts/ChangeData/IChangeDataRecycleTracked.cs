@@ -1,0 +1,7 @@
+namespace Garvivo.Concepts.ChangeData
+{
+    internal interface IChangeDataRecycleTracked
+    {
+        public bool RecycleBin { get; }
+    }
+}
