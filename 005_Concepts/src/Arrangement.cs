@@ -22,6 +22,8 @@ public class Arrangement
     public List<MeltetixGroup> DraggingGroups = new List<MeltetixGroup>();
     public List<MeltetixGroup> Groups = new List<MeltetixGroup>();
     public List<PathStep> PathSteps = new List<PathStep>();
+    /// <summary>Guids of the thorts pinned in this arrangement.</summary>
+    public List<Guid> Pins;
 
     private readonly Dictionary<Guid, Guid> _pathDragSources = new Dictionary<Guid, Guid>();
     private readonly Dictionary<Guid, Pair<Vector3, Vector3>> _pathDragStarts =

@@ -164,7 +164,7 @@ namespace Garvivo.CloudClient
         /// <param name="withPrefixes">True to include prefixes during tokenization.</param>
         /// <param name="minPrefixLength">Minimum word length to stem as a prefix. Set this to a high number to exclude prefixes.</param>
         /// <returns>A sequence of unique strings generated as tokens by stemming strings.</returns>
-        public static IEnumerable<string> Tokenize(string s, bool withPrefixes, int minPrefixLength)
+        public static IEnumerable<string> Tokenize(string s, bool withPrefixes, int minPrefixLength = 0)
         {
             s = Strip(new StringBuilder(s)).ToString();
             var tokens = new List<string>(s.Length);

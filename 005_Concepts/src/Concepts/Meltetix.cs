@@ -24,6 +24,8 @@ public class Meltetix {
     private string _meltetixPictureId = "";
     public List<AppliedCategorySet> AppliedCategorySets = new List<AppliedCategorySet>();
     public Dictionary<Guid, MeltetixArrangementData> ArrangementData = new Dictionary<Guid, MeltetixArrangementData>();
+    /// <summary>Notes keyed by category set guid, then by arrangement guid.</summary>
+    public Dictionary<Guid, Dictionary<Guid, string>> Notes;
 
     private Meltetix(Guid guid, Guid clonedFromGuid = default) {
         OurHandleSelectedCategoryChanged = HandleSelectedCategoryChanged;

@@ -351,7 +351,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
         group.UpdateColors();
         group.Location = serializedGroup.Location.ToVector3();
         group.UpVector = serializedGroup.UpVector.ToVector3();
-        arrangement.Thoughts.GroupMove(group, new Pair<Vector3, Vector3>(Vector3.Zero, Vector3.Zero));
+        arrangement.Thoughts.GroupMove(group, new Pair<Vector3, Vector3>(Vector3.Zero, Vector3.Zero), true);
         return group;
     }
 
@@ -530,7 +530,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
     /// <summary>Form the group according to the provided groups</summary>
     /// <param name="groups">The groups to regroup</param>
     /// <param name="targetLocations">Optional list to set the desired results locations</param>
-    public static void Regroup(List<MeltetixGroup> groups, List<Vector3> targetLocations)
+    public static void Regroup(List<MeltetixGroup> groups, List<Vector3> targetLocations = null)
     {
         if (targetLocations != null && groups.Count != targetLocations.Count)
             throw new BadThoughtsException("Trying to regroup with target location list length different to groups list length.");

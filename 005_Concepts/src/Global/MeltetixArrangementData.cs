@@ -101,7 +101,7 @@ public class MeltetixArrangementData : IPathNode, IKeyNode {
         set => Meltetix.Data = value;
     }
 
-    internal void SetLocation(Vector2 location, bool automatic, bool suppressEvent) {
+    internal void SetLocation(Vector2 location, bool automatic, bool suppressEvent = false) {
         if (float.IsNaN(location.X) || float.IsNaN(location.Y))
             throw new BadThoughtsException("Setting location including NaNs.");
 

@@ -34,7 +34,7 @@ namespace Garvivo.CloudClient
     }
 
     [ProtoContract]
-    public class UserAuthenticationData
+    public class LoginInfo
     {
         [ProtoMember(2, IsRequired = false)] public string AppId;
         [ProtoMember(21, IsRequired = false)] public string Token;

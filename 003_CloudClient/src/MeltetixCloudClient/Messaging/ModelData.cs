@@ -1073,6 +1073,14 @@ namespace Garvivo.CloudClient
     }
 
     [ProtoContract()]
+    public enum ResponseType
+    {
+        Start = 0,
+        Outdated = 1,
+        Xlarge = 2,
+    }
+
+    [ProtoContract()]
     public class EditResponse : IExtensible
     {
         private IExtension __pbn__extensionData;
@@ -1091,7 +1099,7 @@ namespace Garvivo.CloudClient
         }
 
         [ProtoMember(1, IsRequired = true)]
-        public int ResponseType { get; set; }
+        public ResponseType ResponseType { get; set; }
 
         [ProtoMember(2)]
         public int DelayUntilStable

@@ -370,7 +370,7 @@ namespace Garvivo.Concepts
 			}
 
 			if (regrouped)
-				Thoughts.RunAutoMovement(true, true);
+				Thoughts.RunAutoMovement(true, true, 20);
 
 			if (Thoughts.Arrangements.Count == 0)
 			{

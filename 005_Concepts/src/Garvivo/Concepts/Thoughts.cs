@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Garvivo.Concepts.GenericDataStructures;
-using Garvivo.FileFormatting;
 using static Garvivo.Concepts.Thoughts;
 
 namespace Garvivo.Concepts
@@ -82,7 +81,7 @@ namespace Garvivo.Concepts
         /// <param name="collaboration">Are we receiving an update of collaboration data (only).</param>
         public Thoughts(ThoughtsReader serializedEnvironment, bool collaboration, bool deleted) : this()
         {
-            serializedEnvironment.VerifyAndUpdate(collaboration, deleted, permitInvalidRadius: false);
+            serializedEnvironment.VerifyAndUpdate(collaboration, deleted, refuseUpdate: false);
             IdSpaceRepairs = serializedEnvironment.IdSpaceRepairs;
 
             Theme = new ColorScheme(serializedEnvironment.ColorScheme, serializedEnvironment.SurfaceTexture);
@@ -1968,7 +1967,7 @@ namespace Garvivo.Concepts
 
             foreach (Meltetix meltetix in Thorts)
             {
-                meltetix.ArrangementData[newGuid].SetLocation(meltetix.ArrangementData[CurrentArrangement.Guid].Location, isUpdateFromPeer: false, automatic: false);
+                meltetix.ArrangementData[newGuid].SetLocation(meltetix.ArrangementData[CurrentArrangement.Guid].Location, automatic: false, suppressEvent: false);
             }
 
             foreach (LinkLocation link in LinkLocations)
@@ -2098,7 +2097,7 @@ namespace Garvivo.Concepts
         /// <param name="o">Secondary detail e.g. thorts-level or sphere-level change data.</param>
         /// <param name="beforeState">State item, can be anything the change wants to document, but usually the value of the relevant property before the change.</param>
         /// <returns>Whether the change was handled by some subscriber.</returns>
-        internal bool RaiseChanged(ThoughtsChangeType type, object o, object beforeState)
+        internal bool RaiseChanged(ThoughtsChangeType type, object o, object beforeState = null)
         {
             if (!_sharedChangeEventArgsInUse)
             {

@@ -12,7 +12,7 @@ namespace Garvivo.CloudClient
 {
     public static class Auth
     {
-        internal const string AppDomain = "https://cloud-api.example/";
+        internal static readonly string AppDomain = Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL") ?? "https://cloud-api.example/";
         internal static readonly RequestThrottle RequestThrottle = new RequestThrottle(1000, 2);
 
         public static event EventHandler<CloudRequestEventArgs> RequestComplete;
@@ -216,9 +216,9 @@ namespace Garvivo.CloudClient
                 optionalAuthHeader);
         }
 
-        public static void Request(HttpMethod method, string path, Func<HttpContent> postData, int attemptCount, RequestCallback callback, bool updateOnNetworkError)
+        public static void Request(HttpMethod method, string path, Func<HttpContent> postData, int attemptCount, RequestCallback callback, bool useRefresh = true)
         {
-            Request(method, path, postData, attemptCount, callback, updateOnNetworkError, true);
+            Request(method, path, postData, attemptCount, callback, useRefresh, true);
         }
 
         public static void Request(HttpMethod method, string path, Func<HttpContent> postData, int attemptCount, RequestCallback callback, bool updateOnNetworkError, bool useInvokeCallback)

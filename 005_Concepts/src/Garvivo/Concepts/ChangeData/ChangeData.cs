@@ -9,6 +9,9 @@ namespace Garvivo.Concepts
     /// </summary>
     public enum ThoughtsChangeType
     {
+        Initialise,
+        TransactionStart,
+
         /*************** APPLICATION CHANGES */
         CurrentArrangementChange,
         CurrentCategorySetChange,
@@ -74,6 +77,8 @@ namespace Garvivo.Concepts
         ArrangementRemove,
         ArrangementRename,
         ArrangementOrder,
+
+        NetworkSphereChanged,
     }
 
 
@@ -114,6 +119,9 @@ namespace Garvivo.Concepts
         ArrangementAddRemove,
         ArrangementRename,
         ArrangementOrder,
-        MeltetixGroupMove
+        MeltetixGroupMove,
+        NetworkSphereChanged,
+        MeltetixAppliedCategorySets,
+        GroupAppliedCategorySets
     }
 }

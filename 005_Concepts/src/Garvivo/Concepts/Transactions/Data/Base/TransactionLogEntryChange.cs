@@ -55,6 +55,10 @@ namespace Garvivo.Concepts
             { TransactionLogEntryType.ArrangementOrder, 63 },
 
             { TransactionLogEntryType.MeltetixGroupMove, 71 },
+
+            { TransactionLogEntryType.NetworkSphereChanged, 72 },
+            { TransactionLogEntryType.MeltetixAppliedCategorySets, 73 },
+            { TransactionLogEntryType.GroupAppliedCategorySets, 74 },
         };
 
         public TransactionLogEntryType Type;
