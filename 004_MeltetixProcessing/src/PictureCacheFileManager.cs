@@ -177,7 +177,7 @@ public class PictureCacheFileManager
     }
 
     // Adds a complete local picture file as processed in metadtaManager
-    internal void AddCreatedPicture(string pictureId, byte[] canonicalPictureData, CompletionCallback? callbackOnTaskThread)
+    internal void AddCreatedPicture(string pictureId, byte[] canonicalPictureData, CompletionCallback? callbackOnTaskThread = null)
     {
         AddToQueue(_writeQueue, () =>
         {

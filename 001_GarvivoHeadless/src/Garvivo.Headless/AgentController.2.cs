@@ -174,22 +174,19 @@ namespace Garvivo.Headless
                 {
                     try
                     {
-                        await HandleChangeAsync().ConfigureAwait(false);
+                        await ThinkAsync().ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
                         _log("agent: turn failed — " + ex.Message);
                     }
-                    finally
+                    bool rerun;
+                    lock (_gate) { rerun = _pending || _debounce != null; _pending = false; }
+                    if (!rerun)
                     {
-                        bool rerun;
-                        lock (_gate) { rerun = _pending || _debounce != null; _pending = false; }
-                        if (!rerun)
-                        {
-                            Interlocked.Exchange(ref _busy, 0);
-                            try { _engine.SetAiThinking(false); } catch { }
-                            break;
-                        }
+                        Interlocked.Exchange(ref _busy, 0);
+                        try { _engine.SetAiThinking(false); } catch { }
+                        break;
                     }
                 }
             });

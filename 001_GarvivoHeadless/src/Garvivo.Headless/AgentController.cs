@@ -23,8 +23,6 @@ public sealed partial class AgentController : IDisposable
         "This sphere is too large for me to read in one go, so I can't help with it here. I can still help on a smaller sphere.";
     private bool _disposed;
 
-    private static readonly string[] CompletionClaims;
-    private static readonly string[] InstructionMarkers;
     private const string HighlightMarker = "\u001E";
     private const string UiTargetMarker = "\u001Fui:";
     private const string FeatureMarker = "\u001Ffeat:";
@@ -432,7 +430,6 @@ public sealed partial class AgentController : IDisposable
 
     public static readonly IReadOnlyDictionary<string, string> PromptParts;
     public const string BuildPartToken = "$build";
-    private static readonly string[] FeatureKeywords;
 
     private const string FeaturesModulePrompt =
         "\n\n" +
@@ -447,8 +444,6 @@ public sealed partial class AgentController : IDisposable
         "that must come before it). When you advise someone or introduce a feature, prefer the lowest tier that meets their need,\n" +
         "and never introduce a feature before its LEARN FIRST features: if they ask for one, explain it, and say what to learn\n" +
         "first if they have not used it (the user context lists the features they have used).\n";
-
-    private static readonly CapabilityModule[] CapabilityModules;
 
     private const string CapabilityIndexPrompt =
         "\n\n" +

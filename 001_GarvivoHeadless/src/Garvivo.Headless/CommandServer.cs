@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Garvivo.Processing.Rendering;
 
 namespace Garvivo.Headless;
 
@@ -104,7 +103,7 @@ public sealed class CommandServer
                     {
                         var cs = _engine.CreateSphereAsync(GetStr(args, "name"), GetBool(args, "public")).GetAwaiter().GetResult();
                         origin.Send(new { id, ok = cs.status == System.Net.HttpStatusCode.OK,
-                                          result = new { sphereId = cs.sphereId, threadCount = cs.threadCount.ToString(), httpStatus = (int)cs.status } });
+                                          result = new { sphereId = cs.id, cloudId = cs.cloudId.ToString(), httpStatus = (int)cs.status } });
                     }
                     break;
                 case "delete_sphere":
@@ -358,7 +357,7 @@ public sealed class CommandServer
                         if (string.IsNullOrEmpty(otherId)) { origin.Send(new { id, ok = false, error = new { code = "invalid_args", message = "sphereId (the other sphere to link to) required" } }); break; }
                         var ls = _engine.LinkSphereAsync(otherId, GetStr(args, "nearGroupId")).GetAwaiter().GetResult();
                         if (ls.status == System.Net.HttpStatusCode.OK)
-                            origin.Send(new { id, ok = true, result = new { transitName = ls.transitName!, mergesWithLocalThread = ls.mergesWithLocalThread.ToString() } });
+                            origin.Send(new { id, ok = true, result = new { sphereId = ls.id, cloudId = ls.cloudId.ToString() } });
                         else
                             origin.Send(new { id, ok = false, error = new { code = "link_sphere_failed", message = "could not link (unknown/inaccessible sphere, or a read-only sphere): " + (int)ls.status } });
                     }
@@ -368,9 +367,9 @@ public sealed class CommandServer
                     {
                         var otherId = GetStr(args, "sphereId") ?? GetStr(args, "cloudId") ?? GetStr(args, "otherSphereId");
                         if (string.IsNullOrEmpty(otherId)) { origin.Send(new { id, ok = false, error = new { code = "invalid_args", message = "sphereId (the sphere to embed) required" } }); break; }
-                        var (st, tn) = _engine.EmbedSphereAsync(otherId, GetStr(args, "nearGroupId")).GetAwaiter().GetResult();
+                        var (st, embeddedMeltetixId) = _engine.EmbedSphereAsync(otherId, GetStr(args, "nearGroupId")).GetAwaiter().GetResult();
                         if (st == System.Net.HttpStatusCode.OK)
-                            origin.Send(new { id, ok = true, result = new { transitName = tn! } });
+                            origin.Send(new { id, ok = true, result = new { embeddedMeltetixId } });
                         else
                             origin.Send(new { id, ok = false, error = new { code = "embed_sphere_failed", message = "could not embed (unknown/inaccessible sphere): " + (int)st } });
                     }
@@ -716,7 +715,7 @@ public sealed class CommandServer
                         var primingFile = GetStr(args, "primingFile");
                         if (string.IsNullOrEmpty(systemPrompt) && !string.IsNullOrEmpty(primingFile) && System.IO.File.Exists(primingFile))
                             systemPrompt = System.IO.File.ReadAllText(primingFile);
-                        var agentModel = _engine.ConnectAgent(provider, apiKey, GetStr(args, "model"), systemPrompt);
+                        var agentModel = _engine.ConnectAgent(provider, apiKey, GetStr(args, "model"), systemPrompt, GetStr(args, "baseUrl"));
                         origin.Send(new { id, ok = true, result = new { model = agentModel } });
                     }
                     break;

@@ -42,7 +42,7 @@ namespace Garvivo.Headless
             };
         }
 
-        public Task<string> Call(string cmd, object args)
+        public Task<string> Call(string cmd, object args = null)
         {
             if (_server == null)
                 return Task.FromResult(JsonSerializer.Serialize(new

@@ -1020,7 +1020,7 @@ namespace Garvivo.Headless
             throw new NotSupportedException("Open or create a sphere in the app.");
         }
 
-        public string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null)
+        public string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null, string baseUrl = null)
         {
             throw new NotSupportedException("In embedded mode the external MCP client is the agent.");
         }

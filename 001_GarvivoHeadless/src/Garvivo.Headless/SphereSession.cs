@@ -144,7 +144,7 @@ internal sealed partial class SphereSession
                   ?? Vector3.Zero;
         var newGroup = MeltetixGroup.Create(CurrentArrangement, new List<Meltetix> { meltetix });
         if (loc.LengthSquared() > 0.0001f)
-            newGroup.SetLocationNormalizing(loc);
+            newGroup.SetLocationNormalizing(loc, false);
         Commit();
         return true;
     }
@@ -292,7 +292,7 @@ internal sealed partial class SphereSession
             double rr = Math.Sqrt(Math.Max(0, 1 - zA * zA));
             var n = new Vector3((float)(Math.Cos(phiA) * rr), (float)zA, (float)(Math.Sin(phiA) * rr));
             if (n.LengthSquared() < 1e-6f) n = Vector3.Forward;
-            groups[idx].SetLocationNormalizing(n);
+            groups[idx].SetLocationNormalizing(n, false);
         }
         Thoughts.RunAutoMovement(true, true, 20);
         Commit();
@@ -451,7 +451,7 @@ internal sealed partial class SphereSession
             _log.MainChanges.ClearChangesets();
             _log.DeletedChanges.ClearChangesets();
             if (entry.ChangeSet.Count > 0)
-                _log.Add(entry);
+                _log.Add(entry, true, false);
         }
     }
 

@@ -257,7 +257,7 @@ public sealed class HeadlessEngine : IAgentEngine
     }
 
     /// <summary>Create a sphere. Returns (status, localId, cloudId).</summary>
-    public Task<(HttpStatusCode, string id, long cloudId)> CreateSphereAsync(string name, bool isPublic)
+    public Task<(HttpStatusCode status, string id, long cloudId)> CreateSphereAsync(string name, bool isPublic)
     {
         var tcs = new TaskCompletionSource<(HttpStatusCode, string, long)>();
         _pump.Add(() =>
@@ -540,7 +540,7 @@ public sealed class HeadlessEngine : IAgentEngine
         return true;
     });
 
-    public Task<(HttpStatusCode, string id, long cloudId)> LinkSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null)
+    public Task<(HttpStatusCode status, string id, long cloudId)> LinkSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null)
     {
         var tcs = new TaskCompletionSource<(HttpStatusCode, string, long)>();
         _pump.Add(() =>
@@ -560,7 +560,7 @@ public sealed class HeadlessEngine : IAgentEngine
         return tcs.Task;
     }
 
-    public Task<(HttpStatusCode, string id)> EmbedSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null)
+    public Task<(HttpStatusCode status, string id)> EmbedSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null)
     {
         var tcs = new TaskCompletionSource<(HttpStatusCode, string)>();
         _pump.Add(() =>
@@ -587,9 +587,9 @@ public sealed class HeadlessEngine : IAgentEngine
 
     private AgentController _agent;
 
-    public string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null)
+    public string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null, string baseUrl = null)
     {
-        var client = LlmClientFactory.Create(provider, apiKey, model);
+        var client = LlmClientFactory.Create(provider, apiKey, model, baseUrl);
         _agent?.Dispose();
         _agent = new AgentController(this, client, systemPrompt);
         _agent.Start();
@@ -611,7 +611,7 @@ public sealed class HeadlessEngine : IAgentEngine
 
     public bool AddTripStep(string tripId, string description, string arrangementId, string focusGroupId, string focusMeltetixId, string name, string framing, string networkSphereId = null, string networkArrangementId = null, float? zoom = null) => RunSync(() =>
     {
-        var ok = Session().AddTripStep(tripId, description, arrangementId, focusGroupId, focusMeltetixId, name, framing, networkSphereId: networkSphereId, networkArrangementId: networkArrangementId, zoom: zoom);
+        var ok = Session().AddTripStep(tripId, description, arrangementId, focusGroupId, focusMeltetixId, name, framing, networkSphereId: networkSphereId, networkArrangementId: networkArrangementId, zoomOverride: zoom);
         if (ok) MetadataManager.SyncTripsNow();
         return ok;
     });

@@ -43,7 +43,7 @@ internal sealed partial class SphereSession
 		MeltetixGroup g = members.Count > 0
 			? MeltetixGroup.Create(CurrentArrangement, members)
 			: new MeltetixGroup(CurrentArrangement);
-		if (placed > 0 && hint.LengthSquared() > 0.0001f) g.SetLocationNormalizing(hint);
+		if (placed > 0 && hint.LengthSquared() > 0.0001f) g.SetLocationNormalizing(hint, false);
 		else PlaceNewGroup(g, null, placement);
 		Commit();
 		return g.Guid;
@@ -104,7 +104,7 @@ internal sealed partial class SphereSession
 		// Groups stay still unless a pathstep crosses a group boundary.
 		int overshoot = 0;
 		foreach (Guid gu in new[] { fromId, toId }
-		         .Select(id => Thoughts.FindMeltetixGroupByNode(id))
+		         .Select(id => ResolveGroup(GroupOfMeltetix(id) ?? id))
 		         .Where(g => g is not null)
 		         .Select(g => g.Guid)
 		         .Distinct()
@@ -154,7 +154,7 @@ internal sealed partial class SphereSession
 	/// </summary>
 	public void Relayout()
 	{
-		Thoughts.RunAutoMovement(rebalanceRadii: true, framing: true);
+		Thoughts.RunAutoMovement(true, true, 20);
 		Commit();
 	}
 
@@ -164,7 +164,7 @@ internal sealed partial class SphereSession
 	/// </summary>
 	public void Coagulate()
 	{
-		Thoughts.RunAutoMovement(rebalanceRadii: true, framing: false);
+		Thoughts.RunAutoMovement(true, false, 20);
 		Commit();
 	}
 
@@ -542,7 +542,7 @@ internal sealed partial class SphereSession
 		}
 
 		for (int g = 0; g < n; g++)
-			groups[g].SetLocationNormalizing(dirs[g]); // persist at unit length (normalized on write)
+			groups[g].SetLocationNormalizing(dirs[g], false); // persist at unit length (normalized on write)
 
 		OrderThortsWithinGroups(arrangementId, groups, dirs);
 

@@ -90,7 +90,7 @@ internal sealed partial class SphereSession
             this.OrderThortsInGroup(id, historyId);
 
         // Detail orbits AFTER group placement, so regions follow their new spots.
-        this.Thoughts.RunAutoMovement(recalcEvenOrbitIndices: true, isFromStructuring: false, maxMilliseconds: 12);
+        this.Thoughts.RunAutoMovement(true, false, 20);
         this.ReorderThorts([.. nodes], out int _, out int markerCount);
         this.Commit();
         return new
@@ -229,7 +229,7 @@ internal sealed partial class SphereSession
         for (int i = 0; i < n; i++)
             targets[i].SetLocationNormalizing(cur[i], false);
 
-        this.Thoughts.RunAutoMovement(recalcEvenOrbitIndices: true, isFromStructuring: false, maxMilliseconds: 12);
+        this.Thoughts.RunAutoMovement(true, false, 20);
         this.Commit();
         float maxDeg = maxAng * (180f / (float)System.Math.PI);
         return new
@@ -301,7 +301,7 @@ internal sealed partial class SphereSession
         for (int i = 0; i < n; i++)
             gs[i].SetLocationNormalizing(cur[i], false);
 
-        this.Thoughts.RunAutoMovement(recalcEvenOrbitIndices: true, isFromStructuring: false, maxMilliseconds: 12);
+        this.Thoughts.RunAutoMovement(true, false, 20);
         this.Commit();
         return new { done = true, repositioned = n };
     }
@@ -417,7 +417,7 @@ internal sealed partial class SphereSession
                 eg.SetLocationNormalizing(dir, false);
         });
 
-        this.Thoughts.RunAutoMovement(recalcEvenOrbitIndices: true, isFromStructuring: false, maxMilliseconds: 12);
+        this.Thoughts.RunAutoMovement(true, false, 20);
         this.Commit();
         return new { done = true, coreGroupId = core.Guid.ToString(), positioned = orderedNeighbours.Count };
     }

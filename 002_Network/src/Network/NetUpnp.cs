@@ -187,7 +187,7 @@ namespace Garvivo.Network
 			return respXDoc;
 		}
 
-		internal void ForwardPort(int port, bool udp, UpnpCallback? addCallback, UpnpCallback? removeCallback) {
+		internal void ForwardPort(int port, bool udp, UpnpCallback? addCallback, UpnpCallback? removeCallback = null) {
 			if (!AbstractLocalInterfacesManager.Instance.UpnpSupported) {
 				return;
 			}
@@ -576,7 +576,7 @@ namespace Garvivo.Network
 
 				foreach (Pair<string, double> pair in new List<Pair<string, double>>(_mDeviceIds)) {
 					if (pair.Two > now) {
-						_timeoutTimer.Interval = pair.Two - now;
+						_timeoutTimer.Interval = (pair.Two - now) * 1000;
 						_timeoutTimer.Enabled = true;
 
 						break;

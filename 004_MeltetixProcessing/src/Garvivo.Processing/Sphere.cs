@@ -147,7 +147,7 @@ namespace Garvivo.Processing
 						}
 					}
 					break;
-				case ThoughtsChangeType.MeltetixLinkChange:
+				case ThoughtsChangeType.MeltetixChangeLink:
 					string networkMeltetixOldId = Meltetix.ExtractSphereIdFromLink((string)e.BeforeState!);
 					if (networkMeltetixOldId != ((Meltetix)e.Object!).SphereId)
 					{
@@ -826,7 +826,7 @@ namespace Garvivo.Processing
 				);
 				attempt.StatusCallback = (_, e) => {
 					// Send most status updates to the caller while we're busy attempting a connection.
-					if (e.Change == ConnStatusChange.Failed || e.Change == ConnStatusChange.Closed)
+					if (e.Change == ConnStatusChange.Error || e.Change == ConnStatusChange.Disconnected)
 					{
 						// These indicate the connection attempt is finished - one way or another.
 						if (replacing != null)
@@ -839,7 +839,7 @@ namespace Garvivo.Processing
 						Trace.WriteLine($"DEBUG: LoadCollaboration.StatusCallback - Forwarding LookupDone: {e.Message}");
 						MetadataManager.InvokeDelegate(() => statusCallback?.Invoke(null, e));
 					}
-					else if (e.Change != ConnStatusChange.Success && e.Change != ConnStatusChange.Starting)
+					else if (e.Change != ConnStatusChange.Burst && e.Change != ConnStatusChange.Connected)
 					{
 						// Forward all other detailed networking status updates
 						Trace.WriteLine($"DEBUG: LoadCollaboration.StatusCallback - Forwarding detailed networking status: {e.Change}, Message: {e.Message}");
@@ -878,7 +878,7 @@ namespace Garvivo.Processing
 							loadedSphere.Initialise(Guid.Empty, null);
 
 							// Indicate connection success.
-							statusCallback?.Invoke(null, new ConnStatusEventArgs(ConnStatusChange.Success, null, ""));
+							statusCallback?.Invoke(null, new ConnStatusEventArgs(ConnStatusChange.Burst, null, ""));
 						}
 					}
 				};
@@ -897,7 +897,7 @@ namespace Garvivo.Processing
 						// We can still succeed if we're editing and we saved, if we're not editing and the cloud now matches, etc.
 						if (!replacing.MainChanges!.IsSaved || MetadataManager.ChangedSpheres.ContainsKey(replacing.Metadata.Id))
 						{
-							statusCallback?.Invoke(null, new ConnStatusEventArgs(ConnStatusChange.Failed, null, "Can't join a collaboration session while we have local changes."));
+							statusCallback?.Invoke(null, new ConnStatusEventArgs(ConnStatusChange.Error, null, "Can't join a collaboration session while we have local changes."));
 							replacing.RequestingCollaboration = false;
 						}
 						else
@@ -1330,7 +1330,7 @@ namespace Garvivo.Processing
 			return !IsShared; // You can't do it if it's shared because you could be sharing with a guest.
 		}
 
-		public void Save(CompletionCallback callback, bool requireCloudSave = false)
+		public void Save(CompletionCallback? callback = null, bool requireCloudSave = false)
 		{
 			SaveBestEffort(requireCloudSave, callback);
 		}
@@ -1429,7 +1429,7 @@ namespace Garvivo.Processing
 						// Tell the client that we're current into this save.
 						_conn!.DataVersion = BaseCloudVersion;
 						if (_conn.HasBurst)
-							_conn.WriteMessage(MessageType.SphereSaved, new Pair<bool, string>(true, BaseCloudVersion));
+							_conn.WriteMessage(MessageType.Saved, new Pair<bool, string>(true, BaseCloudVersion));
 					}
 					// User message about a successful save.
 					if (code == HttpStatusCode.OK)
@@ -1846,7 +1846,7 @@ namespace Garvivo.Processing
 			if (Users != null)
 			{
 				Users[1].CurrentOperation = description;
-				_conn!.WriteMessage(MessageType.UserOperation, new Pair<string, List<Pair<Guid, Guid>>?>(description, targets != null ? new List<Pair<Guid, Guid>>(targets) : null));
+				_conn!.WriteMessage(MessageType.OperationChange, new Pair<string, List<Pair<Guid, Guid>>?>(description, targets != null ? new List<Pair<Guid, Guid>>(targets) : null));
 			}
 		}
 
@@ -1880,7 +1880,7 @@ namespace Garvivo.Processing
 				if (_conn != null && _conn.Authenticated && (_conn.Bursting || _conn.HasBurst))
 				{
 					// Collaborating - the transaction goes through the connection.
-					_conn.WriteMessage(MessageType.StartTransaction, currentTransaction);
+					_conn.WriteMessage(MessageType.Transaction, currentTransaction);
 				}
 				else
 				{
@@ -2153,7 +2153,7 @@ namespace Garvivo.Processing
 		// cleared in every case.
 		private CollaborationEndedEventArgs? NoteConnectionEnd(ConnStatusEventArgs e)
 		{
-			if ((e.Change != ConnStatusChange.Closed && e.Change != ConnStatusChange.Failed)
+			if ((e.Change != ConnStatusChange.Disconnected && e.Change != ConnStatusChange.Error)
 				|| e.Conn == null || !ReferenceEquals(e.Conn, _monitoredConn))
 				return null;
 
@@ -2349,7 +2349,7 @@ namespace Garvivo.Processing
 		private static void ClassifyConnectionEnd(ConnStatusEventArgs e, out string closer, out string reason)
 		{
 			string message = (e.Message ?? "").ToLowerInvariant();
-			if (e.Change == ConnStatusChange.Closed || message.Contains("peer terminated cleanly"))
+			if (e.Change == ConnStatusChange.Disconnected || message.Contains("peer terminated cleanly"))
 			{
 				closer = "Peer";
 				reason = "Closed";
@@ -2427,15 +2427,15 @@ namespace Garvivo.Processing
 			{
 				switch (e.Change)
 				{
-					case ConnStatusChange.Starting:
+					case ConnStatusChange.Connected:
 						HandleConnectionEstablished(e);
 						break;
-					case ConnStatusChange.Closed:
-					case ConnStatusChange.Failed:
+					case ConnStatusChange.Disconnected:
+					case ConnStatusChange.Error:
 						HandleConnectionLost(e);
 						break;
 					case ConnStatusChange.Listed:
-					case ConnStatusChange.Unlisted:
+					case ConnStatusChange.Delisted:
 						HandleListingChange(e);
 						break;
 				}
@@ -2549,11 +2549,11 @@ namespace Garvivo.Processing
 		private void HandleConnectionLost(ConnStatusEventArgs e)
 		{
 			bool wasClient = CollaborationSphere;
-			string? errorMessage = e.Change == ConnStatusChange.Failed ? e.Message : null;
+			string? errorMessage = e.Change == ConnStatusChange.Error ? e.Message : null;
 			if (wasClient)
 				ScheduleStrandedRejoin();
 
-			if (e.Change == ConnStatusChange.Failed)
+			if (e.Change == ConnStatusChange.Error)
 				Trace.WriteLine("Error from collaboration connection: " + errorMessage);
 			else
 				Trace.WriteLine("Disconnect from collaboration connection.");
@@ -2611,7 +2611,7 @@ namespace Garvivo.Processing
 
 			if (wasClient)
 				InitiateClientRecovery();
-			else if (e.Change == ConnStatusChange.Failed)
+			else if (e.Change == ConnStatusChange.Error)
 				ScheduleServerRestart();
 
 			StaticMessages.ClearUserIds(Metadata.Id, _transactionLog!.Id);
@@ -2674,7 +2674,7 @@ namespace Garvivo.Processing
 				UpdateCloudCollaborationInfo(v4Codes, v6Codes, notificationAttempt);
 				return;
 			}
-			if (e.Change == ConnStatusChange.Unlisted)
+			if (e.Change == ConnStatusChange.Delisted)
 			{
 				_lastConnCodeNotificationAttempt = null;
 				ClearCloudCollaborationInfo();
@@ -2708,7 +2708,7 @@ namespace Garvivo.Processing
 			if (_conn == null)
 				throw new InvalidOperationException("Network event notification called while not connected: " + Enum.GetName(typeof(MessageType), e.Message.Type));
 
-			if (e.Message.Type == MessageType.ClientJoined)
+			if (e.Message.Type == MessageType.ClientConnect)
 			{
 				DoUpdateCheck(_updateCheckTimer.Interval, null, false);
 				if (e.Message.ClientInfo.UserEmail.ToLower(CultureInfo.InvariantCulture) != Users![1].UserEmail.ToLower(CultureInfo.InvariantCulture))
@@ -2718,14 +2718,14 @@ namespace Garvivo.Processing
 						_cloudEditingState.HostingCollaboration = true;
 				}
 			}
-			if (e.Message.Type == MessageType.ClientLeft && _cloudEditingState != null && Users!.Count < 3)
+			if (e.Message.Type == MessageType.ClientDisconnect && _cloudEditingState != null && Users!.Count < 3)
 				_cloudEditingState.HostingCollaboration = false;
-			if (e.Message.Type == MessageType.SphereSaved && !IsServer)
+			if (e.Message.Type == MessageType.Saved && !IsServer)
 			{
 				BaseCloudVersion = e.Message.PBooleanString.Two;
 				EstimatedCollaborationSaveTime = MetadataManager.GetChangeTime();
 			}
-			if (e.Message.Type == MessageType.UserOperation)
+			if (e.Message.Type == MessageType.OperationChange)
 			{
 				// Our own operations need no conflict handling.
 				if (e.Message.PInt64PStringListPGuidGuid.One == Users![1].Id)
@@ -2745,7 +2745,7 @@ namespace Garvivo.Processing
 							Guid removingGuid = target.Two;
 							if (currentTransaction.RemoveMatching(change =>
 							{
-								if (change.Type != TransactionLogEntryType.MeltetixText)
+								if (change.Type != TransactionLogEntryType.MeltetixChangeText)
 									return false;
 								PropertyChangeData<Guid, string> data = DeserializeChangeData<PropertyChangeData<Guid, string>>(change);
 								if (data.Selector != removingGuid)
@@ -2765,7 +2765,7 @@ namespace Garvivo.Processing
 							Pair<Guid, Guid> removingTarget = target;
 							if (currentTransaction.RemoveMatching(change =>
 							{
-								if (change.Type != TransactionLogEntryType.GroupText)
+								if (change.Type != TransactionLogEntryType.MeltetixGroupRename)
 									return false;
 								PropertyChangeData<Pair<Guid, Guid>, string> data = DeserializeChangeData<PropertyChangeData<Pair<Guid, Guid>, string>>(change);
 								if (data.Selector != removingTarget)
@@ -2829,7 +2829,7 @@ namespace Garvivo.Processing
 				// Count thorts given text for the first time.
 				int addedTexts = e.NewEntry.Count(change =>
 				{
-					if (change.Type != TransactionLogEntryType.MeltetixText)
+					if (change.Type != TransactionLogEntryType.MeltetixChangeText)
 						return false;
 					PropertyChangeData<Guid, string> data = DeserializeChangeData<PropertyChangeData<Guid, string>>(change);
 					return string.IsNullOrEmpty(data.Change.Before) && !string.IsNullOrEmpty(data.Change.After);
@@ -2857,17 +2857,17 @@ namespace Garvivo.Processing
 
 			switch (e.Type)
 			{
-				case ThoughtsChangeType.LinkLocationAdd:
+				case ThoughtsChangeType.LinkAdd:
 					LinkLocation? addedLocation = e.Object as LinkLocation;
 					if (NetworkSphere == null)
 						TryActivateLink(addedLocation!);
 					break;
-				case ThoughtsChangeType.LinkLocationRemove:
+				case ThoughtsChangeType.LinkRemove:
 					LinkLocation? removedLocation = e.Object as LinkLocation;
 					if (NetworkSphere == null && Links.Exists(o => ReferenceEquals(o.Location, removedLocation)))
 						DeactivateLink(removedLocation!.Id);
 					break;
-				case ThoughtsChangeType.CurrentCategorySet:
+				case ThoughtsChangeType.CurrentCategorySetChange:
 					if (Users != null)
 					{
 						Guid categorySetGuid = Guid.Empty;
@@ -2876,7 +2876,7 @@ namespace Garvivo.Processing
 						if (Users[1].CurrentCategorySet != categorySetGuid)
 						{
 							Users[1].CurrentCategorySet = categorySetGuid;
-							_conn!.WriteMessage(MessageType.UserCategorySet, MetadataManager.MapCatGuid(Metadata.Id, MetadataManager.GetCloudIdFromSphereId(Metadata.Id), true, categorySetGuid));
+							_conn!.WriteMessage(MessageType.CategorySetChange, MetadataManager.MapCatGuid(Metadata.Id, MetadataManager.GetCloudIdFromSphereId(Metadata.Id), true, categorySetGuid));
 						}
 					}
 					break;
@@ -2910,7 +2910,7 @@ namespace Garvivo.Processing
 		{
 			switch (e.Type)
 			{
-				case ThoughtsChangeType.CategoryPicture:
+				case ThoughtsChangeType.CategoryPictureChange:
 					Pair<CategorySet, Category> categoryChange = (Pair<CategorySet, Category>)e.Object!;
 					string? oldCategoryPicture = (string?)e.BeforeState;
 					bool categoryOffline = !string.IsNullOrEmpty(categoryChange.Two.PictureId) && string.IsNullOrEmpty(MetadataManager.GetCloudPictureIdFromPictureId(categoryChange.Two.PictureId));
@@ -2920,7 +2920,7 @@ namespace Garvivo.Processing
 					else if (!categoryOffline && categoryWasOffline)
 						_offlineCategoryPictures.Remove(categoryChange.Two.Guid);
 					break;
-				case ThoughtsChangeType.MeltetixPicture:
+				case ThoughtsChangeType.MeltetixChangePicture:
 					Meltetix meltetix = (Meltetix)e.Object!;
 					string? oldMeltetixPicture = (string?)e.BeforeState;
 					bool meltetixOffline = !string.IsNullOrEmpty(meltetix.MeltetixPictureId) && string.IsNullOrEmpty(MetadataManager.GetCloudPictureIdFromPictureId(meltetix.MeltetixPictureId));
@@ -3208,7 +3208,7 @@ namespace Garvivo.Processing
 						int categorySets = 0;
 						foreach (TransactionLogEntryChange change in updateTle.ChangeSet)
 						{
-							if (change.Type == TransactionLogEntryType.MeltetixCategory)
+							if (change.Type == TransactionLogEntryType.MeltetixApplyCategory)
 							{
 								PropertyChangeData<Pair<Guid, Guid>, Guid> data = (PropertyChangeData<Pair<Guid, Guid>, Guid>)(object)ChangeType.EntryChangeType[change.Type].Deserialize(change.Type, change.Data);
 								if (data.Change.After == Guid.Empty)
@@ -3396,7 +3396,7 @@ namespace Garvivo.Processing
 		{
 			if (lastSyncTime == 0)
 				return true;
-			if (localChangesTle.ChangeSet.TrueForAll(change => change.Type == TransactionLogEntryType.NetworkSphereChanged || change.Type == TransactionLogEntryType.LinkLocationChange))
+			if (localChangesTle.ChangeSet.TrueForAll(change => change.Type == TransactionLogEntryType.NetworkSphereChanged || change.Type == TransactionLogEntryType.LinkMove))
 				return true;
 			if (localChangesTle.ChangeSet.Count == 0)
 				return true;
@@ -3503,12 +3503,12 @@ namespace Garvivo.Processing
 			if (e.Good)
 			{
 				if (IsServer)
-					_conn!.WriteMessage(MessageType.ConnectivityRestored, null);
+					_conn!.WriteMessage(MessageType.ConnectivityFailureStop, null);
 			}
 			else if (_cloudEditingState != null && (_cloudEditingState.MainEditor || _cloudEditingState.StartingEditing))
 			{
 				if (IsServer)
-					_conn!.WriteMessage(MessageType.ConnectivityLost, null);
+					_conn!.WriteMessage(MessageType.ConnectivityFailureStart, null);
 			}
 		}
 
@@ -3647,7 +3647,7 @@ namespace Garvivo.Processing
 				Share();
 				StaticMessages.AddMessage(Metadata.Id, (ClientInfo?)null, "Started Editing", "Started editing the sphere.");
 			}
-			if (editResponse.ResponseType == 1)
+			if (editResponse.ResponseType == ResponseType.Outdated)
 			{
 				// Our version is outdated - update, and let the replacing sphere start editing.
 				EventHandler<SphereRemoveEventArgs>? removedHandler = null;
@@ -3662,7 +3662,7 @@ namespace Garvivo.Processing
 				DoUpdateCheck(_updateCheckTimer.Interval, null, false);
 				return;
 			}
-			if (editResponse.ResponseType == 2)
+			if (editResponse.ResponseType == ResponseType.Xlarge)
 			{
 				// Another user is editing - try to join their collaboration session.
 				if ((editResponse.ConnectionCodesIPv4s.Count > 0 || editResponse.ConnectionCodesIPv6s.Count > 0) && editResponse.TlsCertificate != null)
@@ -3675,11 +3675,11 @@ namespace Garvivo.Processing
 						ConnStatusChanged?.Invoke(this, e);
 						switch (e.Change)
 						{
-							case ConnStatusChange.Closed:
+							case ConnStatusChange.Disconnected:
 								StaticMessages.AddMessage(Metadata.Id, (ClientInfo?)null, "Collaboration Request Failed", "Unable to start collaboration session, because the other editor stopped editing while we were still preparing to collaborate. Please try to start editing again.");
 								WantToBeMainEditor = false;
 								break;
-							case ConnStatusChange.Failed:
+							case ConnStatusChange.Error:
 								StaticMessages.AddMessage(Metadata.Id, (ClientInfo?)null, "Collaboration Request Failed", "Unable to start collaboration session: " + e.Message);
 								WantToBeMainEditor = false;
 								break;

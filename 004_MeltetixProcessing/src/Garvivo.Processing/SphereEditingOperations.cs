@@ -134,7 +134,7 @@ internal static class SphereEditingOperations
             MetadataManager.InvokeDelegate(() =>
             {
                 if (attemptCount < 3 &&
-                    editResponse.ResponseType == EditResponse.EditResponseType.Xlarge &&
+                    editResponse.ResponseType == ResponseType.Xlarge &&
                     (
                         (editResponse.ConnectionCodesIPv4s.Count == 0 && editResponse.ConnectionCodesIPv6s.Count == 0) || 
                         editResponse.TlsCertificate == null
@@ -156,7 +156,7 @@ internal static class SphereEditingOperations
 
                 // Only track editing in the background keepalive sender once the server has
                 // actually opened an edit session.
-                if (editResponse.ResponseType == EditResponse.EditResponseType.Full)
+                if (editResponse.ResponseType == ResponseType.Start)
                 {
                     List<KeyValuePair<long, string>> newKeepalives = new();
                     foreach (KeyValuePair<long, string> current in _keepalives)

@@ -3120,7 +3120,7 @@ namespace Garvivo.Processing
 			{
 				switch (change.Type)
 				{
-					case TransactionLogEntryType.LinkLocations:
+					case TransactionLogEntryType.LinkAddRemove:
 					{
 						var data = (AddRemoveChangeData<Guid, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						for (int i = 0; i < data.AddRemove.Before.Count; i++)
@@ -3144,7 +3144,7 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.LinkLocationPosition:
+					case TransactionLogEntryType.LinkMove:
 					{
 						var data = (PropertyChangeData<Pair<Guid, string>, SerializableVector3>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						if (!TryMapTleLinkId(data.Selector.Two, toCloud, out string mapped))
@@ -3155,7 +3155,7 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.MeltetixLinkedDocument:
+					case TransactionLogEntryType.MeltetixChangeLink:
 					{
 						var data = (PropertyChangeData<Guid, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						string before = data.Change.Before;
@@ -3180,7 +3180,7 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.MeltetixPicture:
+					case TransactionLogEntryType.MeltetixChangePicture:
 					{
 						var data = (PropertyChangeData<Guid, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						string before = data.Change.Before;
@@ -3205,7 +3205,7 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.CategoryPicture:
+					case TransactionLogEntryType.CategoryChangePicture:
 					{
 						var data = (PropertyChangeData<Pair<Guid, Guid>, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = new Pair<Guid, Guid>(Map(data.Selector.One), Map(data.Selector.Two));
@@ -3231,9 +3231,8 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.GroupAppliedCategorySets:
-					case TransactionLogEntryType.MeltetixAppliedCategorySets:
-					case TransactionLogEntryType.CategorySetCategories:
+					case TransactionLogEntryType.CategorySetAddRemove:
+					case TransactionLogEntryType.CategoryAddRemove:
 					{
 						var data = (AddRemoveChangeData<Guid, Guid>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = Map(data.Selector);
@@ -3248,23 +3247,23 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.CategoryColor:
-					case TransactionLogEntryType.CategoryTextColor:
-					case TransactionLogEntryType.CategoryBackgroundColor:
+					case TransactionLogEntryType.CategoryChangeBackColor:
+					case TransactionLogEntryType.CategoryChangeTextColor:
+					case TransactionLogEntryType.CategoryChangeImportantTextColor:
 					{
 						var data = (PropertyChangeData<Pair<Guid, Guid>, SerializableColor>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = new Pair<Guid, Guid>(Map(data.Selector.One), Map(data.Selector.Two));
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.CategoryName:
+					case TransactionLogEntryType.CategoryRename:
 					{
 						var data = (PropertyChangeData<Pair<Guid, Guid>, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = new Pair<Guid, Guid>(Map(data.Selector.One), Map(data.Selector.Two));
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.CategorySetDefaultCategory:
+					case TransactionLogEntryType.CategorySetChangeDefault:
 					{
 						var data = (PropertyChangeData<Guid, Guid>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = Map(data.Selector);
@@ -3273,14 +3272,14 @@ namespace Garvivo.Processing
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.CategorySetName:
+					case TransactionLogEntryType.CategorySetRename:
 					{
 						var data = (PropertyChangeData<Guid, string>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = Map(data.Selector);
 						change.Data = SerializeChange(data);
 						break;
 					}
-					case TransactionLogEntryType.MeltetixAppliedCategory:
+					case TransactionLogEntryType.MeltetixApplyCategory:
 					{
 						var data = (PropertyChangeData<Pair<Guid, Guid>, Guid>)ChangeTypeOf(change).Deserialize(change.Type, change.Data);
 						data.Selector = new Pair<Guid, Guid>(data.Selector.One, Map(data.Selector.Two));

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Garvivo.Concepts;
-using Garvivo.Concepts.Extentions;
 using Garvivo.Processing;
-using Garvivo.Processing.Localisation;
 
 namespace Garvivo.Headless
 {
@@ -271,12 +269,12 @@ namespace Garvivo.Headless
                 (object)new
                 {
                     guid = t.Guid.ToString(),
-                    name = BinaryField.Translate<string>(t),
+                    name = t.Text,
                     notes = (object)((t.Notes != null && catSet != null && t.Notes.ContainsKey(catSet.Guid) &&
                                       CurrentArrangementId != System.Guid.Empty &&
                                       t.Notes[catSet.Guid].ContainsKey(CurrentArrangementId))
                                         ? t.Notes[catSet.Guid][CurrentArrangementId] : null),
-                    category = (catSet != null && t.Categories.TryGetValue(catSet.Guid, out var cg)) ? cg : System.Guid.Empty,
+                    category = MeltetixCategoryId(t, catSet?.Guid),
                     location = MeltetixLocation(t),
                     hasNotes = (t.Notes != null && catSet != null && t.Notes.ContainsKey(catSet.Guid) &&
                                 CurrentArrangementId != System.Guid.Empty &&
@@ -313,9 +311,9 @@ namespace Garvivo.Headless
             var groups = CurrentArrangement.Groups.Select(g => new
             {
                 guid = g.Guid.ToString(),
-                name = g.Name,
-                colour = g.Colour,           // System.Numerics.Vector3 (normalized RGB)
-                background = g.BackgroundColour,
+                name = g.Text,
+                colour = g.Color,            // the group's (back) colour, from its category
+                background = g.Color,
                 meltetixGuids = g.Thorts.Select(t => t.Guid.ToString()).ToList()
             }).ToList();
 
@@ -347,7 +345,7 @@ namespace Garvivo.Headless
                 pins = (a.Value.Pins ?? new List<System.Guid>()).Select(p => new
                 {
                     guid = p.ToString(),
-                    name = Thoughts.Thorts.Find(t => t.Guid == p) != null ? BinaryField.Translate<string>(Thoughts.Thorts.Find(t => t.Guid == p)) : null
+                    name = Thoughts.Thorts.Find(t => t.Guid == p) != null ? Thoughts.Thorts.Find(t => t.Guid == p).Text : null
                 }).ToList()
             }).ToList();
 

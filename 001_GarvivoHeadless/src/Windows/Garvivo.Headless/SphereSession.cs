@@ -157,7 +157,7 @@ internal sealed partial class SphereSession
 
             // perm[position] = index into thorts of the meltetix that stands there.
             for (int k = 0; k < m; k++)
-                thorts[perm[k]].Meltetix.SetLocation(arrId, slots[k], save: false);
+                thorts[perm[k]].Meltetix.SetLocation(arrId, slots[k], false);
         }
     }
 
@@ -472,7 +472,7 @@ internal sealed partial class SphereSession
             bool turned = !Near(m.GroupUp[id], group.UpVector);
             if (relocated || turned)
             {
-                group.SetLocationNormalizing(m.GroupDir[id] * m.Radius, m.GroupUp[id], save: false);
+                group.SetLocationNormalizing(m.GroupDir[id] * m.Radius, m.GroupUp[id], false);
                 if (relocated) groupsMoved++; else groupsTurned++;
             }
             var members = m.Members[id];
@@ -481,7 +481,7 @@ internal sealed partial class SphereSession
             {
                 int want = m.Slot[members[i].Item1];
                 if (want == i) continue;
-                members[i].Item2.Meltetix.SetLocation(CurrentArrangementId, slots[want], save: false);
+                members[i].Item2.Meltetix.SetLocation(CurrentArrangementId, slots[want], false);
                 thortsMoved++;
             }
         }

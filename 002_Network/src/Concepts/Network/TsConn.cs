@@ -86,7 +86,7 @@ namespace Garvivo.Network
 
 		protected abstract void HandleMessage(Message message);
 
-		protected TsConn(TaskFactory ioTaskFactory, Action<Action> threadCallback, bool incoming, X509Certificate tlsCertificate, bool bigBuffer)
+		protected TsConn(TaskFactory ioTaskFactory, Action<Action> threadCallback, bool incoming = false, X509Certificate tlsCertificate = null, bool bigBuffer = false)
 		{
 			IoTaskFactory = ioTaskFactory;
 			InvokeDelegate = threadCallback;
@@ -316,7 +316,7 @@ namespace Garvivo.Network
 			}
 		}
 
-		public virtual void WriteMessage(MessageType type, object content, Action<bool> messageQueued)
+		public virtual void WriteMessage(MessageType type, object content = null, Action<bool> messageQueued = null)
 		{
 			// Data received over the wire doesn't have a change set associated with it, so it needs
 			// to be created. Unfortunately, the controller has no way of knowing about that, thus

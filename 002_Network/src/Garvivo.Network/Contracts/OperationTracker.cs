@@ -126,7 +126,7 @@ namespace Garvivo.Network
 
         private void HandleConnStatusChange(object sender, ConnStatusEventArgs e)
         {
-            if (e.Change == ConnStatusChange.Error || e.Change == ConnStatusChange.Closed)
+            if (e.Change == ConnStatusChange.Error || e.Change == ConnStatusChange.Disconnected)
             {
                 _userOperations.Clear();
                 MovingThorts.Clear();

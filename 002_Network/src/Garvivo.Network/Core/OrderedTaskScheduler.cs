@@ -4,7 +4,7 @@ namespace Garvivo.Network
 {
     public sealed class OrderedTaskScheduler : LimitedConcurrencyLevelTaskScheduler
     {
-        public OrderedTaskScheduler(TaskFactory wrappedFactory) : base(1, wrappedFactory)
+        public OrderedTaskScheduler(TaskFactory wrappedFactory = null) : base(1, wrappedFactory)
         {
         }
     }

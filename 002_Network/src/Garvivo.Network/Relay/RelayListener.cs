@@ -142,8 +142,8 @@ namespace Garvivo.Network
             }
         }
 
-        internal bool WriteMessage(MessageType type, object content, Action<bool> messageQueued,
-            bool alreadyOnUiThread)
+        internal bool WriteMessage(MessageType type, object content, Action<bool> messageQueued = null,
+            bool alreadyOnUiThread = true)
         {
             return _relayConn.WriteMessage(type, content, messageQueued, alreadyOnUiThread);
         }

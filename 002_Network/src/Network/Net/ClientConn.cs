@@ -322,7 +322,7 @@ public class ClientConn : TsConn, IConnEventSource
         WriteMessage(MessageType.Authentication, _connectionKey, null);
     }
 
-    public override void WriteMessage(MessageType type, object content, Action<bool> messageQueued)
+    public override void WriteMessage(MessageType type, object content = null, Action<bool> messageQueued = null)
     {
         if (content is TransactionLogEntry tle)
         {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using Garvivo.Concepts.GenericDataStructures;
 using Garvivo.Network.AbstractManagers;
-using Garvivo.Network.Messaging.Interfaces;
 
 namespace Garvivo.Network {
 
@@ -221,7 +220,7 @@ namespace Garvivo.Network {
             EventHandler<ConnStatusEventArgs> statusChange = (sender, e) => {
                 ListConn conn = (ListConn)e.Conn;
                 switch (e.Change) {
-                    case ConnStatusChange.Established:
+                    case ConnStatusChange.Connected:
                         if (lookingUp == null) {
                             lookingUp = conn;
                             lookingUp.Sync();
@@ -229,8 +228,8 @@ namespace Garvivo.Network {
                         }
                         waitingToLookup.Add(conn);
                         break;
-                    case ConnStatusChange.Failed:
-                    case ConnStatusChange.SuccessTimeLimit:
+                    case ConnStatusChange.Error:
+                    case ConnStatusChange.Disconnected:
                         ongoingConnections.Remove(conn);
                         waitingToLookup.Remove(conn);
                         if (lookingUp == conn) {

@@ -682,7 +682,7 @@ namespace Garvivo.Processing
                     using (GZipStream _input = new GZipStream(dataStream, CompressionMode.Decompress, true))  // true is leaveOpen - we're not done in here yet!
                     {
                         thoughtsData = CloudSerializationManager.Deserialize<ThoughtsReader>(_input);
-                        thoughtsData.VerifyAndUpdate();
+                        thoughtsData.VerifyAndUpdate(false, false, false);
                     }
 
                     // Unfortunately we turned the deserialized object into a bunch of junk, so we have to re-deserialize it: DONT try to write thoughtsData.Serialize()
@@ -690,7 +690,7 @@ namespace Garvivo.Processing
                     using (GZipStream _input = new GZipStream(dataStream, CompressionMode.Decompress, true))  // true is leaveOpen - we're not done in here yet!
                     {
                         callbackThoughtsData = CloudSerializationManager.Deserialize<ThoughtsReader>(_input);
-                        callbackThoughtsData.VerifyAndUpdate();
+                        callbackThoughtsData.VerifyAndUpdate(false, false, false);
                     }
 
                     // This is the base thoughts.  Disable GZip close after this as we don't need dataStream after this.
@@ -698,7 +698,7 @@ namespace Garvivo.Processing
                     using (GZipStream _input = new GZipStream(dataStream, CompressionMode.Decompress))
                     {
                         baseThoughtsData = CloudSerializationManager.Deserialize<ThoughtsReader>(_input);
-                        baseThoughtsData.VerifyAndUpdate();
+                        baseThoughtsData.VerifyAndUpdate(false, false, false);
                     }
                 }
                 catch (Exception exception)
@@ -767,8 +767,8 @@ namespace Garvivo.Processing
                                 MetadataManager.Save();
                             }
 
-                            MetadataManager.MapThoughts(thoughtsData, sphereId);
-                            MetadataManager.MapThoughts(callbackThoughtsData, sphereId);
+                            MetadataManager.MapThoughts(thoughtsData, sphereId, false);
+                            MetadataManager.MapThoughts(callbackThoughtsData, sphereId, false);
 
                             CachedSphereData cachedSphereData = new CachedSphereData()
                             {
@@ -957,7 +957,7 @@ namespace Garvivo.Processing
                     + "To save it to the cloud, make the sphere public or subscribe.";
                 messages.AddMessage(openInView ? sphereId : null, null,
                     "Not Saved To The Cloud", body,
-                    hasKeptOnDeviceHandler ? Priority.Low : Priority.Alert);
+                    hasKeptOnDeviceHandler ? Priority.Low : Priority.High);
             }
             catch (Exception exception)
             {

@@ -432,7 +432,7 @@ namespace Garvivo.Processing
 		/// <param name="firstSphereId">The first sphere ID.</param>
 		/// <param name="secondSphereId">The second sphere ID.</param>
 		/// <param name="callback">Callback to call once it completes or fails. Body will be empty if it fails. (!)</param>
-		public static void AddLink(string firstSphereId, string secondSphereId, CompletionCallback callback)
+		public static void AddLink(string firstSphereId, string secondSphereId, CompletionCallback callback = null)
 		{
 			// See if there are any RemoveLinkOverlays for this existing - in which case we are simply re-adding an existing link.
 			bool foundRemoveLinkOverlay = false;

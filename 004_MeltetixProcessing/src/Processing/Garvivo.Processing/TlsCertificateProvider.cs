@@ -138,7 +138,7 @@ public static class TlsCertificateProvider {
 		CreatePfxFile(pfxPath, "garvivo", cert, keypair.Private);
 	}
 	
-	private static void CreatePfxFile(string path, string password, X509Certificate certificate, AsymmetricKeyParameter privateKey) {
+	private static void CreatePfxFile(string path, string password, Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey) {
 		var certEntry = new X509CertificateEntry(certificate);
 		var subjectDn = certificate.SubjectDN.ToString();
 		var privateKeyInfo = PrivateKeyInfoFactory.CreatePrivateKeyInfo(privateKey);

@@ -153,7 +153,7 @@ namespace Garvivo.Processing
                 string cloudPictureId = MetadataManager.GetPictureIdFromCloudPictureId(sr.ReadToEnd());
 
                 // Force the picture recents list to be regenerated as a new picture has been added
-                MetadataManager.UpdatePictureList(null);
+                MetadataManager.UpdatePictureList(null, false);
 
                 callback?.Invoke(code, cloudPictureId);
             }, true, true);
@@ -305,7 +305,7 @@ namespace Garvivo.Processing
                         PictureCloudCreation?.Invoke(null, new CreateDeleteEventArgs(pictureId));
 
                         // Force the picture recents list to be regenerated as a new file has been uploaded
-                        MetadataManager.UpdatePictureList(null);
+                        MetadataManager.UpdatePictureList(null, false);
                     }
 
                     UploadCallbacks[pictureId]?.Invoke(HttpStatusCode.OK, pictureId);

@@ -38,7 +38,7 @@ public interface IAgentEngine
     /// by a query over sphere names and meltetix text. <paramref name="scope"/>: mine | public | all.
     /// So an agent can find relevant insight (e.g. on 'programming') before building, then open it.</summary>
     Task<object> SearchSpheresAsync(string query, string scope, int limit);
-    Task<(HttpStatusCode status, string id, long sizeBytes)> CreateSphereAsync(string name, bool isPublic);
+    Task<(HttpStatusCode status, string id, long cloudId)> CreateSphereAsync(string name, bool isPublic);
     /// <summary>Open a sphere for editing: a local id, or a cloud sphere (and other non-local spheres
     /// are refused so an agent edit can't accidentally overwrite one). A cloud sphere takes the
     /// sphere-id route of <see cref="SphereRepository"/> — not the local store.</summary>
@@ -166,7 +166,7 @@ public interface IAgentEngine
     /// <summary>Link the open sphere to ANOTHER editable sphere on the account (baseHub §3a): both become
     /// neighbours of each other (two-way, each one's own file) and a LinkMeltetix is anchored into
     /// <paramref name="nearGroupId"/> (or wherever the local model puts it). Only works on LOCAL spheres.</summary>
-    Task<(HttpStatusCode status, string id, long sizeBytes)> LinkSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null);
+    Task<(HttpStatusCode status, string id, long cloudId)> LinkSphereAsync(string otherSphereIdOrCloud, string nearGroupId = null);
     /// <summary>Embed ANOTHER sphere into the open one as a one-way neighbourhood (baseHub §3b): the host
     /// sees the embedded sphere rendered as its fixed virtual tree; the embedded sphere is untouched.
     /// Unlike <see cref="LinkSphereAsync"/> this works with a NON-editable (e.g. public) sphere too.</summary>
@@ -175,7 +175,7 @@ public interface IAgentEngine
     /// + optional model/system prompt as the in-progress agent config so the NEXT started
     /// conversation honours it, AND live-switches an already-running one too so the key takes
     /// effect mid-conversation without a restart. Keys never leave the user's PC.</summary>
-    string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null);
+    string ConnectAgent(string provider, string apiKey, string model = null, string systemPrompt = null, string baseUrl = null);
     /// <summary>Disconnect the coding agent — clears the stored key + removes the live client so
     /// input reverts to plain text (search-only).</summary>
     void DisconnectAgent();

@@ -362,7 +362,7 @@ namespace Garvivo.Processing
                                     RegenerateRemoteLists();
                                     NewExtendedResults?.Invoke(this, EventArgs.Empty);
                                 }
-                            });
+                            }, false, false);
                         }
 
                         NewExtendedResults?.Invoke(this, EventArgs.Empty);
@@ -451,7 +451,7 @@ namespace Garvivo.Processing
                                     RegenerateRemoteLists();
                                     NewSearchResults?.Invoke(this, EventArgs.Empty);
                                 }
-                            });
+                            }, false, false);
                         }
 
                         NewSearchResults?.Invoke(this, EventArgs.Empty);

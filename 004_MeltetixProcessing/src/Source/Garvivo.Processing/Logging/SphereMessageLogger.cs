@@ -211,16 +211,16 @@ namespace Garvivo.Processing
 
             // Examine the inbound message
             //
-            if (e.Message.Type == MessageType.UserJoinedSphereSession)
+            if (e.Message.Type == MessageType.ClientConnect)
             {
                 this.AddMessage(id, e.Message.ClientInfo, "Joined shared sphere", "");
             }
-            else if (e.Message.Type == MessageType.UserWithdrawFromSphereSession)
+            else if (e.Message.Type == MessageType.ClientDisconnect)
             {
                 ClientInfo info = (ClientInfo)e.BeforeState;
                 this.AddMessage(id, info, "Left shared sphere", "");
             }
-            else if (e.Message.Type == MessageType.SphereEditsBatch)
+            else if (e.Message.Type == MessageType.OperationChange)
             {
                 ClientInfo info = sphere.Users.Find(o => o.Id == e.Message.PInt64PStringListPGuidGuid.One);
                 if (info == null) throw new InvalidOperationException("Operation change of unknown client.");
@@ -250,7 +250,7 @@ namespace Garvivo.Processing
 
                 this.AddMessage(id, info, "Says:", e.Message.PInt64String.Two);
             }
-            else if (e.Message.Type == MessageType.SphereSaved && !sphere.IsServer)
+            else if (e.Message.Type == MessageType.Saved && !sphere.IsServer)
             {
                 if (e.Message.PBooleanString.One == true)
                 {

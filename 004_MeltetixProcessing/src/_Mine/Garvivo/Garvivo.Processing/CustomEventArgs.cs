@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using Garvivo.Concepts;
-using Garvivo.Network.Requests;
 using Garvivo.Processing;
 
 namespace Garvivo.Processing {

@@ -408,9 +408,9 @@ internal class ServerConn : TsConn
     {
       if (!Info.Starter) return;
       
-      Parent.DataVersion = msg.String;
+      Parent.DataVersion = msg.PBooleanString.Two;
       Parent.Broadcast(msg.Type,
-                       msg.String);
+                       msg.PBooleanString);
     }
 
     if (msg.Type == MessageType.ConnectivityFailureStart

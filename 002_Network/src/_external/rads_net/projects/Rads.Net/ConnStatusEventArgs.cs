@@ -12,7 +12,7 @@ namespace Garvivo.Network
         public TsConn Conn;
         public string Message;
 
-        public ConnStatusEventArgs(ConnStatusChange change, TsConn conn, string message)
+        public ConnStatusEventArgs(ConnStatusChange change, TsConn conn, string message = "")
         {
             Change = change;
             Conn = conn;

@@ -46,7 +46,7 @@ namespace Garvivo.Network
 
         System.Timers.Timer _natTraversalTimer = new System.Timers.Timer(1000);
 
-        public UdpListener(System.Threading.Tasks.TaskFactory ioTaskFactory, bool outgoing, UdpConnectCallback connectCallback, IPAddress bindAddrV4 = null, IPAddress bindAddrV6 = null)
+        public UdpListener(System.Threading.Tasks.TaskFactory ioTaskFactory, bool outgoing, UdpConnectCallback connectCallback = null, IPAddress bindAddrV4 = null, IPAddress bindAddrV6 = null)
         {
             IoTaskFactory = ioTaskFactory;
 
