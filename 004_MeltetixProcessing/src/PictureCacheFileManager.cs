@@ -102,7 +102,7 @@ public class PictureCacheFileManager
                     callbackOnTaskThread(null);
                     return;
                 }
-                url = "https://storage.googleapis.com/example-picture-bucket/" + cloudPictureId + "/Jpeg80";
+                url = PictureOperations.PictureBucketUrl + cloudPictureId + "/Jpeg80";
             }
 
             Action<byte[]?> resultHandler = (result) =>

@@ -26,6 +26,7 @@ public sealed class AgentFixture : IDisposable
         var cloud = Start(Dll("CloudServerDll"));
         LlmBaseUrl = Start(Dll("LlmServerDll")) + "/v1";
         Environment.SetEnvironmentVariable("GARVIVO_CLOUD_URL", cloud + "/");
+        Environment.SetEnvironmentVariable("GARVIVO_PICTURE_URL", cloud + "/picture-bucket/");
         Engine = new HeadlessEngine(_cache);
         GarvivoBridge.Instance.Init(Engine);
     }

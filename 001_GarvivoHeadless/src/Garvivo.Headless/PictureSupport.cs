@@ -1,11 +1,12 @@
 using System.Net;
+using System.Text.Json;
 using Garvivo.CloudClient;
 using Garvivo.Processing;
 
 namespace Garvivo.Headless;
 
 /// <summary>
-/// Pictures for a meltetix, through the cloud picture library (004 PictureOperations): searching it, and
+/// Pictures for a meltetix: searching the web for them through the sphere server, and
 /// adopting an image from a url into the user's own library (a meltetix stores a picture id, never a url).
 /// Both engines call these off the pump thread.
 /// </summary>
@@ -13,21 +14,22 @@ internal static class PictureSupport
 {
     private const int DefaultLimit = 12;
 
-    /// <summary>The shared library's pictures matching <paramref name="query"/> (by name), at most <paramref name="limit"/>.</summary>
+    /// <summary>Web image search through the sphere server's /api/search/pictures (a paid feature, refused for a
+    /// free account): its ranked hits { title, url, thumbnailUrl, sourceUrl, width, height }, at most <paramref name="limit"/>.</summary>
     public static Task<object> SearchAsync(string query, int limit)
     {
         if (limit <= 0) limit = DefaultLimit;
         var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
-        PictureOperations.SearchPictures(query ?? "", true, null, (code, data) =>
+        Auth.Request(HttpMethod.Get, "api/search/pictures?query=" + Uri.EscapeDataString(query ?? "") + "&limit=" + limit, null, 1, (code, data, attempt) =>
         {
-            if (code != HttpStatusCode.OK || data is not PictureListResults found)
+            if (code != HttpStatusCode.OK)
             {
-                tcs.TrySetResult(new { count = 0, error = "picture search failed (" + (int)code + ")" });
+                tcs.TrySetResult(new { count = 0, error = code == HttpStatusCode.PaymentRequired ? "picture search needs a paid account (Premium)" : "picture search failed (" + (int)code + ")" });
                 return;
             }
-            var hits = found.PictureListItems.Take(limit).Select(p => new { title = p.Name, pictureId = p.PictureEntityID }).ToList();
+            var hits = JsonDocument.Parse(data).RootElement.GetProperty("results").EnumerateArray().Take(limit).ToList();
             tcs.TrySetResult(new { count = hits.Count, results = hits });
-        });
+        }, true, false);
         return tcs.Task;
     }
 

@@ -35,6 +35,7 @@ namespace Garvivo.Processing
         static long _syncInProgressCount = 0;
         static bool _syncDidAnything = false;
         static readonly Random RetryRandom = new Random();
+        internal static readonly string PictureBucketUrl = Environment.GetEnvironmentVariable("GARVIVO_PICTURE_URL") ?? "https://storage.googleapis.com/example-picture-bucket/";
 
         /// <summary>
         /// Raised when a locally created picture has been created in the cloud.
@@ -318,7 +319,7 @@ namespace Garvivo.Processing
         /// </summary>
         public static string CloudPictureUrl(string cloudPictureId)
         {
-            return "https://storage.googleapis.com/example-picture-bucket/" + cloudPictureId + "/Jpeg80-Small";
+            return PictureBucketUrl + cloudPictureId + "/Jpeg80-Small";
         }
 
         /// <summary>
