@@ -344,7 +344,7 @@ public class CloudStore
             if (code != HttpStatusCode.OK)
                 return (code, null);
             if (!s.Public && !caller.Paid)
-                return (HttpStatusCode.PaymentRequired, null);
+                return (HttpStatusCode.BadRequest, null);              // frozen: the client's save tool reads 400 as that
             if ((baseVersion ?? "") != s.DataVersion)
                 return (HttpStatusCode.PreconditionFailed, null);
             s.Body = body;
