@@ -18,6 +18,7 @@ public sealed class AgentFixture : IDisposable
 
     readonly List<Process> _servers = new();
     readonly string _cache = Directory.CreateTempSubdirectory("garvivo-agent-").FullName;
+    public string CacheDir => _cache;
     public readonly string LlmBaseUrl;
     public readonly HeadlessEngine Engine;
 

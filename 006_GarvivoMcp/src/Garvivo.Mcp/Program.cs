@@ -107,5 +107,6 @@ How to work:
             catch { /* never let a debug write throw into the engine */ }
         };
         await builder.Build().RunAsync();
+        await engine.FlushTripsAsync(); // the headless caller owns the trip flush before exit
     }
 }
