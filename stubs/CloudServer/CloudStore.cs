@@ -51,7 +51,7 @@ public class StoredSphere
     public string LinksVersion => LinkChanges.ToString(CultureInfo.InvariantCulture);
 }
 
-public class CloudStore
+public partial class CloudStore
 {
     public const int SearchLimit = 50;
 

@@ -203,5 +203,6 @@ app.MapPost("/stub/accounts/{email}/paid", (string email, HttpContext ctx) =>
     store.SetPaid(email, ctx.Request.Query["paid"] != "false") ? Results.Ok() : Results.NotFound());
 
 app.MapCollaboration(store); // live collaboration: Collaboration.cs
+app.MapLinks(store); // sphere links: Links.cs
 
 app.Run();
