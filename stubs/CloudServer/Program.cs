@@ -204,5 +204,6 @@ app.MapPost("/stub/accounts/{email}/paid", (string email, HttpContext ctx) =>
 
 app.MapCollaboration(store); // live collaboration: Collaboration.cs
 app.MapPictures(store); // picture upload, bucket and web image search: Pictures.cs
+app.MapLinks(store); // sphere links: Links.cs
 
 app.Run();
