@@ -415,7 +415,8 @@ public sealed class CommandServer
                         var toT = TryGuid(args, "toId") ?? TryGuid(args, "toMeltetixId");
                         if (fromT is null || toT is null) { origin.Send(new { id, ok = false, error = new { code = "invalid_args", message = "from/to (meltetix or group ids) required" } }); break; }
                         var meta = _engine.Connect(fromT.Value, toT.Value, GetStr(args, "relationship"));
-                        origin.Send(new { id, ok = true, result = meta });
+                        var ce = SphereSession.SummaryError(meta);
+                        origin.Send(ce is null ? (object)new { id, ok = true, result = meta } : new { id, ok = false, error = new { code = "connect_failed", message = ce } });
                     }
                     break;
                 case "relayout":
@@ -448,7 +449,9 @@ public sealed class CommandServer
                     {
                         var turn = args.ValueKind != JsonValueKind.Object || !args.TryGetProperty("turnGroups", out var tg) || !(tg.ValueKind == JsonValueKind.False);
                         float cap = (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("maxGroupMoveDegrees", out var mg) && mg.TryGetSingle(out var mv)) ? mv : 10f;
-                        origin.Send(new { id, ok = true, result = _engine.Untangle(GetGuidArray(args, "scope"), turn, cap) });
+                        var ut = _engine.Untangle(GetGuidArray(args, "scope"), turn, cap);
+                        var ue = SphereSession.SummaryError(ut);
+                        origin.Send(ue is null ? (object)new { id, ok = true, result = ut } : new { id, ok = false, error = new { code = "untangle_failed", message = ue } });
                     }
                     break;
                 case "snapshot":
@@ -685,7 +688,9 @@ public sealed class CommandServer
                             origin.Send(new { id, ok = false, error = new { code = "encircle_group_failed", message = "unknown group (groupId from snapshot.groups)" } });
                             break;
                         }
-                        origin.Send(new { id, ok = true, result = _engine.EncircleGroup(egIdB.Value) });
+                        var eg = _engine.EncircleGroup(egIdB.Value);
+                        var ege = SphereSession.SummaryError(eg);
+                        origin.Send(ege is null ? (object)new { id, ok = true, result = eg } : new { id, ok = false, error = new { code = "encircle_group_failed", message = ege } });
                     }
                     break;
                 case "group_by_category":

@@ -55,7 +55,7 @@ public sealed class HeadlessEngine : IAgentEngine
 
     public bool HasSession => _session != null;
     public bool SessionIsCloud => _session != null && _session.IsCloud;
-    public bool CurrentSphereReadOnly { get { try { return _session != null && _session.IsReadOnly; } catch { return false; } } }
+    public bool CurrentSphereReadOnly { get { try { return RunSync(() => _session != null && _session.IsReadOnly); } catch { return false; } } }
     public bool? CurrentSphereLogReadOnly => RunSync<bool?>(() => { try { return _session?.Loaded?.ReadOnly; } catch { return null; } });
     public string CurrentSphereId { get; private set; }
 

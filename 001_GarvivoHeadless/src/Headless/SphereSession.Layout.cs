@@ -95,8 +95,8 @@ internal sealed partial class SphereSession
         this.Commit();
         return new
         {
-            done = true,
-            positioned,
+            ok = true,
+            groupsArranged = positioned,
             components = comps.Count,
             placements,
             markerCount,
@@ -363,7 +363,7 @@ internal sealed partial class SphereSession
     {
         MeltetixGroup? core = this.CurrentArrangement.Groups.FirstOrDefault(x => x.Guid == coreGroupId);
         if (core == null)
-            return new { done = false, failMessage = "unknown group (coreGroupId from snapshot.groups)" };
+            return new { ok = false, error = "unknown group (coreGroupId from snapshot.groups)" };
 
         Dictionary<Guid, Guid> endpointGroup = new Dictionary<Guid, Guid>();
         foreach (MeltetixGroup g in this.CurrentArrangement.Groups)

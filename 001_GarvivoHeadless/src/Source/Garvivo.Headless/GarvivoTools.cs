@@ -89,7 +89,7 @@ public static class GarvivoTools
     {
         // Create it, then open it so the app's CURRENT sphere is this one —
         // otherwise following add_meltetix calls would target whatever was open before.
-        var created = await Bridge.Call("create_sphere", new { name, isPublic });
+        var created = await Bridge.Call("create_sphere", new { name, @public = isPublic });
         try
         {
             using var doc = JsonDocument.Parse(created);
@@ -160,7 +160,7 @@ public static class GarvivoTools
     public static Task<string> Disconnect(
         [Description("The source node id.")] string from,
         [Description("The target node id.")] string to)
-        => Bridge.Call("disconnect", new { from, to });
+        => Bridge.Call("disconnect", new { fromId = from, toId = to });
 
     [McpServerTool(Name = "create_group"), Description("Create a group from existing thorts (pass their ids) — this MOVES them into a new cluster, near where they were (its thorts form a hex lattice). Use to organise or regroup. Returns the new group id.")]
     public static Task<string> CreateGroup(
@@ -181,7 +181,7 @@ public static class GarvivoTools
         [Description("The source node id (meltetix or group).")] string from,
         [Description("The target node id (meltetix or group).")] string to,
         [Description("The relationship label.")] string relationship)
-        => Bridge.Call("connect", new { from, to, relationship });
+        => Bridge.Call("connect", new { fromId = from, toId = to, relationship });
 
     [McpServerTool(Name = "move_meltetix"), Description("Move a meltetix into an existing group (pass groupId) and/or reposition it within its group (pass x,y in group-tangent coords). Use to reorganise — e.g. pull a meltetix into the cluster it belongs to.")]
     public static Task<string> MoveMeltetix(
@@ -395,7 +395,7 @@ public static class GarvivoTools
             var root = doc.RootElement;
             bool ok = root.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
             if (!ok && root.TryGetProperty("result", out var res) &&
-                res.TryGetProperty("status", out var st) && st.TryGetInt32(out var code) && code == 400)
+                res.TryGetProperty("httpStatus", out var st) && st.TryGetInt32(out var code) && code == 400)
             {
                 return JsonSerializer.Serialize(new
                 {

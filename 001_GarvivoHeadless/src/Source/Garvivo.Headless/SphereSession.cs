@@ -268,13 +268,15 @@ namespace Garvivo.Headless
                 // Notes keyed by ARRANGEMENT (host keeps Notes per-arrangement: Notes[arrGuid]).
                 (object)new
                 {
-                    guid = t.Guid.ToString(),
-                    name = t.Text,
+                    id = t.Guid.ToString(),
+                    text = t.Text,
+                    link = t.Link,
                     notes = (object)((t.Notes != null && catSet != null && t.Notes.ContainsKey(catSet.Guid) &&
                                       CurrentArrangementId != System.Guid.Empty &&
                                       t.Notes[catSet.Guid].ContainsKey(CurrentArrangementId))
                                         ? t.Notes[catSet.Guid][CurrentArrangementId] : null),
-                    category = MeltetixCategoryId(t, catSet?.Guid),
+                    categoryId = MeltetixCategoryId(t, catSet?.Guid),
+                    otherCategories = otherSets.Count == 0 ? null : otherSets.ToDictionary(s => s.ToString(), s => MeltetixCategoryId(t, s)),
                     location = MeltetixLocation(t),
                     hasNotes = (t.Notes != null && catSet != null && t.Notes.ContainsKey(catSet.Guid) &&
                                 CurrentArrangementId != System.Guid.Empty &&
@@ -285,48 +287,52 @@ namespace Garvivo.Headless
             // category data (host: CategorySet -> guid/name/defaultGuid + [guid,name,hex,rgb]).
             var cat = catSet == null ? null : new
             {
-                guid = catSet.Guid.ToString(),
-                defaultGuid = catSet.DefaultCategory.ToString(),
+                id = catSet.Guid.ToString(),
+                defaultId = catSet.DefaultCategory.ToString(),
                 categories = catSet.Categories.Select(c => new
                 {
-                    guid = c.Guid.ToString(),
+                    id = c.Guid.ToString(),
                     name = c.Name,
-                    hex = ColourName(c.Color.R, c.Color.G, c.Color.B),
+                    colorName = ColourName(c.Color.R, c.Color.G, c.Color.B),
                     rgb = new { r = (int)c.Color.R, g = (int)c.Color.G, b = (int)c.Color.B }
                 }).ToList()
             };
             var sets = (Thoughts.CategorySets ?? new List<CategorySet>()).Select(cs => new
             {
-                guid = cs.Guid.ToString(),
-                defaultGuid = cs.DefaultCategory.ToString(),
+                id = cs.Guid.ToString(),
+                name = cs.Name,
+                primary = cs == catSet,
+                defaultId = cs.DefaultCategory.ToString(),
                 categories = cs.Categories.Select(c => new
                 {
-                    guid = c.Guid.ToString(),
+                    id = c.Guid.ToString(),
                     name = c.Name,
-                    hex = ColourName(c.Color.R, c.Color.G, c.Color.B),
+                    colorName = ColourName(c.Color.R, c.Color.G, c.Color.B),
                     rgb = new { r = (int)c.Color.R, g = (int)c.Color.G, b = (int)c.Color.B }
                 }).ToList()
             }).ToList();
 
             var groups = CurrentArrangement.Groups.Select(g => new
             {
-                guid = g.Guid.ToString(),
+                id = g.Guid.ToString(),
                 name = g.Text,
+                location = new { x = g.Location.X, y = g.Location.Y, z = g.Location.Z },
+                categoryId = GroupCategoryId(g, catSet?.Guid),
                 colour = g.Color,            // the group's (back) colour, from its category
                 background = g.Color,
-                meltetixGuids = g.Thorts.Select(t => t.Guid.ToString()).ToList()
+                meltetixIds = g.Thorts.Select(t => t.Guid.ToString()).ToList()
             }).ToList();
 
-            var pathSteps = CurrentArrangement.PathSteps.Select(ps => new
+            var paths = CurrentArrangement.PathSteps.Select(ps => new
             {
-                beginGuid = ps.BeginGuid.ToString(),
-                gotoGuid = ps.GotoGuid.ToString(),
-                pathTypeGuid = ps.PathTypeGuid.ToString()
+                from = ps.BeginGuid.ToString(),
+                to = ps.GotoGuid.ToString(),
+                relationship = Thoughts.PathTypes.FirstOrDefault(p => p.Guid == ps.PathTypeGuid)?.Name
             }).Distinct().ToList();
 
             var pathTypes = Thoughts.PathTypes.Select(p => new
             {
-                guid = p.Guid.ToString(), name = p.Name,
+                id = p.Guid.ToString(), name = p.Name,
                 rgb = new { r = (int)p.Color.R, g = (int)p.Color.G, b = (int)p.Color.B }
             }).ToList();
 
@@ -337,14 +343,14 @@ namespace Garvivo.Headless
             });
 
             var curArrId = CurrentArrangementId;
-            var arrangements = Thoughts.Arrangements.Select(a => new
+            var arrangements = Thoughts.Arrangements.OrderBy(a => Thoughts.ArrangementOrder.IndexOf(a.Key)).Select(a => new
             {
-                guid = a.Key.ToString(),
+                id = a.Key.ToString(),
                 name = a.Value.Name,
-                isCurrent = a.Key == curArrId,
+                current = a.Key == curArrId,
                 pins = (a.Value.Pins ?? new List<System.Guid>()).Select(p => new
                 {
-                    guid = p.ToString(),
+                    id = p.ToString(),
                     name = Thoughts.Thorts.Find(t => t.Guid == p) != null ? Thoughts.Thorts.Find(t => t.Guid == p).Text : null
                 }).ToList()
             }).ToList();
@@ -365,7 +371,7 @@ namespace Garvivo.Headless
                     if (!inThisSphere) continue;
                     trips.Add(new
                     {
-                        guid = t.Guid.ToString(), name = t.Name, isPublic = t.Public,
+                        id = t.Guid.ToString(), name = t.Name, isPublic = t.Public,
                         steps = t.TripSteps.ConvertAll(s => (object)new { name = s.Name, description = (s.Description ?? "").Length > 100 ? s.Description.Substring(0, 100) + "..." : s.Description })
                     });
                 }
@@ -439,22 +445,22 @@ namespace Garvivo.Headless
 
             return new
             {
-                sphereGuid = _sphereId,
-                arrangementGuid = CurrentArrangementId.ToString(),
+                sphereId = _sphereId,
+                arrangementId = CurrentArrangementId.ToString(),
                 radius = CurrentArrangement.Radius,
                 isMultiplayer = IsCloud && Loaded.IsShared,   // web uses for camera-follow decisions
                 isReadOnly = IsReadOnly,   // everything still renders; the web shows a locked banner
                 share = share,
                 arrangements = arrangements,
-                trips = trips,
-                categories = cat,
+                journeys = trips,
+                categorySet = cat,
                 categorySets = sets,
                 pathTypes = pathTypes,
                 linkLocations = linkLocations,
                 thorts = thorts,
                 groups = groups,
-                pathSteps = pathSteps,
-                crossingCount = CrossingCount()
+                paths = paths,
+                pathCrossings = CrossingCount()
             };
         }
 

@@ -31,7 +31,7 @@ internal sealed partial class SphereSession
                     groupIds.Add(group.Guid);
             }
             if (groupIds.Count == 0)
-                return new { moved = false, reason = "none of those ids is a group or a meltetix in the current arrangement" };
+                return new { ok = false, error = "none of those ids is a group or a meltetix in the current arrangement" };
         }
 
         if (maxGroupMoveDegrees < 0f) maxGroupMoveDegrees = 0f;
@@ -52,7 +52,7 @@ internal sealed partial class SphereSession
             groupsTurned,
             groupsMoved,
             // The crossings still left after all moves, edge by edge.
-            crossingDetail = after == 0 ? null : CrossingDetail(BuildTangleModel(), limit: 40),
+            remaining = after == 0 ? null : CrossingDetail(BuildTangleModel(), limit: 40),
             verdict = after == 0
                 ? "no pathsteps cross"
                 : "what is left needs a bigger change than reordering, turning or nudging: either the GROUPS re-placed (optimise_layout), or a group that fans out in two directions SPLIT in two - see `remaining`",
