@@ -225,6 +225,7 @@ public class EditingToolsTests
         Assert.Equal(spread, Groups());
         Assert.Equal(5, Ok(GarvivoTools.Arrange(style: "star")).GetProperty("groupsArranged").GetInt32());
         Moves(Groups, () => GarvivoTools.DistributeGroups());
+        Moves(Groups, () => GarvivoTools.OptimiseLayout());
         Moves(Groups, () => GarvivoTools.EncircleGroup(groups[0]));
         Assert.Equal("encircle_group_failed", Refused(GarvivoTools.EncircleGroup(Unknown)));
         var untangled = Ok(GarvivoTools.Untangle());
