@@ -347,7 +347,9 @@ public sealed class CommandServer
                     if (!_engine.HasSession) { origin.Send(NotOpen(id)); break; }
                     {
                         bool spp = _engine.SetSpherePublic(GetBool(args, "public") || GetBool(args, "isPublic"));
-                        origin.Send(new { id, ok = spp, error = spp ? null : new { code = "set_public_failed", message = "no sphere open" } });
+                        origin.Send(new { id, ok = spp, error = spp ? null : _engine.SessionIsCloud
+                            ? new { code = "private_needs_paid_account", message = "a free account can't keep a sphere private (a paid tier - Premium/Subscriber/Trial/paid-org - can); it stays public" }
+                            : new { code = "set_public_failed", message = "no sphere open" } });
                     }
                     break;
                 case "link_sphere":

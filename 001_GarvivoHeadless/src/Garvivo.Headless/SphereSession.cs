@@ -458,7 +458,7 @@ internal sealed partial class SphereSession
     public void Save(CloudClient.CompletionCallback callback)
     {
         if (IsCloud)
-            Loaded!.Save(callback);
+            Loaded!.Save(callback, requireCloudSave: true);
         else
             callback?.Invoke(HttpStatusCode.OK, null);
     }

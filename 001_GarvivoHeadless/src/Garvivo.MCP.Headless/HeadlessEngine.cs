@@ -350,7 +350,8 @@ public sealed class HeadlessEngine : IAgentEngine
                 tcs.TrySetResult(HttpStatusCode.BadRequest);
                 return;
             }
-            _session.Save((code, _) => tcs.TrySetResult(code));
+            // A private sphere this account can't sync stays on this device: the save answers frozen (400).
+            _session.Save((code, _) => tcs.TrySetResult(code == HttpStatusCode.OK && SphereMetadataOperations.IsKeptOnDeviceOnly(CurrentSphereId) ? HttpStatusCode.BadRequest : code));
         });
         return tcs.Task;
     }

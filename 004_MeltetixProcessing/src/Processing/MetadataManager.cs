@@ -2396,6 +2396,7 @@ namespace Garvivo.Processing
 			{
 				Id = cloudId,
 				Name = name,
+				Public = Get(sphereId).Public, // as the create request sent it
 				Owner = "",
 				canCopy = true,
 				canEdit = true,
@@ -2403,6 +2404,7 @@ namespace Garvivo.Processing
 				Organization = org
 			};
 			_metadataState.Spheres.Add(sphere.Id, sphere);
+			_metadataState.SphereOrderIDs.Insert(0, cloudId);
 		}
 
 		internal static void CreateCloudPicture(string cloudPictureId, string pictureId, string name)

@@ -393,9 +393,6 @@ namespace Garvivo.Processing
             {
                 _retrievingMoreSearchResults = true;
 
-                if (string.IsNullOrEmpty(CurrentSearchQuery))
-                    return;
-
                 bool retrieveFullText = ((!_initialSearchResultsRetrieval || _searchCompletedLocally) &&
                     string.IsNullOrEmpty(_remoteSearchResultsCursor));
 
