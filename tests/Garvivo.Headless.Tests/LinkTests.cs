@@ -23,11 +23,10 @@ public class LinkTests
         return answer.TryGetProperty("result", out var result) ? result : answer;
     }
 
-    // The snapshot's key vocabulary in one place: thorts[].guid/.name, pathSteps[].beginGuid/.gotoGuid on this branch.
     static JsonElement Thort(JsonElement snapshot, string id) =>
-        snapshot.GetProperty("thorts").EnumerateArray().FirstOrDefault(t => t.GetProperty("guid").GetString() == id);
+        snapshot.GetProperty("thorts").EnumerateArray().FirstOrDefault(t => t.GetProperty("id").GetString() == id);
     static bool HasPath(JsonElement snapshot, string from, string to) =>
-        snapshot.GetProperty("pathSteps").EnumerateArray().Any(p => p.GetProperty("beginGuid").GetString() == from && p.GetProperty("gotoGuid").GetString() == to);
+        snapshot.GetProperty("paths").EnumerateArray().Any(p => p.GetProperty("from").GetString() == from && p.GetProperty("to").GetString() == to);
 
     static string Account(string password = "link-pass-1")
     {
@@ -109,7 +108,7 @@ public class LinkTests
         var a = Call("embed_sphere", new { sphereId = first.ToString() }).GetProperty("embeddedMeltetixId").GetString();
         var b = Call("embed_sphere", new { sphereId = second.ToString() }).GetProperty("embeddedMeltetixId").GetString();
 
-        Call("connect", new { fromId = a, toId = b, relationship = "leads-to" }); // the names CommandServer reads
+        Call("connect", new { fromId = a, toId = b, relationship = "leads-to" });
 
         Assert.True(HasPath(Call("snapshot"), a, b));
     }

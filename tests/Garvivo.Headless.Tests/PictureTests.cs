@@ -71,9 +71,9 @@ public sealed class PictureTests : IDisposable
         return Call("add_meltetix", new { text = "Harbour" }).GetProperty("meltetixId").GetString();
     }
 
-    // The picture id the open sphere holds on the meltetix (the snapshot's thort keys are being renamed, so read it there).
-    string PictureOn(string meltetixId) =>
-        LoadedSphere.MainSet[_f.Engine.CurrentSphereId].Thoughts.Thorts.First(t => t.Guid == Guid.Parse(meltetixId)).MeltetixPictureId;
+    // The picture id the snapshot shows on the meltetix.
+    static string PictureOn(string meltetixId) =>
+        Call("snapshot").GetProperty("thorts").EnumerateArray().First(t => t.GetProperty("id").GetString() == meltetixId).GetProperty("pictureId").GetString();
 
     [Fact]
     public void SearchPicturesFindsAPictureByNameOnAPaidAccount()

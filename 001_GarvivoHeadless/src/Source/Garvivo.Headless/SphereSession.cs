@@ -271,6 +271,7 @@ namespace Garvivo.Headless
                     id = t.Guid.ToString(),
                     text = t.Text,
                     link = t.Link,
+                    pictureId = t.MeltetixPictureId,
                     notes = (object)((t.Notes != null && catSet != null && t.Notes.ContainsKey(catSet.Guid) &&
                                       CurrentArrangementId != System.Guid.Empty &&
                                       t.Notes[catSet.Guid].ContainsKey(CurrentArrangementId))
