@@ -56,7 +56,7 @@ public static class Collaboration
                     certificate = body.ToArray();
                 }
             }
-            await Start(store, caller, id, ctx.Request.Query["version"], ctx.Request.Query["editing_id"], certificate).ExecuteAsync(ctx);
+            await Start(store, caller, id, ctx.Request.Query["editing_id"], certificate).ExecuteAsync(ctx);
         });
 
         app.MapPost("/sphere/edit/set_collaboration_info-v2", async ctx =>
@@ -112,7 +112,7 @@ public static class Collaboration
 
     /// <summary>The first editor of a sphere hosts (Start, with the list server); while its session lives, later editors
     /// are told to join it (Xlarge, with a connection key of their own, its codes and its certificate).</summary>
-    private static IResult Start(CloudStore store, Account caller, long id, string version, string editingId, byte[] certificate)
+    private static IResult Start(CloudStore store, Account caller, long id, string editingId, byte[] certificate)
     {
         if (caller == null)
             return Results.StatusCode((int)HttpStatusCode.Unauthorized);
@@ -144,11 +144,6 @@ public static class Collaboration
                 response.ConnectionCodesIPv6s.AddRange(session.CodesV6);
                 response.TlsCertificate = session.Certificate;
                 Console.WriteLine("collaboration on " + id + ": " + caller.Email + " joins " + session.HostEmail);
-                return Proto(response);
-            }
-            if (session == null && (version ?? "") != sphere.DataVersion)
-            {
-                response.ResponseType = ResponseType.Outdated;
                 return Proto(response);
             }
             if (session == null)

@@ -1,5 +1,5 @@
-// Stands in for the Garvivo collaboration list server, which can't be had here: TCP on 127.0.0.1 at the port the client
-// dials (ListConn.ListPort, 2808). A host registers its session; a joiner's lookup is answered with the host's ports on
+// Stands in for the Garvivo collaboration list server, which can't be had here: TCP and UDP on 127.0.0.1 at the port the
+// client dials (ListConn.ListPort, 2808). A host registers its session; a joiner's lookup is answered with the host's ports on
 // the loopback address only; relay requests are answered that no relay is available. Nothing leaves this machine.
 using System.Collections.Concurrent;
 using System.Net;
@@ -25,9 +25,13 @@ new Thread(() =>
 var listings = new Listings();
 var io = new TaskFactory(TaskScheduler.Default);
 
+// Hosts list themselves over UDP first and joiners look up over UDP first: answer there too, on the same port.
+var udp = new UdpListener(io, false, (endPoint, stream) => pump.Add(() => new ListServerConn(io, pump.Add, listings).InitializeConnection(stream)), IPAddress.Loopback);
+udp.Start(ListConn.ListPort, true, false, false);
+
 var listener = new TcpListener(IPAddress.Loopback, ListConn.ListPort);
 listener.Start();
-Console.WriteLine("Garvivo list server stand-in listening on " + listener.LocalEndpoint);
+Console.WriteLine("Garvivo list server stand-in listening on " + listener.LocalEndpoint + " (TCP and UDP)");
 
 while (true)
 {

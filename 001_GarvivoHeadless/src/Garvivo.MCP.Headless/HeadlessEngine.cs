@@ -83,7 +83,7 @@ public sealed class HeadlessEngine : IAgentEngine
 
         MetadataManager.Initialize(onMain,
             ex => Log("CRASH: " + ex),
-            cacheDir);
+            cacheDir + Path.DirectorySeparatorChar);
         MetadataManager.InitializeWasmDefaults();
 
         TlsCertificateProvider.Initialize(cacheDir + Path.DirectorySeparatorChar);
@@ -371,13 +371,26 @@ public sealed class HeadlessEngine : IAgentEngine
 
     public bool HostSession()
     {
-        return RunSync(() =>
+        // The cloud's start-v2 answer decides: wait for it, so that a refusal reaches the caller.
+        HttpStatusCode refusal = 0;
+        EventHandler<EditErrorEventArgs> refused = (s, e) => { if (e.SphereId == CurrentSphereId) refusal = e.Code; };
+        LoadedSphere.EditError += refused;
+        try
         {
-            if (_session == null || !_session.IsCloud) return false;
-            _session.Loaded.WantToBeMainEditor = true;
-            _wantCollaboration = true;
-            return true;
-        });
+            if (!RunSync(() =>
+            {
+                if (_session == null || !_session.IsCloud) return false;
+                _session.Loaded.WantToBeMainEditor = true;
+                _wantCollaboration = true;
+                return true;
+            })) return false;
+            for (var until = DateTime.UtcNow.AddSeconds(30); RunSync(() => _session?.Loaded?.StartingEditing == true) && DateTime.UtcNow < until;)
+                Thread.Sleep(100);
+        }
+        finally { LoadedSphere.EditError -= refused; }
+        if (refusal == 0) return true;
+        RunSync(() => { _wantCollaboration = false; if (_session?.Loaded != null) _session.Loaded.WantToBeMainEditor = false; });
+        throw new InvalidOperationException("Live collaboration refused by the cloud: " + (int)refusal + " " + refusal);
     }
 
     public Guid AddMeltetix(string text, Guid? groupId = null, Guid? nearMeltetixId = null, Guid? nearGroupId = null, string link = null, bool markAi = false, string placement = null)

@@ -387,6 +387,8 @@ namespace Garvivo.Processing
                 if (code != HttpStatusCode.OK)
                 {
                     Trace.WriteLine($"Start: StartEditing call failed: {code}");
+                    if (!_removed)
+                        Error?.Invoke(this, new EditErrorEventArgs(_metadata.Id, null, code));
                     return;
                 }
 

@@ -417,6 +417,7 @@ namespace Garvivo.Headless
                     isShared = l.IsShared,            // a live shared SNAPSHOT exists
                     isMain = l.MainEditor,            // we hold it (normal edit mode for snapshots)
                     isCollaborationShare = l.CollaborationSphere,
+                    users = l.Users?.Skip(2).Select(u => u.UserEmail).ToList(),  // who we are collaborating with right now (Users: default, us, others)
                     shareEditingMain = l.WantToBeMainEditor,   // bridge's desired main-editor role — NOT 'locked'
                     isStartingEditing = l.StartingEditing,     // true while start-sharing-for-edit is in flight
                     isOwnSnapshot = ReferenceEquals(l, _initialLoaded),  // false once start-sharing switched objects (host FindLoadedSphereByMetadata guard)
