@@ -116,7 +116,7 @@ public sealed class EngineProcess : IDisposable
         return answer.TryGetProperty("result", out var result) ? result : answer;
     }
 
-    public string[] Texts() => Ok("snapshot").GetProperty("thorts").EnumerateArray().Select(t => t.GetProperty("name").GetString()).ToArray();
+    public string[] Texts() => Ok("snapshot").GetProperty("thorts").EnumerateArray().Select(t => t.GetProperty("text").GetString()).ToArray();
 
     public JsonElement Share() => Ok("snapshot").GetProperty("share");
 
