@@ -26,7 +26,7 @@ var listings = new Listings();
 var io = new TaskFactory(TaskScheduler.Default);
 
 // Hosts list themselves over UDP first and joiners look up over UDP first: answer there too, on the same port.
-var udp = new UdpListener(io, false, (endPoint, stream) => pump.Add(() => new ListServerConn(io, pump.Add, listings).InitializeConnection(stream)), IPAddress.Loopback);
+var udp = new UdpListener(io, false, (endPoint, stream) => pump.Add(() => new ListServerConn(io, pump.Add, listings).InitializeConnection(stream)), IPAddress.Loopback, IPAddress.IPv6Loopback);
 udp.Start(ListConn.ListPort, true, false, false);
 
 var listener = new TcpListener(IPAddress.Loopback, ListConn.ListPort);

@@ -90,6 +90,7 @@ public sealed class EngineProcess : IDisposable
         psi.ArgumentList.Add(typeof(EngineProcess).Assembly.Location);
         psi.ArgumentList.Add(Cache);
         psi.Environment["GARVIVO_CLOUD_URL"] = cloudUrl;
+        psi.Environment["GARVIVO_LOOPBACK_ONLY"] = "1";
         _process = Process.Start(psi);
         _process.BeginErrorReadLine();
         ReadLine();

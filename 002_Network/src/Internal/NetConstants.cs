@@ -6,6 +6,13 @@ namespace Garvivo.Network;
 internal static class NetConstants
 {
     /// <summary>
+    /// Where listeners bind: every interface, or loopback only where GARVIVO_LOOPBACK_ONLY=1 (sessions on one machine)
+    /// </summary>
+    internal static readonly bool LoopbackOnly = Environment.GetEnvironmentVariable("GARVIVO_LOOPBACK_ONLY") == "1";
+    internal static System.Net.IPAddress BindAddressV4 => LoopbackOnly ? System.Net.IPAddress.Loopback : System.Net.IPAddress.Any;
+    internal static System.Net.IPAddress BindAddressV6 => LoopbackOnly ? System.Net.IPAddress.IPv6Loopback : System.Net.IPAddress.IPv6Any;
+
+    /// <summary>
     /// 1.1 * RTT means resend after a packet is 10% slower to ack than the average
     /// </summary>
     /// <remarks>

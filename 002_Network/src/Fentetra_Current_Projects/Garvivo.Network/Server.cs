@@ -156,7 +156,7 @@ public class Server : IConnEventSource, IDisposable
 
             if (Socket.SupportsIPv4)
             {
-               var listener = new TcpServerListener(IPAddress.Any, 0);
+               var listener = new TcpServerListener(NetConstants.BindAddressV4, 0);
                listener.Start(3);
                listener.BeginAcceptTcpClient(result =>
                {
@@ -172,7 +172,7 @@ public class Server : IConnEventSource, IDisposable
 
             if (Socket.OSSupportsIPv6)
             {
-               var listenerV6 = new TcpServerListener(IPAddress.IPv6Any, 0);
+               var listenerV6 = new TcpServerListener(NetConstants.BindAddressV6, 0);
                listenerV6.Start(3);
                listenerV6.BeginAcceptTcpClient(result =>
                {

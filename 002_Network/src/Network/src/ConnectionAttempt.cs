@@ -157,7 +157,7 @@ namespace Garvivo.Network
 
 			// Try to create TCP listener
 			try {
-				_tcpListener = new TcpServerListener(IPAddress.Any, 0);
+				_tcpListener = new TcpServerListener(NetConstants.BindAddressV4, 0);
 				_tcpListener.Start();
 				TcpPort = ((IPEndPoint) _tcpListener.LocalEndpoint).Port;
 				setupResults.tcpSetup = true;

@@ -50,8 +50,8 @@ namespace Garvivo.Network
         {
             IoTaskFactory = ioTaskFactory;
 
-            _bindAddrV4 = bindAddrV4 ?? IPAddress.Any;
-            _bindAddrV6 = bindAddrV6 ?? IPAddress.IPv6Any;
+            _bindAddrV4 = bindAddrV4 ?? NetConstants.BindAddressV4;
+            _bindAddrV6 = bindAddrV6 ?? NetConstants.BindAddressV6;
 
             // NAT Traversal
             _natTraversalTimer.Elapsed += NatTraversalTime;
