@@ -181,7 +181,7 @@ namespace Garvivo.Headless
                         _log("agent: turn failed — " + ex.Message);
                     }
                     bool rerun;
-                    lock (_gate) { rerun = _pending || _debounce != null; _pending = false; }
+                    lock (_gate) { rerun = _pending; _pending = false; }
                     if (!rerun)
                     {
                         Interlocked.Exchange(ref _busy, 0);

@@ -502,7 +502,7 @@ namespace Garvivo.CloudClient
                 if (_useInvokeCallback)
                 {
                     if (!_passedToken && TokenManager.Token != _autoUsedToken)
-                        _callback?.Invoke(0, null, _attemptCount);
+                        InvokeDelegate(delegate { _callback?.Invoke(0, null, _attemptCount); });
 
                     // Buffer the response body into an owned MemoryStream so the callback can run on the UI thread
                     // after responseObj has been disposed below.
