@@ -455,6 +455,8 @@ public partial class CloudStore
 
     public HttpStatusCode SaveTrips(Account caller, byte[] gzipped)
     {
+        if (!caller.Paid)
+            return HttpStatusCode.PaymentRequired;                    // trip sync is an entitlement
         Trips trips;
         try
         {
@@ -502,7 +504,7 @@ public partial class CloudStore
 
     public PictureListResults PictureList(Account caller, bool shared, string lifetimeId)
     {
-        lock (_gate)
+        lock (caller.Pictures)                                       // as Pictures.cs adds to it
         {
             var result = new PictureListResults
             {

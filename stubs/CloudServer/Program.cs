@@ -1,4 +1,4 @@
-// Stands in for the Garvivo cloud: the HTTP endpoints the client calls, on 127.0.0.1 only (port from --urls, ASPNETCORE_URLS or GARVIVO_CLOUD_STUB_PORT).
+// Stands in for the Garvivo cloud: the HTTP endpoints the client calls, on 127.0.0.1 only (port from --urls or ASPNETCORE_URLS).
 using System.Globalization;
 using System.Net;
 using Garvivo.CloudClient;
@@ -14,8 +14,6 @@ int port = 5080;
 var urls = builder.Configuration["urls"];
 if (!string.IsNullOrEmpty(urls) && Uri.TryCreate(urls.Split(';')[0].Replace("*", "localhost").Replace("+", "localhost"), UriKind.Absolute, out var firstUrl))
     port = firstUrl.Port;
-else if (int.TryParse(Environment.GetEnvironmentVariable("GARVIVO_CLOUD_STUB_PORT"), out var envPort))
-    port = envPort;
 builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
 
 // The client decodes raw protobuf-net messages with the default runtime model: encode them the same way.

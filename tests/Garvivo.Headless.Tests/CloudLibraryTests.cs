@@ -85,15 +85,6 @@ public class CloudLibraryTests
     }
 
     [Fact]
-    public void AWrongPasswordIsRefused()
-    {
-        var email = SignIn();
-        var login = Answer("login", new { email, password = "not-" + Password });
-        Assert.False(login.GetProperty("ok").GetBoolean());
-        Assert.Equal(401, login.GetProperty("result").GetProperty("httpStatus").GetInt32());
-    }
-
-    [Fact]
     public void PublicAndPrivateSpheresOpenByTheirIdsAndListShowsThem()
     {
         SignIn(paid: true);

@@ -117,9 +117,9 @@ public sealed class CommandServer
                     {
                         var os = GetStr(args, "sphereId");
                         if (string.IsNullOrEmpty(os)) { origin.Send(new { id, ok = false, error = new { code = "invalid_args", message = "sphereId required" } }); break; }
-                        var (status, orgUrl) = _engine.OpenSphereAsync(os).GetAwaiter().GetResult();
+                        var (status, sphereId) = _engine.OpenSphereAsync(os).GetAwaiter().GetResult();
                         if (status == System.Net.HttpStatusCode.OK)
-                            origin.Send(new { id, ok = true, result = new { mode = "cloud", orgUrl } });
+                            origin.Send(new { id, ok = true, result = new { mode = "cloud", sphereId } });
                         else
                             origin.Send(new { id, ok = false, error = new { code = "open_failed", message = ((int)status).ToString() } });
                     }

@@ -457,8 +457,9 @@ internal sealed partial class SphereSession
 
     public void Save(CloudClient.CompletionCallback callback)
     {
+        // A private sphere this account can't sync stays on this device: the save answers frozen (400).
         if (IsCloud)
-            Loaded!.Save(callback, requireCloudSave: true);
+            Loaded!.Save((code, data) => callback?.Invoke(code == HttpStatusCode.OK && SphereMetadataOperations.IsKeptOnDeviceOnly(_sphereId) ? HttpStatusCode.BadRequest : code, data), requireCloudSave: true);
         else
             callback?.Invoke(HttpStatusCode.OK, null);
     }

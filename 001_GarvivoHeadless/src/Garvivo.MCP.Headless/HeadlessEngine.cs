@@ -350,8 +350,7 @@ public sealed class HeadlessEngine : IAgentEngine
                 tcs.TrySetResult(HttpStatusCode.BadRequest);
                 return;
             }
-            // A private sphere this account can't sync stays on this device: the save answers frozen (400).
-            _session.Save((code, _) => tcs.TrySetResult(code == HttpStatusCode.OK && SphereMetadataOperations.IsKeptOnDeviceOnly(CurrentSphereId) ? HttpStatusCode.BadRequest : code));
+            _session.Save((code, _) => tcs.TrySetResult(code));
         });
         return tcs.Task;
     }

@@ -387,7 +387,7 @@ namespace Garvivo.Processing
                 if (code != HttpStatusCode.OK)
                 {
                     Trace.WriteLine($"Start: StartEditing call failed: {code}");
-                    if (!_removed)
+                    if (!_removed && (int)code >= 400) // a refusal, not a network failure that a later attempt may get past
                         Error?.Invoke(this, new EditErrorEventArgs(_metadata.Id, null, code));
                     return;
                 }

@@ -120,8 +120,6 @@ namespace Garvivo.Concepts
         ArrangementRename,
         ArrangementOrder,
         MeltetixGroupMove,
-        NetworkSphereChanged,
-        MeltetixAppliedCategorySets,
-        GroupAppliedCategorySets
+        NetworkSphereChanged
     }
 }

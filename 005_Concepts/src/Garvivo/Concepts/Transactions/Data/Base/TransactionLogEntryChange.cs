@@ -57,8 +57,6 @@ namespace Garvivo.Concepts
             { TransactionLogEntryType.MeltetixGroupMove, 71 },
 
             { TransactionLogEntryType.NetworkSphereChanged, 72 },
-            { TransactionLogEntryType.MeltetixAppliedCategorySets, 73 },
-            { TransactionLogEntryType.GroupAppliedCategorySets, 74 },
         };
 
         public TransactionLogEntryType Type;
