@@ -1,8 +1,7 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
+using Garvivo.CloudClient;
 using Xunit;
 
 namespace Garvivo.Headless.Tests;
@@ -14,8 +13,6 @@ public class EngineCollection : ICollectionFixture<AgentFixture> { }
 // Both stand-ins as processes on free ports of 127.0.0.1, and one headless engine joined to the bridge as the program joins it.
 public sealed class AgentFixture : IDisposable
 {
-    static string Dll(string key) => typeof(AgentFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
-
     readonly List<Process> _servers = new();
     readonly string _cache = Directory.CreateTempSubdirectory("garvivo-agent-").FullName;
     public string CacheDir => _cache;
@@ -24,42 +21,66 @@ public sealed class AgentFixture : IDisposable
 
     public AgentFixture()
     {
-        var cloud = Start(Dll("CloudServerDll"));
-        LlmBaseUrl = Start(Dll("LlmServerDll")) + "/v1";
-        Environment.SetEnvironmentVariable("GARVIVO_CLOUD_URL", cloud + "/");
-        Environment.SetEnvironmentVariable("GARVIVO_PICTURE_URL", cloud + "/picture-bucket/");
+        var cloud = Start("CloudServerDll");
+        LlmBaseUrl = Start("LlmServerDll") + "v1";
+        Environment.SetEnvironmentVariable("GARVIVO_CLOUD_URL", cloud);
+        Environment.SetEnvironmentVariable("GARVIVO_PICTURE_URL", cloud + "picture-bucket/");
         Engine = new HeadlessEngine(_cache);
         GarvivoBridge.Instance.Init(Engine);
     }
 
-    string Start(string dll)
+    string Start(string dllKey)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(dll);
-        psi.ArgumentList.Add("--urls");
-        psi.ArgumentList.Add("http://127.0.0.1:" + port);
-        var server = Process.Start(psi);
+        var (server, url) = StandIns.Web(dllKey);
         _servers.Add(server);
-        server.BeginOutputReadLine();
-        server.BeginErrorReadLine();
-        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return "http://127.0.0.1:" + port; }
-            catch (SocketException) when (DateTime.UtcNow < until && !server.HasExited) { }
-        }
+        return url;
     }
 
     public void Dispose()
     {
         foreach (var server in _servers)
-        {
-            try { server.Kill(entireProcessTree: true); server.WaitForExit(10000); } catch { }
-        }
+            server.End();
         try { Directory.Delete(_cache, true); } catch { }
+    }
+}
+
+// The bridge as the MCP tools call it, each command's answer parsed; the Headless test classes use these (a global using static).
+public static class Bridge
+{
+    public static JsonElement Answer(string cmd, object args = null) => Answer(GarvivoBridge.Instance.Call(cmd, args));
+
+    public static JsonElement Answer(Task<string> tool) => JsonDocument.Parse(tool.Result).RootElement;
+
+    // Asserts the answer is ok; answers its result.
+    public static JsonElement Call(string cmd, object args = null) => Ok(GarvivoBridge.Instance.Call(cmd, args), cmd + ": ");
+
+    public static JsonElement Ok(Task<string> tool, string what = "")
+    {
+        var answer = Answer(tool);
+        Assert.True(answer.GetProperty("ok").GetBoolean(), what + answer);
+        return answer.TryGetProperty("result", out var result) ? result : answer;
+    }
+
+    // Asserts the answer is refused; answers its error code.
+    public static string ErrorCode(string cmd, object args) => Refused(GarvivoBridge.Instance.Call(cmd, args), cmd + ": ");
+
+    public static string Refused(Task<string> tool, string what = "")
+    {
+        var answer = Answer(tool);
+        Assert.False(answer.GetProperty("ok").GetBoolean(), what + answer);
+        return answer.GetProperty("error").GetProperty("code").GetString();
+    }
+
+    // What the cloud stand-in itself answers to a GET (e.g. "trips/retrieve"), asked as the account from another install.
+    public static T InCloud<T>(string email, string password, string pathAndQuery)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL")) };
+        var login = new HttpRequestMessage(HttpMethod.Post, "user/login/login?install_id=probe&email=" + Uri.EscapeDataString(email));
+        login.Headers.TryAddWithoutValidation("Authorization", password);
+        var info = CloudSerializationManager.Deserialize<LoginInfo>(http.Send(login).EnsureSuccessStatusCode().Content.ReadAsStream());
+        var get = new HttpRequestMessage(HttpMethod.Get, pathAndQuery);
+        get.Headers.TryAddWithoutValidation("Authorization", "TokenAuth:auth_user_id=" + info.UserId + "&auth_install_id=probe&auth_token=" + info.Token);
+        return CloudSerializationManager.Deserialize<T>(http.Send(get).EnsureSuccessStatusCode().Content.ReadAsStream());
     }
 }
 
@@ -68,13 +89,6 @@ public class AgentTests
 {
     readonly AgentFixture _f;
     public AgentTests(AgentFixture f) { _f = f; }
-
-    static JsonElement Call(string cmd, object args = null)
-    {
-        var answer = JsonDocument.Parse(GarvivoBridge.Instance.Call(cmd, args).Result).RootElement;
-        Assert.True(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
 
     static JsonElement Thort(JsonElement snapshot, string text) =>
         snapshot.GetProperty("thorts").EnumerateArray().FirstOrDefault(t => t.GetProperty("text").GetString() == text);

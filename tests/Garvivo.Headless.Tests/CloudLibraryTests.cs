@@ -1,8 +1,5 @@
-using System.Diagnostics;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Garvivo.CloudClient;
 using Garvivo.Processing;
 using Xunit;
@@ -18,15 +15,6 @@ public class CloudLibraryTests
     static string Cloud => Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL");
 
     public CloudLibraryTests(AgentFixture f) { }
-
-    static JsonElement Answer(string cmd, object args = null) => JsonDocument.Parse(GarvivoBridge.Instance.Call(cmd, args).Result).RootElement;
-
-    static JsonElement Call(string cmd, object args = null)
-    {
-        var answer = Answer(cmd, args);
-        Assert.True(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
 
     static void Until(Func<bool> done, int seconds = 30)
     {
@@ -57,21 +45,15 @@ public class CloudLibraryTests
         return created.GetProperty("cloudId").GetString();
     }
 
+    // The 006 program as a second engine: its own process and cache folder, signed in from the environment, spoken to over MCP stdio.
+    static McpClient Other(string email) => new(new() { ["GARVIVO_EMAIL"] = email, ["GARVIVO_PASSWORD"] = Password });
+
     static List<string> Search(string query, string scope) =>
         Call("search_spheres", new { query, scope, limit = 50 }).GetProperty("results").EnumerateArray().Select(r => r.GetProperty("cloudId").GetString()).ToList();
 
     // What the stand-in itself answers (e.g. "public/spheres?query=x"), asked as the account from another install.
-    static List<string> StandIn(string email, string pathAndQuery)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(Cloud) };
-        var login = new HttpRequestMessage(HttpMethod.Post, "user/login/login?install_id=probe&email=" + Uri.EscapeDataString(email));
-        login.Headers.TryAddWithoutValidation("Authorization", Password);
-        var info = CloudSerializationManager.Deserialize<LoginInfo>(http.Send(login).EnsureSuccessStatusCode().Content.ReadAsStream());
-        var get = new HttpRequestMessage(HttpMethod.Get, pathAndQuery);
-        get.Headers.TryAddWithoutValidation("Authorization", "TokenAuth:auth_user_id=" + info.UserId + "&auth_install_id=probe&auth_token=" + info.Token);
-        var found = CloudSerializationManager.Deserialize<SearchResults>(http.Send(get).EnsureSuccessStatusCode().Content.ReadAsStream());
-        return (found.Results ?? []).Select(id => id.ToString()).ToList();
-    }
+    static List<string> StandIn(string email, string pathAndQuery) =>
+        (InCloud<SearchResults>(email, Password, pathAndQuery).Results ?? []).Select(id => id.ToString()).ToList();
 
     [Fact]
     public void RegisterLoginAndNewLocalSphereAnswerThroughTheBridge()
@@ -105,7 +87,7 @@ public class CloudLibraryTests
         Call("add_meltetix", new { text });
         Assert.Equal(200, Call("save").GetProperty("httpStatus").GetInt32());
 
-        using var other = new McpProcess(email, Password);
+        using var other = Other(email);
         other.Tool("open_sphere", new { sphereId = cloudId });
         Assert.Contains(text, other.Tool("snapshot"));
     }
@@ -132,7 +114,7 @@ public class CloudLibraryTests
         Assert.Equal(200, Call("save").GetProperty("httpStatus").GetInt32());
         Thread.Sleep(11000); // past this engine's first update check of the opened sphere (3-10 s after opening)
 
-        using (var other = new McpProcess(email, Password))
+        using (var other = Other(email))
         {
             other.Tool("open_sphere", new { sphereId = cloudId });
             other.Tool("add_meltetix", new { text = "Second, elsewhere" });
@@ -189,60 +171,5 @@ public class CloudLibraryTests
         Assert.Contains(cloudId, Search(text, "public"));
         Assert.Contains(cloudId, Search(title, "all"));
         Assert.Contains(cloudId, Search("", "public")); // an empty query: the most recent
-    }
-
-    // The 006 program as a second engine: its own process and cache folder, signed in from the environment, spoken to over MCP stdio.
-    sealed class McpProcess : IDisposable
-    {
-        static readonly string Dll = typeof(McpProcess).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "GarvivoMcpDll").Value;
-        readonly string _cache = Directory.CreateTempSubdirectory("garvivo-mcp-").FullName;
-        readonly Process _server;
-        int _id;
-
-        public McpProcess(string email, string password)
-        {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Dll);
-            psi.Environment["GARVIVO_CACHE"] = _cache;
-            psi.Environment["GARVIVO_EMAIL"] = email;
-            psi.Environment["GARVIVO_PASSWORD"] = password;
-            _server = Process.Start(psi);
-            _server.BeginErrorReadLine();
-            Request("initialize", new JsonObject { ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonObject(), ["clientInfo"] = new JsonObject { ["name"] = "test", ["version"] = "1" } });
-            Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "notifications/initialized" });
-        }
-
-        // Calls a tool, asserts its answer is ok, and answers its text.
-        public string Tool(string name, object args = null)
-        {
-            var text = (string)Request("tools/call", new JsonObject { ["name"] = name, ["arguments"] = JsonSerializer.SerializeToNode(args ?? new { }) })["result"]["content"][0]["text"];
-            Assert.True(JsonNode.Parse(text)["ok"].GetValue<bool>(), name + ": " + text);
-            return text;
-        }
-
-        JsonNode Request(string method, JsonObject parameters)
-        {
-            int id = ++_id;
-            Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method, ["params"] = parameters });
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            while (true)
-            {
-                var message = JsonNode.Parse(_server.StandardOutput.ReadLineAsync(timeout.Token).AsTask().Result);
-                if (message["id"] is JsonValue v && v.GetValueKind() == JsonValueKind.Number && (int)v == id)
-                    return message;
-            }
-        }
-
-        void Send(JsonObject message)
-        {
-            _server.StandardInput.WriteLine(message.ToJsonString());
-            _server.StandardInput.Flush();
-        }
-
-        public void Dispose()
-        {
-            try { _server.Kill(entireProcessTree: true); _server.WaitForExit(10000); } catch { }
-            try { Directory.Delete(_cache, true); } catch { }
-        }
     }
 }

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Garvivo.Concepts;
@@ -14,46 +12,21 @@ namespace Garvivo.Headless.Tests;
 // The cloud and list server stand-ins as processes on 127.0.0.1 (the list server at the port the client dials).
 public sealed class CollaborationFixture : IDisposable
 {
-    static string Dll(string key) => typeof(CollaborationFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
-
     readonly List<Process> _servers = new();
     public readonly string CloudUrl;
     public readonly ConcurrentQueue<string> ListServerLog = new();
 
     public CollaborationFixture()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        CloudUrl = "http://127.0.0.1:" + port + "/";
-        Start(port, null, Dll("CloudServerDll"), "--urls", "http://127.0.0.1:" + port);
-        Start(ListConn.ListPort, ListServerLog, Dll("ListServerDll"));
-    }
-
-    void Start(int port, ConcurrentQueue<string> log, params string[] args)
-    {
-        var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args)
-            psi.ArgumentList.Add(arg);
-        var server = Process.Start(psi);
-        _servers.Add(server);
-        server.OutputDataReceived += (_, e) => { if (e.Data != null) log?.Enqueue(e.Data); };
-        server.BeginOutputReadLine();
-        server.BeginErrorReadLine();
-        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) when (DateTime.UtcNow < until && !server.HasExited) { }
-        }
+        (var cloud, CloudUrl) = StandIns.Web("CloudServerDll");
+        _servers.Add(cloud);
+        _servers.Add(StandIns.Start(ListConn.ListPort, ListServerLog, StandIns.Dll("ListServerDll")));
     }
 
     public void Dispose()
     {
         foreach (var server in _servers)
-        {
-            try { server.Kill(entireProcessTree: true); server.WaitForExit(10000); } catch { }
-        }
+            server.End();
     }
 }
 
@@ -123,7 +96,7 @@ public sealed class EngineProcess : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(entireProcessTree: true); _process.WaitForExit(10000); } catch { }
+        _process.End();
         try { Directory.Delete(Cache, true); } catch { }
     }
 }

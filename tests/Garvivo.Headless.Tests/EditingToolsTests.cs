@@ -10,22 +10,6 @@ public class EditingToolsTests
     readonly AgentFixture _f;
     public EditingToolsTests(AgentFixture f) { _f = f; }
 
-    static JsonElement Answer(Task<string> tool) => JsonDocument.Parse(tool.Result).RootElement;
-
-    static JsonElement Ok(Task<string> tool)
-    {
-        var answer = Answer(tool);
-        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.ToString());
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
-
-    static string Refused(Task<string> tool)
-    {
-        var answer = Answer(tool);
-        Assert.False(answer.GetProperty("ok").GetBoolean(), answer.ToString());
-        return answer.GetProperty("error").GetProperty("code").GetString();
-    }
-
     static JsonElement Snapshot() => Ok(GarvivoTools.Snapshot());
     static JsonElement Thort(JsonElement s, string id) => s.GetProperty("thorts").EnumerateArray().Single(t => t.GetProperty("id").GetString() == id);
     static JsonElement Group(JsonElement s, string id) => s.GetProperty("groups").EnumerateArray().Single(g => g.GetProperty("id").GetString() == id);

@@ -14,15 +14,6 @@ public class LinkTests
     readonly AgentFixture _f;
     public LinkTests(AgentFixture f) { _f = f; }
 
-    static JsonElement Answer(string cmd, object args = null) => JsonDocument.Parse(GarvivoBridge.Instance.Call(cmd, args).Result).RootElement;
-
-    static JsonElement Call(string cmd, object args = null)
-    {
-        var answer = Answer(cmd, args);
-        Assert.True(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
-
     static JsonElement Thort(JsonElement snapshot, string id) =>
         snapshot.GetProperty("thorts").EnumerateArray().FirstOrDefault(t => t.GetProperty("id").GetString() == id);
     static bool HasPath(JsonElement snapshot, string from, string to) =>
@@ -39,16 +30,7 @@ public class LinkTests
     static JsonElement Create(string name) => Call("create_sphere", new { name, @public = true });
 
     // The stand-in's own answer to get_metadata, asked with a token of our own for the account.
-    static Sphere CloudMetadata(string email, long cloudId)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL")) };
-        var login = new HttpRequestMessage(HttpMethod.Post, "user/login/login?install_id=link-tests&email=" + Uri.EscapeDataString(email));
-        login.Headers.TryAddWithoutValidation("Authorization", "link-pass-1");
-        var info = CloudSerializationManager.Deserialize<LoginInfo>(http.Send(login).Content.ReadAsStream());
-        var get = new HttpRequestMessage(HttpMethod.Get, "sphere/get_metadata?sphere=" + cloudId);
-        get.Headers.TryAddWithoutValidation("Authorization", "TokenAuth:auth_user_id=" + info.UserId + "&auth_install_id=link-tests&auth_token=" + info.Token);
-        return CloudSerializationManager.Deserialize<Sphere>(http.Send(get).Content.ReadAsStream());
-    }
+    static Sphere CloudMetadata(string email, long cloudId) => InCloud<Sphere>(email, "link-pass-1", "sphere/get_metadata?sphere=" + cloudId);
 
     static T Eventually<T>(Func<T> read, Func<T, bool> done)
     {

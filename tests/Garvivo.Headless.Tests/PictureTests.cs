@@ -44,13 +44,6 @@ public sealed class PictureTests : IDisposable
 
     public void Dispose() => _images.Close();
 
-    static JsonElement Call(string cmd, object args = null)
-    {
-        var answer = JsonDocument.Parse(GarvivoBridge.Instance.Call(cmd, args).Result).RootElement;
-        Assert.True(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
-
     // A new user signed in; paid when asked (the stand-in's test control).
     static string SignIn(bool paid)
     {

@@ -15,22 +15,6 @@ public class TripTests
     readonly AgentFixture _f;
     public TripTests(AgentFixture f) { _f = f; }
 
-    static JsonElement Answer(string cmd, object args = null) => JsonDocument.Parse(GarvivoBridge.Instance.Call(cmd, args).Result).RootElement;
-
-    static JsonElement Call(string cmd, object args = null)
-    {
-        var answer = Answer(cmd, args);
-        Assert.True(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.TryGetProperty("result", out var result) ? result : answer;
-    }
-
-    static string ErrorCode(string cmd, object args)
-    {
-        var answer = Answer(cmd, args);
-        Assert.False(answer.GetProperty("ok").GetBoolean(), cmd + ": " + answer);
-        return answer.GetProperty("error").GetProperty("code").GetString();
-    }
-
     // A new account, logged in, once the cloud has told the client what it may do; then a public sphere, open.
     static (string email, string sphereId) NewAccountWithSphere(bool paid)
     {
@@ -49,15 +33,7 @@ public class TripTests
     }
 
     // The trips the stand-in holds for an account, asked as the cloud API is asked.
-    static Trips TripsInCloud(string email)
-    {
-        var login = new HttpRequestMessage(HttpMethod.Post, CloudUrl + "user/login/login?install_id=trip-tests&email=" + Uri.EscapeDataString(email));
-        login.Headers.TryAddWithoutValidation("Authorization", Password);
-        var info = CloudSerializationManager.Deserialize<LoginInfo>(Http.Send(login).EnsureSuccessStatusCode().Content.ReadAsStream());
-        var retrieve = new HttpRequestMessage(HttpMethod.Get, CloudUrl + "trips/retrieve");
-        retrieve.Headers.TryAddWithoutValidation("Authorization", "TokenAuth:auth_user_id=" + info.UserId + "&auth_install_id=trip-tests&auth_token=" + info.Token);
-        return CloudSerializationManager.Deserialize<Trips>(Http.Send(retrieve).EnsureSuccessStatusCode().Content.ReadAsStream());
-    }
+    static Trips TripsInCloud(string email) => InCloud<Trips>(email, Password, "trips/retrieve");
 
     static JsonElement[] Steps(string tripId) => Call("get_trip", new { tripId }).GetProperty("steps").EnumerateArray().ToArray();
 
