@@ -146,6 +146,14 @@ public class CloudLibraryTests
     }
 
     [Fact]
+    public void DeleteRefusesAnIdThatNamesNoSphere()
+    {
+        SignIn();
+        Assert.Equal("delete_sphere_failed", ErrorCode("delete_sphere", new { sphereId = "bogus" }));
+        Assert.Equal("delete_sphere_failed", ErrorCode("delete_sphere", new { sphereId = "987654321" }));
+    }
+
+    [Fact]
     public void AFreeAccountCannotMakeASpherePrivate()
     {
         var email = SignIn();

@@ -458,7 +458,7 @@ namespace Garvivo.Headless
                     if (string.IsNullOrEmpty(local)) return false;
                     id = local;
                 }
-                if (MetadataManager.Get(id) == null) return false;
+                if (!MetadataManager.Has(id)) return false;
                 var current = _getCurrent()?.Metadata?.Id;
                 if (string.Equals(id, current, StringComparison.OrdinalIgnoreCase)) return false;
                 SphereMetadataOperations.Delete(id);

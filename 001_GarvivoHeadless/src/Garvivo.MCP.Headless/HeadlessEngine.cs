@@ -210,7 +210,7 @@ public sealed class HeadlessEngine : IAgentEngine
             if (string.IsNullOrEmpty(localId)) return false;
             sphereId = localId;
         }
-        if (MetadataManager.Get(sphereId) == null) return false;
+        if (!MetadataManager.Has(sphereId)) return false;
         SphereMetadataOperations.Delete(sphereId);
         return true;
     });
