@@ -163,10 +163,13 @@ namespace Garvivo.Headless
                 return;
             }
 
-            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
+            lock (_gate)
             {
-                lock (_gate) _pending = true;
-                return;
+                if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
+                {
+                    _pending = true;
+                    return;
+                }
             }
             Task.Run(async () =>
             {
@@ -181,10 +184,9 @@ namespace Garvivo.Headless
                         _log("agent: turn failed — " + ex.Message);
                     }
                     bool rerun;
-                    lock (_gate) { rerun = _pending; _pending = false; }
+                    lock (_gate) { rerun = _pending; _pending = false; if (!rerun) Interlocked.Exchange(ref _busy, 0); }
                     if (!rerun)
                     {
-                        Interlocked.Exchange(ref _busy, 0);
                         try { _engine.SetAiThinking(false); } catch { }
                         break;
                     }
