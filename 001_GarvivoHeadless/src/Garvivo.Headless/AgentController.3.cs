@@ -43,6 +43,7 @@ public sealed partial class AgentController : IDisposable
 
                 var instructions = new List<string>();
                 var content = new List<string>();
+                var changedIds = new List<string>();
                 using (var doc = JsonDocument.Parse(json))
                 {
                     foreach (var meltetix in doc.RootElement.GetProperty("thorts").EnumerateArray())
@@ -53,6 +54,7 @@ public sealed partial class AgentController : IDisposable
                         bool changed = !_seenText.TryGetValue(id, out var seen) || seen != text;
                         if (!mine && changed && !string.IsNullOrWhiteSpace(text))
                         {
+                            changedIds.Add(id);
                             string instruction = InstructionText(text);
                             if (instruction != null)
                                 instructions.Add(instruction);
@@ -295,6 +297,7 @@ public sealed partial class AgentController : IDisposable
                     {
                         lock (_gate) { _chatInbox.InsertRange(0, chat); }
                     }
+                    foreach (var changedId in changedIds) _seenText[changedId] = null;
                     lock (_gate) { _pending = true; }
                     outcome = "stale";
                     return;
@@ -319,6 +322,7 @@ public sealed partial class AgentController : IDisposable
                 if (result.NeedCapability)
                 {
                     _log("agent: re-running the turn with the requested capability pack loaded");
+                    foreach (var changedId in changedIds) _seenText[changedId] = null;
                     if (chat != null && chat.Count > 0)
                     {
                         lock (_gate) { _chatInbox.InsertRange(0, chat); }
