@@ -249,15 +249,17 @@ namespace Garvivo.Headless
                 var result = default(T);
                 Exception err = null;
                 long ranMs = 0;
+                int state = 0;   // 0 = queued, 1 = picked up, 2 = abandoned by the caller
                 _invoke(() =>
                 {
+                    if (Interlocked.CompareExchange(ref state, 1, 0) != 0) return;
                     started.Set();
                     var sw = Stopwatch.StartNew();
                     try { result = f(); }
                     catch (Exception e) { err = e; }
                     finally { ranMs = sw.ElapsedMilliseconds; done.Set(); }
                 });
-                if (!started.Wait(PumpDeadlineMs))
+                if (!started.Wait(PumpDeadlineMs) && Interlocked.CompareExchange(ref state, 2, 0) == 0)
                     throw new TimeoutException("Garvivo did not pick up '" + caller + "' within " + PumpDeadlineMs + "ms: the app is not servicing its main-thread queue. Is the window minimised, or the app suspended?");
                 done.Wait();
                 if (ranMs > 60) Log($"[perf] engine op '{caller}' ran {ranMs}ms on the update thread (GUI-blocking)");
