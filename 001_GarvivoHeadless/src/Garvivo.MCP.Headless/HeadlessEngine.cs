@@ -311,6 +311,12 @@ public sealed class HeadlessEngine : IAgentEngine
     /// <summary>Make a loaded session current and wire its change events (session change events fire on the pump).</summary>
     private void BindSession(SphereSession session, string sphereId)
     {
+        var previous = _session?.Loaded;
+        if (!ReferenceEquals(previous, session.Loaded))
+        {
+            if (previous != null && (_wantCollaboration || previous.IsShared)) previous.StopNetworkedEditing(null);
+            _wantCollaboration = false;
+        }
         _session = session;
         CurrentSphereId = sphereId;
         var changePending = false;
@@ -333,6 +339,9 @@ public sealed class HeadlessEngine : IAgentEngine
         RunSync(() =>
         {
             // One sphere at a time: the new local session replaces the current one.
+            var previous = _session?.Loaded;
+            if (previous != null && (_wantCollaboration || previous.IsShared)) previous.StopNetworkedEditing(null);
+            _wantCollaboration = false;
             _session = new SphereSession();
             CurrentSphereId = null;
         });
