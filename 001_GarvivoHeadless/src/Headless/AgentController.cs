@@ -23,7 +23,7 @@ public sealed partial class AgentController : IDisposable
             {
                 actions = root.Clone();
             }
-            else if (root.TryGetProperty("actions", out var actionsEl))
+            else if (root.TryGetProperty("actions", out var actionsEl) && actionsEl.ValueKind == JsonValueKind.Array)
             {
                 actions = actionsEl.Clone();
             }
