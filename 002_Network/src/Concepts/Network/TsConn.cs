@@ -215,7 +215,7 @@ namespace Garvivo.Network
 								if (stream is RelayStream)
 								{
 									Trace.WriteLine($"DEBUG: Certificate validation for RelayStream - cert: {cert?.Subject}, errors: {sslPolicyErrors}");
-									return cert != null;
+									return cert != null && cert.Equals(_tlsCertificate);
 								}
 
 								bool result = cert != null && cert.Equals(_tlsCertificate);
