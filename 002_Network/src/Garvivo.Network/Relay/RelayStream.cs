@@ -112,7 +112,18 @@ namespace Garvivo.Network
             var iar = (UdpAsyncResult)BeginRead(buffer, offset, count, null, null);
             if (!iar.AsyncWaitHandle.WaitOne(30000))
             {
-                throw new IOException("Synchronous read timeout.");
+                lock (_syncRoot)
+                {
+                    if (_asyncReadResult == iar)
+                    {
+                        _asyncReadBuffer = null;
+                        _asyncReadCallback = null;
+                        _asyncReadCount = 0;
+                        _asyncReadOffset = 0;
+                        _asyncReadResult = null;
+                        throw new IOException("Synchronous read timeout.");
+                    }
+                }
             }
             return iar.Read;
         }
@@ -145,7 +156,7 @@ namespace Garvivo.Network
                     return;
                 }
                 _closed = true;
-                if (_asyncReadResult != null && _asyncReadCount > 0)
+                if (_asyncReadResult != null && _asyncReadCount >= 0)
                 {
                     _asyncReadResult.Complete(false);
                     callback = _asyncReadCallback;
