@@ -267,6 +267,12 @@ internal class StreamTester : ITest
         try
         {
             var bytesRead = _stream.EndRead(iar);
+            if (bytesRead == 0)
+            {
+                Complete(false, new EndOfStreamException("Stream closed before all test data was received."));
+                return;
+            }
+
             _readSoFar += bytesRead;
             if (_readSoFar == _testData.Length)
                 Verify();
