@@ -284,7 +284,7 @@ internal class ServerConn : TsConn
         {
           connection.CurrentOperation = "";
 
-          var obj = new Pair<long, Pair<string, List<Pair<Guid, Guid>>>>(Info.Id,
+          var obj = new Pair<long, Pair<string, List<Pair<Guid, Guid>>>>(newPermission.One,
                                                                          new ("", []));
           
           Parent.Broadcast(MessageType.OperationChange,
