@@ -304,7 +304,7 @@ public class ClientConn : TsConn, IConnEventSource
             }
             
             
-            _serverLogEnd = TransactionLog.Position;
+            _serverLogEnd = TransactionLog.InitialPosition + TransactionLog.Position;
         }
         if (msg.Type == MessageType.Saved || msg.Type == MessageType.ConnectivityFailureStart || msg.Type == MessageType.ConnectivityFailureStop)
         {
