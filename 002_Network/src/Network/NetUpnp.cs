@@ -177,9 +177,9 @@ namespace Garvivo.Network
 			cont.Headers.ContentType = MediaTypeHeaderValue.Parse("text/xml; charset=\"utf-8\"");
 			msg.Content = cont;
 
-			_httpClient.Timeout = TimeSpan.FromSeconds(20);
+			using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
 
-			HttpResponseMessage resp = await _httpClient.SendAsync(msg);
+			HttpResponseMessage resp = await _httpClient.SendAsync(msg, timeoutCts.Token);
 
 			XmlDocument respXDoc = new();
 			respXDoc.Load(await resp.Content.ReadAsStreamAsync());
@@ -199,20 +199,20 @@ namespace Garvivo.Network
 
 				if (udp) {
 					if (addCallback is not null) {
-						_udpAddCallback.Add(port, addCallback);
+						_udpAddCallback[port] = addCallback;
 					}
 
 					if (removeCallback is not null) {
-						_udpRemoveCallback.Add(port, removeCallback);
+						_udpRemoveCallback[port] = removeCallback;
 					}
 				}
 				else {
 					if (addCallback is not null) {
-						_tcpAddCallback.Add(port, addCallback);
+						_tcpAddCallback[port] = addCallback;
 					}
 
 					if (removeCallback is not null) {
-						_tcpRemoveCallback.Add(port, removeCallback);
+						_tcpRemoveCallback[port] = removeCallback;
 					}
 				}
 
