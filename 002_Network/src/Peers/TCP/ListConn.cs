@@ -324,6 +324,7 @@ namespace Garvivo.Network {
                 if (attempt.UpnpListener != null && !ipv6) {
                     List<Pair<IPAddress, string>> upnp = NetUpnp.GetUpnp().GetPortForwards(true, attempt.UdpPortUpnp); // use this guy's port
                     listConn._request!.UpnpAddressUdp = new List<string>();
+                    listConn._request.UdpPortUpnp = attempt.UdpPortUpnp;
                     foreach (Pair<IPAddress, string> p in upnp) {
                         listConn._request.UpnpAddressUdp.Add(p.One!.ToString()!);
                     }
