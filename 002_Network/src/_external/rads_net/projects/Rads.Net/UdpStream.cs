@@ -151,7 +151,19 @@ namespace Garvivo.Network
             var iar = (UdpAsyncResult)BeginRead(buffer, offset, count, null, null);
             if (!iar.AsyncWaitHandle.WaitOne(30000))
             {
-                throw new IOException("Synchronous read timeout.");
+                lock (_syncRoot)
+                {
+                    if (ReferenceEquals(_asyncReadResult, iar))
+                    {
+                        _asyncReadBuffer = null;
+                        _asyncReadCallback = null;
+                        _asyncReadCount = 0;
+                        _asyncReadOffset = 0;
+                        _asyncReadResult = null;
+                        iar.Dispose();
+                        throw new IOException("Synchronous read timeout.");
+                    }
+                }
             }
             return EndRead(iar);
         }
@@ -393,10 +405,11 @@ namespace Garvivo.Network
         private void Deliver(byte[] data, int length)
         {
             var dataPos = 0;
-            if (_asyncReadResult != null && _asyncReadCount > 0)
+            if (_asyncReadResult != null && _asyncReadCount >= 0)
             {
                 var bytesLoaded = _asyncReadCount > length ? length : _asyncReadCount;
-                Array.Copy(data, 0, _asyncReadBuffer, _asyncReadOffset, bytesLoaded);
+                if (bytesLoaded > 0)
+                    Array.Copy(data, 0, _asyncReadBuffer, _asyncReadOffset, bytesLoaded);
                 dataPos += bytesLoaded;
                 var iar = _asyncReadResult;
                 var callback = _asyncReadCallback;
