@@ -398,7 +398,7 @@ namespace Garvivo.CloudClient
             {
                 if (r1 <= (word.Length - 5))
                 {
-                    word.Remove(word.Length - 4, 4);
+                    word.Remove(word.Length - 5, 5);
                     word.Insert(word.Length, "ee");
                 }
             }
@@ -422,7 +422,7 @@ namespace Garvivo.CloudClient
             {
                 if ((word.Length - r1) > 2)
                 {
-                    word.Remove(word.Length - 2, 2);
+                    word.Remove(word.Length - 3, 3);
                     word.Insert(word.Length, "ee");
                 }
             }
@@ -436,7 +436,7 @@ namespace Garvivo.CloudClient
             if (r2 > word.Length) { r2 = word.Length; }
 
             // Step 1c
-            if (word.Length > 3)
+            if (word.Length > 2)
             {
                 var lastChar = word[word.Length - 1];
                 if (lastChar == 'y' || lastChar == 'Y')
@@ -769,7 +769,7 @@ namespace Garvivo.CloudClient
             {
                 // If 'e' is found, there may have been some stemming in R1 or R2;
                 // if not, a previous syllable can decide whether to remove the 'e' now.
-                if ((word.Length - r2) > 0 || PorterCheckShortSyllable(word, (word.Length - 2)))
+                if ((word.Length - r2) > 0 || !PorterCheckShortSyllable(word, (word.Length - 2)))
                 {
                     word.Remove(word.Length - 1, 1);
                 }
