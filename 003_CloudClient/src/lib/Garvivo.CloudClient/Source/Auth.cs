@@ -502,7 +502,11 @@ namespace Garvivo.CloudClient
                 if (_useInvokeCallback)
                 {
                     if (!_passedToken && TokenManager.Token != _autoUsedToken)
+                    {
                         InvokeDelegate(delegate { _callback?.Invoke(0, null, _attemptCount); });
+                        responseObj?.Dispose();
+                        return;
+                    }
 
                     // Buffer the response body into an owned MemoryStream so the callback can run on the UI thread
                     // after responseObj has been disposed below.
