@@ -315,7 +315,7 @@ namespace Garvivo.Processing
                 // We've already saved the sphere ids to Metadata in this scenario.
                 // Nothing to do here - just in case we haven't already finished the save retry
                 SyncLog("SaveSyncRetry: sphere=" + sphereId + " — SaveAttemptThoughts==null, no cloud POST will happen on this attempt");
-                OngoingSavingSpheres.Remove(sphereId);
+                EndOngoingSave(sphereId);
                 System.Diagnostics.Trace.WriteLine("OngoingSavingSpheres: SSR removed " + sphereId);
 
                 // If have some stopEditingId then lets try to stop editing now.
@@ -438,6 +438,8 @@ namespace Garvivo.Processing
                                             // Save has to be done via LoadedSphere.Save.  We don't want a save in progress to corrupt the mainline thoughts data on a mucky merge attempt.
                                             LoadedSphere.MainSet[sphereId].Save();
                                         }
+
+                                        callback?.Invoke(saveCode, null);
                                     }
                                     else
                                     {
