@@ -91,6 +91,7 @@ namespace Garvivo.Processing
                 {
                     if (code != HttpStatusCode.OK)
                     {
+                        _retrievingMoreResults = false;
                         callback?.Invoke(code, null);
                         NewResults?.Invoke(this, EventArgs.Empty);
                         return;
