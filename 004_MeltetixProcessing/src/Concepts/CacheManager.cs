@@ -85,7 +85,6 @@ namespace Garvivo.Processing
             catch (Exception ex)
             {
               _crashHandler.Invoke(ex);
-              return;
             }
           }
           transferringDone?.Set();
@@ -136,7 +135,7 @@ namespace Garvivo.Processing
         }
         foreach (string track in spheresWithNewVersionList)
         {
-          if (spheresWithOldVersionList.Contains(track + ".old"))
+          if (spheresWithOldVersionList.Contains(track))
           {
             spheresIdsList.Add(track);
           }
@@ -363,13 +362,13 @@ namespace Garvivo.Processing
           }
           else
           {
-            callback?.Invoke(HttpStatusCode.OK, new CachedSphereData() { BaseThoughtsSyncTime = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds });
+            _invokeDelegate.Invoke(() => callback?.Invoke(HttpStatusCode.OK, new CachedSphereData() { BaseThoughtsSyncTime = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds }));
             return;
           }
         }
         catch
         {
-          callback?.Invoke(0, new CachedSphereData() { BaseThoughtsSyncTime = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds });
+          _invokeDelegate.Invoke(() => callback?.Invoke(0, new CachedSphereData() { BaseThoughtsSyncTime = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds }));
           return;
         }
         _invokeDelegate.Invoke(() =>
@@ -679,10 +678,10 @@ namespace Garvivo.Processing
 
     internal void BumpTimeVisited(string sphereId)
     {
-      _cacheTimeState.TimeLastVisited[sphereId] = MetadataManager.GetChangeTime();
-      SaveCacheTimeState(true);
       AddToQueue(_writeQueue, () =>
       {
+        _cacheTimeState.TimeLastVisited[sphereId] = MetadataManager.GetChangeTime();
+        SaveCacheTimeState(false);
         DeleteCacheEntry(sphereId);
         AddCacheEntry(sphereId);
       });
@@ -957,17 +956,19 @@ namespace Garvivo.Processing
             }
             else
             {
-              WaitHandle[] ops = new WaitHandle[64];
-              _readOperations.CopyTo(0, ops, 0, 64);
-              _readOperations.RemoveRange(0, 64);
-              WaitAllWithStallLogging(ops);
-              foreach (WaitHandle track in ops)
+              //We wait in groups of 64, as that is the most handles a single wait allows, until all read operations complete.
+              while (_readOperations.Count > 0)
               {
-                track.Close();
+                int count = Math.Min(64, _readOperations.Count);
+                WaitHandle[] ops = new WaitHandle[count];
+                _readOperations.CopyTo(0, ops, 0, count);
+                _readOperations.RemoveRange(0, count);
+                WaitAllWithStallLogging(ops);
+                foreach (WaitHandle track in ops)
+                {
+                  track.Close();
+                }
               }
-              //We don't retry the queue because possibly something new was added, and we want to make sure that the read operations complete first.
-              //It will look to the client like well over 64 reads are queued, but we should only actually get up to maybe 68 before clearing to zero.
-              return;
             }
           }
           // Contain per-op exceptions (mirrors the read path below) — a throw here would abort
