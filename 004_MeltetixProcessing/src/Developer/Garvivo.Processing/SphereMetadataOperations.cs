@@ -842,14 +842,14 @@ namespace Garvivo.Processing
 
 			if (users != null && users.Count > 0)
 			{
+				reqSuffix.Append((first ? "?" : "&") + "users=");
+				first = false;
 				foreach (string user in users)
 				{
-					reqSuffix.Append((first ? "?" : "&") + "users=");
 					if (user != null)
 					{
 						reqSuffix.Append(Uri.EscapeDataString(user) + ",");
 					}
-					first = false;
 				}
 				reqSuffix.Length -= 1;
 			}
@@ -1045,7 +1045,7 @@ namespace Garvivo.Processing
 					MetadataManager.FavoriteOverlay.Remove(sphereId);
 					ret = true;
 				}
-				if (MetadataManager.AddToOrgOverlay.TryGetValue(sphereId, out long orgOverride) && MetadataManager.GetInternal(sphereId).CloudSphere.Organization != 0)
+				if (MetadataManager.AddToOrgOverlay.TryGetValue(sphereId, out long orgOverride) && MetadataManager.GetInternal(sphereId).CloudSphere.Organization == orgOverride)
 				{
 					MetadataManager.AddToOrgOverlay.Remove(sphereId);
 					ret = true;
@@ -1148,7 +1148,7 @@ namespace Garvivo.Processing
 			// First item, wait for keys if user has been idle - it may have expired.  If it's slow this hangs the methods after.  No data deserialised from this.
 			Auth.RequestCallback getKeyCallback = (code, data, newAttemptCount) =>
 			{
-				if (sessionGUID != MetadataManager.SessionGuid) return;  // Don't continue if a new login has occurred.
+				if (sessionGUID != MetadataManager.SessionGuid) { if (callback != null) MetadataManager.InvokeDelegate(() => { callback(0, null); }); return; }  // Don't continue if a new login has occurred.
 				attemptCount = newAttemptCount;
 				if (code != HttpStatusCode.OK)
 				{
@@ -1214,7 +1214,7 @@ namespace Garvivo.Processing
 			};
 			createCallback = (code, data, newAttemptCount) =>
 			{
-				if (sessionGUID != MetadataManager.SessionGuid) return;  // Don't continue if a new login has occurred.
+				if (sessionGUID != MetadataManager.SessionGuid) { if (callback != null) MetadataManager.InvokeDelegate(() => { callback(0, null); }); return; }  // Don't continue if a new login has occurred.
 				attemptCount = newAttemptCount;
 				var md = MetadataManager.GetInternal(sphereId);
 				bool callEvent = false;
@@ -1909,7 +1909,7 @@ namespace Garvivo.Processing
 			foreach (var overlay in MetadataManager.LinkRemoveOverlay)
 			{
 				// If we have a cloud ID we can upload the link removal.
-				if (MetadataManager.GetInternal(overlay.Key).CloudId != 0)
+				if (MetadataManager.GetInternal(overlay.Key).CloudId != 0 && overlay.Value != null && overlay.Value.Count > 0)
 				{
 					removeLinkOverrides.Add(overlay);
 					continue;
