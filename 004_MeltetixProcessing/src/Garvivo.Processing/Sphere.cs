@@ -279,7 +279,7 @@ namespace Garvivo.Processing
 			_autosaveTimer.AutoReset = false;
 			_collaborationReplaceTimer.Elapsed += HandleCollaborationReplaceTime;
 			_collaborationReplaceTimer.AutoReset = false;
-			_collaborationReplaceLocalTimer.Elapsed += HandleCollaborationReplaceLocalTime;
+			_collaborationReplaceLocalTimer.Elapsed += (sender, e) => MetadataManager.InvokeDelegate(() => HandleCollaborationReplaceLocalTime(sender, e));
 			_collaborationReplaceLocalTimer.AutoReset = false;
 		}
 
@@ -454,6 +454,11 @@ namespace Garvivo.Processing
 			{
 				LoadOrGet(originalSphereId, null, false, (code, _) =>
 				{
+					if (code != HttpStatusCode.OK)
+					{
+						callback?.Invoke(code, null);
+						return;
+					}
 					NewImported(name, MainSet[originalSphereId].Thoughts!.Serialize(false, false), callback, isPublic);
 				});
 			}
@@ -542,7 +547,15 @@ namespace Garvivo.Processing
 			CompletionCallback loadSphereCallbackWrapper = (code, data) =>
 				{
 					if (abortLoadCallback != null && !abortLoadCallback())
+					{
+						// Hand the pending callbacks to a local load instead of leaving them waiting.
+						if (MainSet.SphereLoadCallbacks.TryGetValue(sphereId, out CompletionCallback? pending))
+						{
+							MainSet.SphereLoadCallbacks.Remove(sphereId);
+							LoadInternal(sphereId, false, null, pending);
+						}
 						return;
+					}
 					if (loadedSphere._removed)
 					{
 						if (MainSet.SphereLoadCallbacks.ContainsKey(sphereId))
@@ -610,14 +623,14 @@ namespace Garvivo.Processing
 						{
 							if (linksCode != HttpStatusCode.OK)
 							{
-								var cback = MainSet.SphereLoadCallbacks[sphereId];
+								MainSet.SphereLoadCallbacks.TryGetValue(sphereId, out CompletionCallback? cback);
 								MainSet.SphereLoadCallbacks.Remove(sphereId);
-								cback?.Invoke(code, null);
+								cback?.Invoke(linksCode, null);
 								return;
 							}
 							if (loadedSphere._disposed)
 							{
-								var cback = MainSet.SphereLoadCallbacks[sphereId];
+								MainSet.SphereLoadCallbacks.TryGetValue(sphereId, out CompletionCallback? cback);
 								MainSet.SphereLoadCallbacks.Remove(sphereId);
 								cback?.Invoke(0, null);
 								return;
@@ -707,7 +720,7 @@ namespace Garvivo.Processing
 												}
 											}
 											foreach (Meltetix meltetix in loadedSphere.Thoughts.Thorts)
-												if (meltetix.MeltetixPictureId.Equals(currentPicture.FileName))
+												if (meltetix.MeltetixPictureId == currentPicture.FileName)
 													meltetix.MeltetixPictureId = uploadedPictureId;
 										}
 										if (pictureCount == loadedSphere.Thoughts.Pictures.Count)
@@ -1307,6 +1320,8 @@ namespace Garvivo.Processing
 			_collaborationReplaceLocalTimer.Dispose();
 			_collaborationReplaceTimer.Dispose();
 			_strandedRejoinTimer?.Dispose();
+			_connectionRecoveryTimer?.Dispose();
+			_serverRestartTimer?.Dispose();
 
 			// There is no backing transaction log (i.e. no Thoughts installed) because we weren't fully initialised yet.
 			if (!_initialised)
@@ -2584,20 +2599,22 @@ namespace Garvivo.Processing
 
 		private void AttemptConnectionRecovery(bool wasClient, string? errorMessage)
 		{
+			if (_removed)
+				return;
 			_connectionRecoveryCount++;
 			int delay = Math.Min(4000, (int)Math.Pow(2, _connectionRecoveryCount - 1) * 1000);
 			Trace.WriteLine($"Attempting connection recovery in {delay}ms due to: {errorMessage ?? "disconnect"}");
 
 			_connectionRecoveryTimer?.Dispose();
 			_connectionRecoveryTimer = new Timer(delay);
-			_connectionRecoveryTimer.Elapsed += (sender, e) =>
+			_connectionRecoveryTimer.Elapsed += (sender, e) => MetadataManager.InvokeDelegate(() =>
 			{
 				_connectionRecoveryTimer.Enabled = false;
 				if (wasClient)
 					InitiateClientRecovery();
 				else
 					ScheduleServerRestart();
-			};
+			});
 			_connectionRecoveryTimer.AutoReset = false;
 			_connectionRecoveryTimer.Enabled = true;
 		}
@@ -2643,6 +2660,8 @@ namespace Garvivo.Processing
 
 		private void ScheduleServerRestart()
 		{
+			if (_removed)
+				return;
 			_serverRestartCount++;
 			if (_serverRestartCount > MAX_SERVER_RESTARTS)
 			{
@@ -2653,11 +2672,11 @@ namespace Garvivo.Processing
 			double delay = Math.Min(30000, Math.Pow(2, _serverRestartCount) * 1000);
 			_serverRestartTimer?.Dispose();
 			_serverRestartTimer = new Timer(delay);
-			_serverRestartTimer.Elapsed += (sender, e) =>
+			_serverRestartTimer.Elapsed += (sender, e) => MetadataManager.InvokeDelegate(() =>
 			{
 				_serverRestartTimer.Enabled = false;
 				Share();
-			};
+			});
 			_serverRestartTimer.AutoReset = false;
 			_serverRestartTimer.Enabled = true;
 		}
