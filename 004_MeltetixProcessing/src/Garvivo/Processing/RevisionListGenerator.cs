@@ -112,6 +112,7 @@ namespace Garvivo.Processing
 
                 if (code != HttpStatusCode.OK)
                 {
+                    _retrievingMoreResults = false;
                     NewResults?.Invoke(this, EventArgs.Empty);
                     return;
                 }
