@@ -165,7 +165,8 @@ public class PictureCacheFileManager
                     {
                         MemoryStream ms = new();
                         response.CopyTo(ms);
-                        resultHandler(ms.ToArray());
+                        byte[] downloaded = ms.ToArray();
+                        AddToQueue(_writeQueue, () => resultHandler(downloaded));
                         return;
                     }
 
@@ -278,7 +279,7 @@ public class PictureCacheFileManager
                     fileInfos = [];
                 }
             }
-            catch (Exception) { return; }
+            catch (Exception) { transferringDone?.Set(); return; }
 
             var pictureIdsSrc = new List<string>();
             var oldPictures = new List<string>();
@@ -304,7 +305,7 @@ public class PictureCacheFileManager
 
             foreach (string newPicture in newPictures)
             {
-                if (oldPictures.Contains(newPicture + ".old"))
+                if (oldPictures.Contains(newPicture))
                 {
                     pictureIdsSrc.Add(newPicture); // roll back failed replace operations
                 }
