@@ -1730,6 +1730,7 @@ namespace Garvivo.Processing
 							}
 						}
 						ConnectivityNotifier.ConnectionUpdateGood = false;
+						callback?.Invoke(code, null);
 						return;
 					}
 
@@ -1743,6 +1744,11 @@ namespace Garvivo.Processing
 					}
 
 					ConnectivityNotifier.ConnectionUpdateGood = true;
+					if (_updateTimer != null)
+					{
+						_updateTimer.Interval = 300000;
+						_updateTimer.Enabled = true;
+					}
 					bool fullData = false;
 					if (_metadataState.Info == null || sphereList.Outdated)
 					{
@@ -4313,6 +4319,7 @@ namespace Garvivo.Processing
 			TripsPublicLoading = true;
 			if (!UserInfo.AllowedTripsSync)
 			{
+				TripsPublicLoading = false;
 				return;
 			}
 
@@ -4399,7 +4406,7 @@ namespace Garvivo.Processing
 					SerializableTripList trips = DeserializeCloudTrips((Stream)data, !string.IsNullOrEmpty(query));
 					if (trips != null)
 					{
-						Trips.AddRange(trips);
+						Trips.AddRange(trips.Where(t => !Trips.Any(o => o.Guid == t.Guid)).ToList());
 					}
 					else
 					{
@@ -4409,7 +4416,7 @@ namespace Garvivo.Processing
 				}
 				else
 				{
-					Trips = new SerializableTripList();
+					Trips ??= new SerializableTripList();
 					TripSearchCursor = null;
 				}
 				_extendingTripsList = false;
@@ -4471,7 +4478,7 @@ namespace Garvivo.Processing
 				}
 				else
 				{
-					TripsPublic = new SerializableTripList();
+					TripsPublic ??= new SerializableTripList();
 					TripPublicSearchCursor = null;
 				}
 				_extendingTripsListPublic = false;
