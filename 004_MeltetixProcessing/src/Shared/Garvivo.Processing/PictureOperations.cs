@@ -600,6 +600,11 @@ namespace Garvivo.Processing
                                         Create(ms, newName, false, null);
                                     }
                                 }
+                                else
+                                {
+                                    syncEnded?.Invoke(false);
+                                    return;
+                                }
 
                                 MetadataManager.HandlePictureCloudDelete(cloudPictureId);
                                 MetadataManager.Save();
