@@ -470,7 +470,7 @@ namespace Garvivo.Processing
         private void UpdateAttachConnectionRetryTime()
         {
             ConnectivityNotifier.ConnectionRetryTime -= HandleConnectionRetryTime;
-            if (this.WantToBeMainEditor || this.EditingId != null)
+            if (!_removed && (this.WantToBeMainEditor || this.EditingId != null))
             {
                 ConnectivityNotifier.ConnectionRetryTime += HandleConnectionRetryTime;
             }
