@@ -307,6 +307,7 @@ public class Meltetix {
                 if (acn == null) {
                     acn = new(sAppCatSet.Guid, Guid.Empty);
                     meltetix.AppliedCategorySets.Add(acn);
+                    acn.SelectedCategoryChanged += meltetix.OurHandleSelectedCategoryChanged;
                 }
 
                 if (sAppCatSet.Value.Selected != null)
