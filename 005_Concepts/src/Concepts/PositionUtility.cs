@@ -41,7 +41,7 @@ namespace Garvivo.Concepts
 
             if (axis == Vector3.Zero)
             {
-                axis = end.Z > 0.2f || end.Z < 0.2f ? new Vector3(start.Z, start.Z, -start.X - start.Y) : new Vector3(-start.Y - start.Z, start.X, start.X);
+                axis = end.Z > 0.2f || end.Z < -0.2f ? new Vector3(start.Z, start.Z, -start.X - start.Y) : new Vector3(-start.Y - start.Z, start.X, start.X);
             }
 
             axis.Normalize();
