@@ -815,7 +815,7 @@ namespace Garvivo.Concepts
 					var data2 = data as GroupChangeData;
 					thoughtsToUse.Arrangements.TryGetValue(data2.Arrangement, out var arrangment);
 
-					foreach (var groupChanged in data2.ChangeGroup)
+					foreach (var groupChanged in data2.ChangeGroup.ToList())
 						if (data2.GroupOrder.Before.Count == 0 && data2.GroupOrder.After.Count == 0 ||
 						    data2.GroupOrder.Before.Contains(groupChanged.Two.After))
 						{
@@ -832,6 +832,7 @@ namespace Garvivo.Concepts
 									for (var i = 0; i < data2.ChangeGroup.Count; i++)
 									{
 										var modChange = data2.ChangeGroup[i];
+										if (modChange.Two.After != targetGroup) continue;
 										modChange.Two.After = mergedGroup;
 										data2.ChangeGroup[i] = modChange;
 									}
@@ -1058,7 +1059,7 @@ namespace Garvivo.Concepts
 
 					if (thoughts != Thoughts && !data.RecycleBin) return null;
 
-					if (data.GroupOrder.Before.Count > 0 || data.GroupOrder.After.Count > 0) continue;
+					if (data.GroupOrder.Before.Count == 0 && data.GroupOrder.After.Count == 0) continue;
 
 					if (!data.GroupOrder.Before.Contains(guid)) continue;
 
