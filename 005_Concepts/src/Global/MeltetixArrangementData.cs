@@ -145,7 +145,7 @@ public class MeltetixArrangementData : IPathNode, IKeyNode {
             if ((Location - other.Location).LengthSquared() < 225f)
                 return true;
         }
-        else if ((Location3D - other.Location3D).LengthSquared() < 225f)
+        else if (CurrentGroup != null && other.CurrentGroup != null && (Location3D - other.Location3D).LengthSquared() < 225f)
             return true;
 
         return false;
