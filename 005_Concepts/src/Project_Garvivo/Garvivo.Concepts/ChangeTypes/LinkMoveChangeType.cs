@@ -71,7 +71,7 @@ namespace Garvivo.Concepts.ChangeTypes
                         _changeLinkLocation.Remove(key);
                     }
 
-                    Vector3 current = data.Two[data.One];
+                    Vector3 current = data.Two.ContainsKey(data.One) ? data.Two[data.One] : Vector3.Backward;
                     if (data.Two.ContainsKey(data.One) && current == beforeChange.ToVector3())
                         return;
 
