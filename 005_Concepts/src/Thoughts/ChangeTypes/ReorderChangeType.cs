@@ -102,7 +102,7 @@ namespace Garvivo.Concepts.ChangeTypes
 
                         if (previous != Guid.Empty)
                         {
-                            insertIndex = current.IndexOf(u) + 1;
+                            insertIndex = newOrderFinalized.IndexOf(previous) + 1;
                         }
 
                         if (insertIndex > newOrderFinalized.Count)
@@ -115,9 +115,9 @@ namespace Garvivo.Concepts.ChangeTypes
                             data.AddRemove.After.Insert(insertIndex, u);
                             dataUpdated = true;
                         }
-
-                        previous = u;
                     }
+
+                    previous = u;
                 }
             }
 
