@@ -125,10 +125,10 @@ namespace Garvivo.Concepts.ChangeTypes
                 }
 
                 pregenGroups.TryGetValue(undo ? groupChanged.Two.Before : groupChanged.Two.After, out MeltetixGroup changeNewGroup);
-                if (changeNewGroup == null && groupChanged.Two.After != Guid.Empty)
+                if (changeNewGroup == null && (undo ? groupChanged.Two.Before : groupChanged.Two.After) != Guid.Empty)
                 {
-                    changeNewGroup = new MeltetixGroup(thoughts.Arrangements[data.Arrangement], groupChanged.Two.After);
-                    pregenGroups.TryAdd(groupChanged.Two.After, changeNewGroup);
+                    changeNewGroup = new MeltetixGroup(thoughts.Arrangements[data.Arrangement], undo ? groupChanged.Two.Before : groupChanged.Two.After);
+                    pregenGroups.TryAdd(undo ? groupChanged.Two.Before : groupChanged.Two.After, changeNewGroup);
                 }
 
                 meltetix.ArrangementData[data.Arrangement].CurrentGroup = changeNewGroup;
@@ -157,7 +157,7 @@ namespace Garvivo.Concepts.ChangeTypes
                     if (thoughts.Arrangements[data.Arrangement].Groups.Find(o => o == tg) == null)
                     {
                         int newLoc = 0;
-                        if (prevGroup != null) newLoc = thoughts.Arrangements[data.Arrangement].Groups.IndexOf(prevGroup);
+                        if (prevGroup != null) newLoc = thoughts.Arrangements[data.Arrangement].Groups.IndexOf(prevGroup) + 1;
                         thoughts.Arrangements[data.Arrangement].Groups.Insert(newLoc, tg);
                         if (!undo) data.GroupOrder.After.Insert(newLoc, tg.Guid);
                     }
