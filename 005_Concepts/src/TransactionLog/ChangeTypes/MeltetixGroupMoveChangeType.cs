@@ -36,7 +36,7 @@ namespace Garvivo.Concepts.ChangeTypes
 
             MeltetixGroup meltetixGroup = LookupTarget(thoughts, data.Selector);
 
-            if (resolveConflicts && meltetixGroup != null && !data.ChangedManually && data.Change.Before.Location.ToVector3() != meltetixGroup.Location && data.Change.Before.UpVector.ToVector3() != meltetixGroup.UpVector) return false;
+            if (resolveConflicts && meltetixGroup != null && !data.ChangedManually && (data.Change.Before.Location.ToVector3() != meltetixGroup.Location || data.Change.Before.UpVector.ToVector3() != meltetixGroup.UpVector)) return false;
 
             return base.Run(thoughts, currentCatSetTle, undo, resolveConflicts, change, dataObj);
         }
