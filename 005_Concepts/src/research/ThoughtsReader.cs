@@ -513,6 +513,7 @@ public class ThoughtsReader
                 {
                     // Increase radius.
                     arrangement.Value.Radius = 40;
+                    didSomeUpdating = true;
                     // Update all thorts. (As this is only non-collaboration saving, we don't need to update the 3D locations.)
                     foreach (var tgt in arrangement.Value.Groups)
                     {
@@ -625,7 +626,7 @@ public class ThoughtsReader
             // We need to add it to a group and set its location to zero.
             tr.Arrangements[tr.CurrentArrangement].Groups[0].Thorts.Add(t.Guid);
             t.Locations.Clear();
-            t.Locations.Add(t.Guid, new SerializableVector2(Vector2.Zero));
+            foreach (var arr in tr.Arrangements.Keys) t.Locations.Add(arr, new SerializableVector2(Vector2.Zero));
         }
 
         return didSomeUpdating;
