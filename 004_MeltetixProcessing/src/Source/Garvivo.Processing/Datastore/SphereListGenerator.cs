@@ -314,10 +314,10 @@ namespace Garvivo.Processing
                         if (runningExtendedListGuid != _currentExtendedListGuid)
                             return;
 
+                        _retrievingMoreExtendedResults = false;
+
                         if (code != HttpStatusCode.OK)
                             return;
-
-                        _retrievingMoreExtendedResults = false;
 
                         if (_extendedBaseType != "public")
                         {
@@ -403,10 +403,10 @@ namespace Garvivo.Processing
                         if (runningSearchGuid != CurrentSearchGuid)
                             return;
 
+                        _retrievingMoreSearchResults = false;
+
                         if (code != HttpStatusCode.OK)
                             return;
-
-                        _retrievingMoreSearchResults = false;
 
                         SearchResults results = (SearchResults)data;
 
