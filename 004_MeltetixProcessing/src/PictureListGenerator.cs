@@ -192,9 +192,9 @@ public class PictureListGenerator : BaseListGenerator
                     return; // If another search has overridden this one, just happens in worker thread
                 }
                     
+                _retrievingMoreSearchResults = false;
                 if (code != HttpStatusCode.OK)
                     return;
-                _retrievingMoreSearchResults = false;
                 var queryResults = (PictureListResults)data!;
                 if (_initialSearchResultsRetrieval) // If search change request later arrived at this update loop before a search results result
                 {
