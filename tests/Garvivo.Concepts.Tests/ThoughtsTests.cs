@@ -136,4 +136,48 @@ public class ThoughtsTests
         a.Text = "gamma";
         Assert.False(log.MainChanges.IsSaved);
     }
+
+    [Fact]
+    public void AMeltetixInNoGroupLoadsIntoAGroup()
+    {
+        var thoughts = NewSphere();
+        AddGroupOfTwo(thoughts);
+        var reader = Read<ThoughtsReader>(Bytes(thoughts.Serialize(false, false)));
+        var orphan = new SerializableMeltetix { Guid = Guid.NewGuid(), Text = "orphan" };
+        foreach (var arrangement in reader.Arrangements.Keys)
+            orphan.Locations[arrangement] = new SerializableVector2(Vector2.Zero);
+        reader.Thorts.Add(orphan);
+
+        var loaded = new Thoughts(reader, false, false);
+
+        var meltetix = loaded.Thorts.Single(o => o.Guid == orphan.Guid);
+        Assert.NotNull(meltetix.ArrangementData[loaded.CurrentArrangement.Guid].CurrentGroup);
+    }
+
+    [Fact]
+    public void AMoveFromAnotherCopyIntoAGroupMergedHereLandsInTheMergedGroup()
+    {
+        var mine = NewSphere();
+        var myLog = new TransactionLog(mine, Thoughts.NewSecondaryContainer());
+        var (merged, a, b) = AddGroupOfTwo(mine);
+        var (into, _, _) = AddGroupOfTwo(mine);
+        into.SetLocationNormalizing(Vector3.Right, false);
+        var (from, moved, _) = AddGroupOfTwo(mine);
+        from.SetLocationNormalizing(Vector3.Left, false);
+        Commit(myLog);
+        var theirs = new Thoughts(Read<ThoughtsReader>(Bytes(mine.Serialize(false, false))), false, false);
+        var theirLog = new TransactionLog(theirs, Thoughts.NewSecondaryContainer());
+        Commit(theirLog); // what loading the copy changed
+        var arr = mine.CurrentArrangement.Guid;
+
+        theirs.Thorts.Single(o => o.Guid == moved.Guid).ArrangementData[arr].CurrentGroup = theirs.CurrentArrangement.Groups.Single(o => o.Guid == merged.Guid);
+        var sent = Read<TransactionLogEntry>(Bytes(Commit(theirLog)));
+        // Meanwhile, here, the group's members move into another, which merges it away.
+        a.ArrangementData[arr].CurrentGroup = into;
+        b.ArrangementData[arr].CurrentGroup = into;
+        Commit(myLog);
+        myLog.Add(sent, false, true);
+
+        Assert.Same(into, moved.ArrangementData[arr].CurrentGroup);
+    }
 }
