@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Garvivo.Concepts;
 using ProtoBuf.Meta;
 using Xunit;
@@ -128,6 +131,33 @@ public class FramingTests
         finally
         {
             outgoing?.Close();
+            client.Dispose();
+            server.Dispose();
+        }
+    }
+
+    // A connection over UDP runs TLS on the UdpStream, and SslStream reads zero bytes before each read: the handshake completes.
+    [Fact]
+    public void TlsHandshakeCompletesOverAUdpStream()
+    {
+        var io = new TaskFactory(new LimitedConcurrencyLevelTaskScheduler(4));
+        var accepted = new TaskCompletionSource<Stream>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var server = new UdpListener(io, false, (ep, s) => accepted.TrySetResult(s), IPAddress.Loopback);
+        var client = new UdpListener(io, true, null, IPAddress.Loopback);
+        try
+        {
+            server.Start(0, true, false, false);
+            client.Start(0, true, false, false);
+            var outgoing = new SslStream(client.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)server.Client.LocalEndPoint).Port), false), false, (_, _, _, _) => true);
+            var clientSide = outgoing.AuthenticateAsClientAsync("peer");
+            Assert.True(accepted.Task.Wait(Timeout), "no connection arrived");
+            using var key = RSA.Create(2048);
+            var certificate = new CertificateRequest("CN=peer", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            var serverSide = new SslStream(accepted.Task.Result).AuthenticateAsServerAsync(X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null));
+            Assert.True(Task.WaitAll(new[] { clientSide, serverSide }, Timeout), "the TLS handshake stalled");
+        }
+        finally
+        {
             client.Dispose();
             server.Dispose();
         }
