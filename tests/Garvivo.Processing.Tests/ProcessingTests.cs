@@ -75,6 +75,14 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void Copy_OfASphereThatCannotLoad_AnswersItsCode()
+    {
+        var (code, data) = Await(cb => LoadedSphere.Copy("Copy", Guid.NewGuid().ToString(), cb));
+        Assert.NotEqual(HttpStatusCode.OK, code);
+        Assert.Null(data);
+    }
+
+    [Fact]
     public void LocalSphereNames_SurviveMetadataReload()
     {
         string first = OnPump(() => SphereMetadataOperations.Create("First", false, 0, null));
