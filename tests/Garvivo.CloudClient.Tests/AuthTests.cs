@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Garvivo.CloudClient;
 using ProtoBuf.Meta;
 using Xunit;
@@ -52,6 +53,14 @@ public class AuthTests
         ctx.Response.Close();
         Assert.Equal(HttpStatusCode.Unauthorized, await refused.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal("t1", tokens.Token);
+    }
+
+    // Searches match words by their Porter2 stems (sphere list and trip search): a word and its inflections stem alike.
+    [Fact]
+    public void SearchWordsStemAsPorter2()
+    {
+        foreach (var (word, stem) in new[] { ("agreed", "agre"), ("agreedly", "agre"), ("cry", "cri"), ("cries", "cri"), ("hope", "hope"), ("hoped", "hope") })
+            Assert.Equal(stem, Tokenizer.Stem(new StringBuilder(word)));
     }
 
     [Fact]
