@@ -230,6 +230,25 @@ public class CollaborationTests : IClassFixture<CollaborationFixture>
     }
 
     [Fact]
+    public void OpeningAnotherSphereLeavesTheSessionAndDoesNotHostTheNewOne()
+    {
+        try
+        {
+            var (host, _, cloudId) = OpenSharedSphere(true);
+            host.Ok("host_session");
+            string listed = null;
+            WaitFor(() => (listed = _f.ListServerLog.LastOrDefault(l => l.StartsWith("listed sphere " + cloudId + " "))) != null, "the engine is listed");
+            var other = host.Ok("create_sphere", new { name = "Elsewhere", @public = true });
+            host.Ok("open_sphere", new { sphereId = other.GetProperty("sphereId").GetString() });
+            WaitFor(() => _f.ListServerLog.Contains("delisted " + listed.Split(" as ")[1].Split(' ')[0]), "the first sphere's session ends");
+            Thread.Sleep(15000); // past the engine's 10 s rejoin check
+            Assert.False(host.Share().GetProperty("isMain").GetBoolean());
+            Assert.DoesNotContain(_f.ListServerLog, l => l.StartsWith("listed sphere " + other.GetProperty("cloudId").GetString() + " "));
+        }
+        finally { KillEngines(); }
+    }
+
+    [Fact]
     public void WhenTheHostLeavesTheJoinerTakesOver()
     {
         try
