@@ -813,7 +813,7 @@ namespace Garvivo.Concepts
 				if (change.Type == TransactionLogEntryType.MeltetixGroupChanges)
 				{
 					var data2 = data as GroupChangeData;
-					thoughtsToUse.Arrangements.TryGetValue(data2.Arrangement, out var arrangment);
+					thoughtsToUse.Arrangements.TryGetValue(data2.Arrangement, out var arrangement);
 
 					foreach (var groupChanged in data2.ChangeGroup.ToList())
 						if (data2.GroupOrder.Before.Count == 0 && data2.GroupOrder.After.Count == 0 ||
@@ -821,8 +821,8 @@ namespace Garvivo.Concepts
 						{
 							var targetGroup = groupChanged.Two.After;
 							MeltetixGroup group = null;
-							if (arrangment != null)
-								group = arrangment.Groups.Find(o => o.Guid == targetGroup);
+							if (arrangement != null)
+								group = arrangement.Groups.Find(o => o.Guid == targetGroup);
 
 							if (group == null)
 							{
@@ -856,8 +856,8 @@ namespace Garvivo.Concepts
 									var mergeInto = mergedGroup.Value;
 									MeltetixGroup before = null;
 
-									if (arrangment != null)
-										before = arrangment.Groups.Find(o => o.Guid == oldGroupOrder);
+									if (arrangement != null)
+										before = arrangement.Groups.Find(o => o.Guid == oldGroupOrder);
 
 									if (before != null)
 										if (!data2.ChangeGroup.Exists(o =>
@@ -869,16 +869,16 @@ namespace Garvivo.Concepts
 									{
 										var beforeMerged = FindMergedGroup(thoughtsToUse, oldGroupOrder);
 										if (beforeMerged != Guid.Empty)
-											if (arrangment != null)
-												before = arrangment.Groups.Find(o => o.Guid == beforeMerged);
+											if (arrangement != null)
+												before = arrangement.Groups.Find(o => o.Guid == beforeMerged);
 									}
 
 									if (before != null)
 									{
 										var mergeTarget = 0;
 										MeltetixGroup mergeInGroup = null;
-										if (arrangment != null)
-											mergeInGroup = arrangment.Groups.Find(o => o.Guid == mergeInto);
+										if (arrangement != null)
+											mergeInGroup = arrangement.Groups.Find(o => o.Guid == mergeInto);
 
 										if (mergeInGroup != null)
 											mergeTarget += mergeInGroup.Thorts.Count;
@@ -956,8 +956,8 @@ namespace Garvivo.Concepts
 
 						data2.GroupOrder.Before.Clear();
 
-						if (arrangment != null)
-							foreach (var group in arrangment.Groups)
+						if (arrangement != null)
+							foreach (var group in arrangement.Groups)
 								data2.GroupOrder.Before.Add(group.Guid);
 
 						var notRedundant = false;
@@ -985,7 +985,7 @@ namespace Garvivo.Concepts
 
 						var thor = thoughtsToUse.Thorts.Find(o => o.Guid == groupChanged.One);
 
-						if (thor == null || arrangment == null || thor.ArrangementData[data2.Arrangement].CurrentGroup == null)
+						if (thor == null || arrangement == null || thor.ArrangementData[data2.Arrangement].CurrentGroup == null)
 							groupChanged.Two.Before = Guid.Empty;
 						else
 							groupChanged.Two.Before = thor.ArrangementData[data2.Arrangement].CurrentGroup.Guid;

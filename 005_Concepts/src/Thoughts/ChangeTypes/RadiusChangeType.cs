@@ -53,16 +53,16 @@ namespace Garvivo.Concepts.ChangeTypes
 
             public override void Generate(Thoughts thoughts, bool deleted, TransactionLogEntry entrySet)
             {
-                foreach (var arranmenet in thoughts.Arrangements.Values)
+                foreach (var arrangement in thoughts.Arrangements.Values)
                 {
-                    _previousRadius.TryGetValue(arranmenet.Guid, out float prevRadius);
+                    _previousRadius.TryGetValue(arrangement.Guid, out float prevRadius);
 
-                    if (prevRadius != arranmenet.Radius)
+                    if (prevRadius != arrangement.Radius)
                     {
                         TransactionLogEntryChange change = new()
                         {
                             Type = TransactionLogEntryType.SphereResize,
-                            Data = Serialize(arranmenet.Guid, prevRadius, arranmenet.Radius, deleted)
+                            Data = Serialize(arrangement.Guid, prevRadius, arrangement.Radius, deleted)
                         };
 
                         entrySet.ChangeSet.Add(change);
