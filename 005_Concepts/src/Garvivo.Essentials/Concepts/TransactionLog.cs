@@ -214,10 +214,10 @@ namespace Garvivo.Concepts
 					MainChanges.ClearChangesets();
 					DeletedChanges.ClearChangesets();
 
-					var savedNotifymerge = MainChanges.NotifyThoughtMove;
+					var savedNotifyThoughtMove = MainChanges.NotifyThoughtMove;
 					MainChanges.NotifyThoughtMove = false;
 
-					if (savedNotifymerge)
+					if (savedNotifyThoughtMove)
 						Thoughts.CleanAllTouchingLists();
 				}
 
@@ -239,7 +239,7 @@ namespace Garvivo.Concepts
 
 		private TransactionLogEntry AddInternal(TransactionLogEntry tle, bool applied, bool resolveConflicts)
 		{
-			var notifyThoughtMerge = false;
+			var notifyThoughtMove = false;
 			var notifyGroupChange = false;
 
 			if (UnconfirmedLog.Count > 0)
@@ -287,7 +287,7 @@ namespace Garvivo.Concepts
 					MainChanges.ClearChangesets();
 					DeletedChanges.ClearChangesets();
 
-					notifyThoughtMerge = MainChanges.NotifyThoughtMove;
+					notifyThoughtMove = MainChanges.NotifyThoughtMove;
 					notifyGroupChange = MainChanges.NotifyGroupChange;
 					MainChanges.NotifyThoughtMove = false;
 					MainChanges.NotifyGroupChange = false;
@@ -334,7 +334,7 @@ namespace Garvivo.Concepts
 			}
 
 			MainChanges.NotifyGroupChange |= notifyGroupChange;
-			MainChanges.NotifyThoughtMove |= notifyThoughtMerge;
+			MainChanges.NotifyThoughtMove |= notifyThoughtMove;
 
 			return tle.ChangeSet.Count > 0 & applied ? tle : null;
 		}
