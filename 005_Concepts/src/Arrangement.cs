@@ -372,9 +372,9 @@ public class Arrangement
             if (dg.IsGroupDragged)
                 continue;
 
-            foreach (var affText in dg.DragAffectedGroups)
+            foreach (var affectedGroup in dg.DragAffectedGroups)
             {
-                affText.IsDragPushed = false;
+                affectedGroup.IsDragPushed = false;
             }
 
             dg.DragAffectedGroups.Clear();
