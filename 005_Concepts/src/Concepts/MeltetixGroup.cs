@@ -933,29 +933,29 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
                 Vector2 entryLocation = entry.Node.NodeLocation;
                 Vector2 difference = tan.Location - entryLocation;
                 float maxRadiusSquared = difference.LengthSquared();
-                foreach (MeltetixArrangementData tathing in tan.Touching)
+                foreach (MeltetixArrangementData touching in tan.Touching)
                 {
-                    if (!tathing.IsCoveredByKeyThought && tathing.CurrentGroup == this)
+                    if (!touching.IsCoveredByKeyThought && touching.CurrentGroup == this)
                     {
-                        difference = tathing.Location - entryLocation;
-                        float tathingDistance = difference.LengthSquared();
-                        if (tathingDistance < threadRadiusDistanceSquared)
+                        difference = touching.Location - entryLocation;
+                        float touchingDistance = difference.LengthSquared();
+                        if (touchingDistance < threadRadiusDistanceSquared)
                         {
-                            if (maxRadiusSquared < tathingDistance)
-                                maxRadiusSquared = tathingDistance;
-                            tathing.IsCoveredByKeyThought = true;
+                            if (maxRadiusSquared < touchingDistance)
+                                maxRadiusSquared = touchingDistance;
+                            touching.IsCoveredByKeyThought = true;
                         }
 
-                        foreach (MeltetixArrangementData tathed in tathing.Touching)
-                            if (!tathed.IsCoveredByKeyThought)
+                        foreach (MeltetixArrangementData furtherTouching in touching.Touching)
+                            if (!furtherTouching.IsCoveredByKeyThought)
                             {
-                                difference = tathed.Location - tan.MeanTouchingLocation;
-                                float tathedDistance = difference.LengthSquared();
-                                if (tathedDistance < threadRadiusDistanceSquared)
+                                difference = furtherTouching.Location - tan.MeanTouchingLocation;
+                                float furtherTouchingDistance = difference.LengthSquared();
+                                if (furtherTouchingDistance < threadRadiusDistanceSquared)
                                 {
-                                    if (maxRadiusSquared < tathedDistance)
-                                        maxRadiusSquared = tathedDistance;
-                                    tathed.IsCoveredByKeyThought = true;
+                                    if (maxRadiusSquared < furtherTouchingDistance)
+                                        maxRadiusSquared = furtherTouchingDistance;
+                                    furtherTouching.IsCoveredByKeyThought = true;
                                 }
                             }
                     }
