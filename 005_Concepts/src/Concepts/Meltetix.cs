@@ -557,8 +557,8 @@ public class Meltetix {
 
     internal void AddNewAppliedCategorySet(CategorySet c) { AddMissingAppliedCategorySets([c]); }
 
-    private void AddMissingAppliedCategorySets(List<CategorySet> catz) {
-        foreach (var cat in catz) {
+    private void AddMissingAppliedCategorySets(List<CategorySet> categorySets) {
+        foreach (var cat in categorySets) {
             AppliedCategorySet? c = null;
 
             for (var i = 0; i < AppliedCategorySets.Count; i++)

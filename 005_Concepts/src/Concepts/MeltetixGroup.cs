@@ -227,9 +227,9 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
 
     internal void AddNewAppliedCategorySet(CategorySet c) => AddMissingAppliedCategorySets([c]);
 
-    internal void AddMissingAppliedCategorySets(List<CategorySet> catz)
+    internal void AddMissingAppliedCategorySets(List<CategorySet> categorySets)
     {
-        foreach (CategorySet cs in catz)
+        foreach (CategorySet cs in categorySets)
         {
             AppliedCategorySet ac = null;
             for (int i = 0; i < AppliedCategorySets.Count; i++)
