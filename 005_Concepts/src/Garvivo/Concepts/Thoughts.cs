@@ -1781,8 +1781,8 @@ namespace Garvivo.Concepts
                                     MeltetixArrangementData dragging = draggingGroup.Thorts[draggingInd];
                                     for (int draggedIntoInd = 0; draggedIntoInd < draggedInto.Thorts.Count; draggedIntoInd++)
                                     {
-                                        MeltetixArrangementData draggedInot = draggedInto.Thorts[draggedIntoInd];
-                                        if (dragging.IsCloseTo(draggedInot))
+                                        MeltetixArrangementData draggedIntoThort = draggedInto.Thorts[draggedIntoInd];
+                                        if (dragging.IsCloseTo(draggedIntoThort))
                                         {
                                             collapseGroup = true;
                                             break;
