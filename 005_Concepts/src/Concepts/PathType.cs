@@ -13,18 +13,18 @@ namespace Garvivo.Concepts
 
         internal static PathType Create(Thoughts thoughts, Guid guid)
         {
-            PathType create = new(thoughts, guid);
-            thoughts.PathTypeAdd(create);
-            return create;
+            PathType pathType = new(thoughts, guid);
+            thoughts.PathTypeAdd(pathType);
+            return pathType;
         }
 
         internal static PathType Create(Thoughts thoughts, string name, Color color, Color colorText, Guid guid)
         {
-            PathType create = Create(thoughts, guid);
-            create.Name = name;
-            create.Color = color;
-            create.ColorText = colorText;
-            return create;
+            PathType pathType = Create(thoughts, guid);
+            pathType.Name = name;
+            pathType.Color = color;
+            pathType.ColorText = colorText;
+            return pathType;
         }
 
         public static PathType Create(Thoughts thoughts, string name, Color color, Color colorText)
@@ -34,14 +34,14 @@ namespace Garvivo.Concepts
 
         public static PathType Create(Thoughts thoughts, SerializablePathType serializedPathType)
         {
-            PathType create = Create(thoughts, serializedPathType.Guid);
+            PathType pathType = Create(thoughts, serializedPathType.Guid);
 
-            create.Name = serializedPathType.Name;
-            create.Color = serializedPathType.Color.ToColor();
-            create.ColorText = serializedPathType.ColorText.ToColor();
-            create.PictureId = serializedPathType.PictureId;
+            pathType.Name = serializedPathType.Name;
+            pathType.Color = serializedPathType.Color.ToColor();
+            pathType.ColorText = serializedPathType.ColorText.ToColor();
+            pathType.PictureId = serializedPathType.PictureId;
 
-            return create;
+            return pathType;
         }
 
         public void Remove()
