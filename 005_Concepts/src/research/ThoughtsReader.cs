@@ -279,7 +279,7 @@ public class ThoughtsReader
         if (!Arrangements.ContainsKey(CurrentArrangement))
             throw new BadThoughtsException("Current arrangement in file does not exist.");
 
-        if (Thorts.Count > 10000)
+        if (Thorts.Count > Thoughts.SizeLimitThorts)
             throw new BadThoughtsException("Thorts list too long.");
 
         foreach (var t in Thorts)
@@ -348,7 +348,7 @@ public class ThoughtsReader
 
         if (!recycleBin)
         {
-            if (Pictures.Count > 1000)
+            if (Pictures.Count > Thoughts.SizeLimitPictures)
                 throw new BadThoughtsException("Pictures list too long.");
             // Remove any duplicate pictures.
             for (var i = Pictures.Count - 1; i >= 0; i--)
@@ -366,14 +366,14 @@ public class ThoughtsReader
             }
         }
 
-        if (PathTypes.Count > 1000)
+        if (PathTypes.Count > Thoughts.SizeLimitPathTypes)
             throw new BadThoughtsException("Path types list too long.");
         foreach (var pt in PathTypes)
             didSomeUpdating = VerifyPathType(pt, existingGuids, refuseUpdate) || didSomeUpdating;
 
         if (Arrangements.Count == 0)
             throw new BadThoughtsException("Must have at least one arrangement.");
-        if (Arrangements.Count > 1000)
+        if (Arrangements.Count > Thoughts.SizeLimitArrangements)
             throw new BadThoughtsException("Arrangements dictionary too large.");
         if (ArrangementOrder.Count != Arrangements.Count)
             throw new BadThoughtsException("Stored arrangement order does not have the same length as our number of arrangements.");
@@ -392,7 +392,7 @@ public class ThoughtsReader
             didSomeUpdating = VerifyMeltetixArrangementData(collaboration, recycleBin, this, t, refuseUpdate) || didSomeUpdating;
         }
 
-        if (LinkLocations.Count > 1000)
+        if (LinkLocations.Count > Thoughts.SizeLimitLinkLocations)
             throw new BadThoughtsException("Link locations list too long.");
         var linkIDs = new Dictionary<string, bool>();
         foreach (var loc in LinkLocations)
@@ -482,7 +482,7 @@ public class ThoughtsReader
             }
         }
 
-        if (arrangement.Value.PathSteps.Count > 10000)
+        if (arrangement.Value.PathSteps.Count > Thoughts.SizeLimitPathSteps)
             throw new BadThoughtsException("Path steps list too long.");
         foreach (var pStep in arrangement.Value.PathSteps.ToList())
         {
@@ -564,7 +564,7 @@ public class ThoughtsReader
 
         if (!string.IsNullOrEmpty(t.LinkedDocument))
         {
-            if (Encoding.UTF8.GetByteCount(t.LinkedDocument) > 2048)
+            if (Encoding.UTF8.GetByteCount(t.LinkedDocument) > Meltetix.SizeLimitLink)
                 throw new BadThoughtsException("Meltetix link is too long.");
             if (t.LinkedDocument.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || t.LinkedDocument.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
@@ -574,7 +574,7 @@ public class ThoughtsReader
             }
         }
 
-        if (Encoding.UTF8.GetByteCount(t.Text) > 1100)
+        if (Encoding.UTF8.GetByteCount(t.Text) > Meltetix.SizeLimitText)
             throw new BadThoughtsException("Meltetix text too long.");
 
         if (CategorySets != null && t.AppliedCategorySets.Count > CategorySets.Count)
@@ -650,7 +650,7 @@ public class ThoughtsReader
 
         if (catSet.Categories.Count == 0)
             throw new BadThoughtsException("Category set has no categories.");
-        if (catSet.Categories.Count > 1000)
+        if (catSet.Categories.Count > SerializableCategorySet.SizeLimitCategories)
             throw new BadThoughtsException("Category set has too many categories.");
         foreach (var cat in catSet.Categories)
         {
