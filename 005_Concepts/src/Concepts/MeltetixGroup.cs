@@ -99,7 +99,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
         get => base.Text;
         set
         {
-            if (System.Text.Encoding.UTF8.GetByteCount(value) > 1000)
+            if (System.Text.Encoding.UTF8.GetByteCount(value) > Thoughts.SizeLimitNames)
                 throw new BadThoughtsException("Changing MeltetixGroup to have too long a name.");
             string old = base.Text;
             base.Text = value;

@@ -123,7 +123,7 @@ namespace Garvivo.Concepts
                     return;
                 }
 
-                if (System.Text.Encoding.UTF8.GetByteCount(value) > 1000)
+                if (System.Text.Encoding.UTF8.GetByteCount(value) > Thoughts.SizeLimitNames)
                 {
                     throw new BadThoughtsException("Setting too long name.");
                 }

@@ -454,7 +454,7 @@ public class ThoughtsReader
             throw new BadThoughtsException("Duplicate GUID on arrangement.");
         existingGuids.Add(arrangement.Key, true);
 
-        if (Encoding.UTF8.GetByteCount(arrangement.Value.Name) > 1000)
+        if (Encoding.UTF8.GetByteCount(arrangement.Value.Name) > Thoughts.SizeLimitNames)
             throw new BadThoughtsException("Arrangement had too long name.");
 
         if (arrangement.Value.Groups.Count > 10000)
@@ -642,7 +642,7 @@ public class ThoughtsReader
         existingGuids.Add(catSet.Guid, true);
 
         var length = Encoding.UTF8.GetByteCount(catSet.Name);
-        if (length > 1000)
+        if (length > Thoughts.SizeLimitNames)
             throw new BadThoughtsException("Category set had too long name.");
         if (length == 0)
             throw new BadThoughtsException("Category set had empty name.");
@@ -664,7 +664,7 @@ public class ThoughtsReader
     {
         if (cat.Guid == Guid.Empty)
             throw new BadThoughtsException("Category had empty GUID.");
-        if (Encoding.UTF8.GetByteCount(cat.Name) > 1000)
+        if (Encoding.UTF8.GetByteCount(cat.Name) > Thoughts.SizeLimitNames)
             throw new BadThoughtsException("Category had too long name.");
         if (!string.IsNullOrEmpty(cat.PictureId))
         {
@@ -727,7 +727,7 @@ public class ThoughtsReader
             throw new BadThoughtsException("Group has empty or duplicate GUID.");
         groupGuids.Add(tgt.Guid, true);
 
-        if (Encoding.UTF8.GetByteCount(tgt.Text) > 1000)
+        if (Encoding.UTF8.GetByteCount(tgt.Text) > Thoughts.SizeLimitNames)
             throw new BadThoughtsException("Group had too long name.");
 
         if (tgt.Thorts.Count == 0)
@@ -853,7 +853,7 @@ public class ThoughtsReader
             throw new BadThoughtsException("Path type has duplicate or empty GUID.");
         existingGuids.Add(spt.Guid, true);
 
-        if (Encoding.UTF8.GetByteCount(spt.Name) > 1000)
+        if (Encoding.UTF8.GetByteCount(spt.Name) > Thoughts.SizeLimitNames)
             throw new BadThoughtsException("Path type has too long name.");
 
         if (spt.Color.Alpha != 255)

@@ -37,7 +37,7 @@ public class Category
 		get => _name;
 		internal set
 		{
-			if (Encoding.UTF8.GetByteCount(value) > 1000)
+			if (Encoding.UTF8.GetByteCount(value) > Thoughts.SizeLimitNames)
 				throw new BadThoughtsException("Setting too long name.");
 			_name = value;
 		}
