@@ -1045,7 +1045,7 @@ namespace Garvivo.Concepts
                 throw new BadThoughtsException("Adding category with duplicate GUID to category set.");
             }
 
-            if (catSet.Categories.Count == SizeLimitCategorySets)
+            if (catSet.Categories.Count == CategorySet.SizeLimitCategories)
             {
                 throw new BadThoughtsException("Added too many categories to category set.");
             }

@@ -31,7 +31,7 @@ public class CategorySet
 		get => _name;
 		internal set
 		{
-			if (Encoding.UTF8.GetByteCount(value) > SizeLimitCategories)
+			if (Encoding.UTF8.GetByteCount(value) > Thoughts.SizeLimitNames)
 				throw new BadThoughtsException("Setting too long name.");
 			_name = value;
 		}
