@@ -507,12 +507,12 @@ public class ThoughtsReader
         // or too tiny (Thorts become essentially indistinguishable) spheres.
         if (!recycleBin)
         {
-            if (arrangement.Value.Radius < 40)
+            if (arrangement.Value.Radius < Arrangement.LimitMinRadius)
             {
                 if (!collaboration)
                 {
                     // Increase radius.
-                    arrangement.Value.Radius = 40;
+                    arrangement.Value.Radius = Arrangement.LimitMinRadius;
                     didSomeUpdating = true;
                     // Update all thorts. (As this is only non-collaboration saving, we don't need to update the 3D locations.)
                     foreach (var tgt in arrangement.Value.Groups)
@@ -521,7 +521,7 @@ public class ThoughtsReader
                     }
                 }
                 else
-                    throw new BadThoughtsException("Radius too small; was " + arrangement.Value.Radius.ToString(CultureInfo.InvariantCulture) + " when the minimum is " + 40f);
+                    throw new BadThoughtsException("Radius too small; was " + arrangement.Value.Radius.ToString(CultureInfo.InvariantCulture) + " when the minimum is " + Arrangement.LimitMinRadius);
             }
             if (arrangement.Value.Radius > 2100)
             {
@@ -531,7 +531,7 @@ public class ThoughtsReader
                 if (!collaboration)
                 {
                     // Reduce radius.
-                    arrangement.Value.Radius = 420;
+                    arrangement.Value.Radius = Arrangement.LimitMaxRadius;
                     // Update all thorts. (As this is only non-collaboration saving, we don't need to update the 3D locations.)
                     foreach (var tgt in arrangement.Value.Groups)
                     {
@@ -540,7 +540,7 @@ public class ThoughtsReader
                     didSomeUpdating = true;
                 }
                 else
-                    throw new BadThoughtsException("Radius too big; was " + arrangement.Value.Radius.ToString(CultureInfo.InvariantCulture) + " when the maximum is " + 420f);
+                    throw new BadThoughtsException("Radius too big; was " + arrangement.Value.Radius.ToString(CultureInfo.InvariantCulture) + " when the maximum is " + Arrangement.LimitMaxRadius);
             }
         }
 
