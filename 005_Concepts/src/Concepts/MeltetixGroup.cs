@@ -1158,7 +1158,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
         {
             KeyNodeEntry newOnpEntry = new KeyNodeEntry(BestOnp);
             KeyNodes.Add(newOnpEntry);
-            newOnpEntry.Radius = 16.0f;
+            newOnpEntry.Radius = Thoughts.OnpRadius;
         }
     }
 
