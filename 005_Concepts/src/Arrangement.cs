@@ -834,7 +834,7 @@ public class Arrangement
             {
                 foreach (var kn in other.KeyNodes)
                 {
-                    var wantDist = 5f + kn.Radius;
+                    var wantDist = Thoughts.MeltetixRadius + kn.Radius;
                     var surface = other.Map2DToSphereSurface(kn.Node.NodeLocation);
                     var calc = moverSurface - surface;
                     var calcDist = calc.Length();
@@ -850,10 +850,10 @@ public class Arrangement
                 var otherDatum = other.Map2DToSphereSurface(other.Thorts[0].Location);
                 var calc = moverSurface - otherDatum;
                 var calcDist = calc.Length();
-                if (calcDist < 2 * 5f)
+                if (calcDist < 2 * Thoughts.MeltetixRadius)
                 {
                     touching = true;
-                    gap = System.Math.Min(gap, calcDist - 2 * 5f);
+                    gap = System.Math.Min(gap, calcDist - 2 * Thoughts.MeltetixRadius);
                 }
             }
         }

@@ -603,8 +603,7 @@ public class Meltetix {
                 var location   = kn.Node.NodeLocation;
                 var difference = loc - location;
 
-                const float MeltetixRadius = 5f;
-                var           radSum       = MeltetixRadius + kn.Radius;
+                var           radSum       = Thoughts.MeltetixRadius + kn.Radius;
 
                 if (difference.LengthSquared() < radSum * radSum)
                     return true;

@@ -1257,7 +1257,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
     {
         if (DraggingInPlaneOfGroup != other && other.DraggingInPlaneOfGroup != this) return false;
 
-        const float threadRadius = 5.0f;
+        const float threadRadius = Thoughts.MeltetixRadius;
         bool touch = false;
         if (this != other && other != null)
         {
@@ -1271,7 +1271,7 @@ public class MeltetixGroup : MeltetixGroupLite, IKeyNode, IPathNode
                     {
                         Vector2 otherLoc = otherKeyNode.Node.NodeLocation;
                         float otherRadius = other.Thorts.Count > 1 || !string.IsNullOrEmpty(other.Text)
-                            ? otherKeyNode.Radius : 5.0f;
+                            ? otherKeyNode.Radius : Thoughts.MeltetixRadius;
                         Vector2 difference = loc - otherLoc;
                         if (difference.LengthSquared() <
                             (threadRadius + otherRadius) * (threadRadius + otherRadius))
