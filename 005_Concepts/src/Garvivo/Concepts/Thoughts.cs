@@ -1679,7 +1679,7 @@ namespace Garvivo.Concepts
                     if (membership >= (thorts.Count / 2f) && membership >= (group.Thorts.Count / 2f)
                         && (thorts.Count > 1 && !string.IsNullOrEmpty(group.Text)))
                     {
-                        result = (SerializableMeltetixGroup)group.Clone();
+                        result = group.Clone();
                         result.Thorts = temp.Thorts;
                         _archivedMeltetixGroups.Remove(group.MembershipKey);
                         break;
