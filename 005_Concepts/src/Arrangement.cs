@@ -812,8 +812,7 @@ public class Arrangement
     /// </summary>
     private static bool TouchesOnSurface(MeltetixGroup mover, MeltetixGroup other)
     {
-        float gap;
-        return TouchesOnSurface(mover, other, out gap);
+        return TouchesOnSurface(mover, other, out _);
     }
 
     /// <summary>

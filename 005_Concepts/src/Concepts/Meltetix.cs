@@ -168,8 +168,7 @@ public class Meltetix {
                     throw new BadThoughtsException("Adding too long link to meltetix.");
 
             if (value.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || value.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
-                Uri uri;
-                if (!Uri.TryCreate(value, UriKind.Absolute, out uri)) {
+                if (!Uri.TryCreate(value, UriKind.Absolute, out _)) {
                     throw new BadThoughtsException("Adding invalid URI to meltetix.");
                 }
                 }

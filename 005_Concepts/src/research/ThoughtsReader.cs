@@ -353,13 +353,11 @@ public class ThoughtsReader
             // Remove any duplicate pictures.
             for (var i = Pictures.Count - 1; i >= 0; i--)
             {
-                var found = false;
                 for (var j = i - 1; j >= 0; j--)
                 {
                     if (Pictures[i].FileName == Pictures[j].FileName)
                     {
                         Pictures.RemoveAt(i);
-                        found = true;
                         break;
                     }
                 }
