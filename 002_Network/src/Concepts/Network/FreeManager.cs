@@ -6,7 +6,7 @@ namespace Garvivo.Network
 	/// Pool of per-connection read buffers. A whole frame must fit in the buffer, so peer connections, which carry whole
 	/// transaction log entries, get a big one; list and relay connections a small one.
 	/// </summary>
-	internal static class FreeManager
+	internal static class ReadBufferPool
 	{
 		private const int SmallReadBufferSize = 64 * 1024;
 		private const int BigReadBufferSize = 16 * 1024 * 1024;

@@ -99,7 +99,7 @@ namespace Garvivo.Network
 			_successTimer.Elapsed += OnSuccessTimeout;
 			_successTimer.AutoReset = false;
 
-			_readBuffer = FreeManager.GetReadBuffer(bigBuffer);
+			_readBuffer = ReadBufferPool.GetReadBuffer(bigBuffer);
 		}
 
 
@@ -545,7 +545,7 @@ namespace Garvivo.Network
 				}
 
 				if (_readBuffer != null)
-					FreeManager.ReturnReadBuffer(_readBuffer);
+					ReadBufferPool.ReturnReadBuffer(_readBuffer);
 			}
 			_disposed = true;
 		}
