@@ -12,7 +12,7 @@ namespace Garvivo.CloudClient
 {
     public static class Auth
     {
-        internal static readonly string AppDomain = Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL") ?? "https://cloud-api.example/";
+        internal static readonly string CloudBaseUrl = Environment.GetEnvironmentVariable("GARVIVO_CLOUD_URL") ?? "https://cloud-api.example/";
         internal static readonly RequestThrottle RequestThrottle = new RequestThrottle(1000, 2);
 
         public static event EventHandler<CloudRequestEventArgs> RequestComplete;
@@ -311,7 +311,7 @@ namespace Garvivo.CloudClient
                 var finalPath = path;
                 if (!string.IsNullOrEmpty(DebugAjaxPass))
                     finalPath += ((finalPath.Contains("?")) ? "&" : "?") + "debug_ajax=" + Uri.EscapeDataString(DebugAjaxPass);
-                _uri = new Uri(AppDomain + finalPath, true);
+                _uri = new Uri(CloudBaseUrl + finalPath, true);
                 _authHeader = authHeader;
                 _optionalAuthHeader = optionalAuthHeader;
                 _attemptCount = attemptCount;
