@@ -526,8 +526,8 @@ internal class ListingManager : IDisposable
                             continue;
                         }
 
-                        var listServerInfo = new IPEndPoint(IPAddress.Parse(listServer.Two), 2808);
-                        var stream = _server.UdpListener.Connect(listServerInfo, true);
+                        var listServerEndPoint = new IPEndPoint(IPAddress.Parse(listServer.Two), 2808);
+                        var stream = _server.UdpListener.Connect(listServerEndPoint, true);
                         if (stream == null)
                         {
                             Trace.WriteLine("This listener is already connected to this list server's endpoint. " +
