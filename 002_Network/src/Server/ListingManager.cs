@@ -526,7 +526,7 @@ internal class ListingManager : IDisposable
                             continue;
                         }
 
-                        var listServerEndPoint = new IPEndPoint(IPAddress.Parse(listServer.Two), 2808);
+                        var listServerEndPoint = new IPEndPoint(IPAddress.Parse(listServer.Two), ListConn.ListPort);
                         var stream = _server.UdpListener.Connect(listServerEndPoint, true);
                         if (stream == null)
                         {
@@ -558,7 +558,7 @@ internal class ListingManager : IDisposable
                         listConn.ListInfoArrived += HandleRegistration;
                         _outgoingConns.Add(listConn);
 
-                        listConn.InitializeConnection(listAddress, 2808);
+                        listConn.InitializeConnection(listAddress, ListConn.ListPort);
                     }
                 }
             }

@@ -373,7 +373,7 @@ namespace Garvivo.Network {
             if (useUdp) {
                 if (!attempt.LookupAnswered[family]) {
                     // 2.5 second head start before falling back to TCP lookup
-                    Timer headStart = new Timer(2500) { AutoReset = false };
+                    Timer headStart = new Timer(ConnectionAttempt.UdpLookupHeadStartMs) { AutoReset = false };
                     headStart.Elapsed += (s, e) => {
                         headStart.Dispose();
                         attempt.InvokeDelegate(() => {

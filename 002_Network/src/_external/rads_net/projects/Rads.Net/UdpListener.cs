@@ -16,7 +16,7 @@ namespace Garvivo.Network
         {
             NetMessage nm = new NetMessage(0, NetMessageType.NatTraversal);
 
-            NetBuffer buffer = new NetBuffer(10);
+            NetBuffer buffer = new NetBuffer(NetMessage.HeaderSize);
             nm.Encode(buffer);
 
             return buffer.Data;
