@@ -541,7 +541,7 @@ internal class ListingManager : IDisposable
                         listConn.ListInfoArrived += HandleRegistration;
                         _outgoingConns.Add(listConn);
 
-                        listConn.InitializeConnection((Stream)stream);
+                        listConn.InitializeConnection(stream);
                     }
                 }
                 else

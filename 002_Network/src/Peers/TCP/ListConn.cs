@@ -136,15 +136,15 @@ namespace Garvivo.Network {
                 DisableSuccessTimeLimit();
             }
             if (msg.Type == MessageType.ListRequestRelay) {
-                RelayServerInformation relaySpec = (RelayServerInformation)msg.RelayServerInformation!;
+                RelayServerInformation relaySpec = msg.RelayServerInformation!;
                 if (_server != null) {
                     _server.EstablishRelay(this, relaySpec);
                     return;
                 }
                 if (relaySpec.Addresses.Count > 0) {
-                    ((ConnectionAttempt)_attempt!).EstablishRelay(relaySpec);
+                    _attempt!.EstablishRelay(relaySpec);
                 } else {
-                    ((ConnectionAttempt)_attempt!).CancelRelay();
+                    _attempt!.CancelRelay();
                 }
                 Close("");
             }
