@@ -184,7 +184,6 @@ namespace Garvivo.Network
 
         public void InitialValidate()
         {
-            var content = _content;
             if (!(_content is Int32) &&
                 !(_content is Int64) &&
                 !(_content is byte[]))
