@@ -142,7 +142,7 @@ namespace Garvivo.Processing
             if (string.IsNullOrEmpty(person.Name))
                 person.Name = PeopleDirectory.NameFor(person.Email);
             if (string.IsNullOrEmpty(person.ProfilePictureId))
-                person.ProfilePictureId = PeopleDirectory.For(person.Email);
+                person.ProfilePictureId = PeopleDirectory.PictureIdFor(person.Email);
             return person;
         }
 

@@ -38,7 +38,7 @@ namespace Garvivo.Processing
         /// The given email's profile picture file name, or null if nothing's been seen attached to that email
         /// anywhere yet.
         /// </summary>
-        public static string For(string email)
+        public static string PictureIdFor(string email)
         {
             return Lookup(PictureIdByEmail, email);
         }
