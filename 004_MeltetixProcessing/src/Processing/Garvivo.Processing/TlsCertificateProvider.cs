@@ -115,24 +115,24 @@ public static class TlsCertificateProvider {
 		var keypair = kpGenerator.GenerateKeyPair();
 		
 		// Generate the root
-		var issuer = new X509V3CertificateGenerator();
+		var certificateGenerator = new X509V3CertificateGenerator();
 		var dn = new X509Name("CN=Client.Garvivo");
 		var serial = BigInteger.ProbablePrime(120, new SecureRandom());
-		issuer.SetSerialNumber(serial);
-		issuer.SetIssuerDN(dn);
-		issuer.SetSubjectDN(dn);
-		issuer.SetPublicKey(keypair.Public);
-		issuer.SetNotBefore(DateTime.Today);
-		issuer.SetNotAfter(DateTime.Today.AddYears(1000));
-		issuer.SetSignatureAlgorithm("SHA1WITHRSA");
+		certificateGenerator.SetSerialNumber(serial);
+		certificateGenerator.SetIssuerDN(dn);
+		certificateGenerator.SetSubjectDN(dn);
+		certificateGenerator.SetPublicKey(keypair.Public);
+		certificateGenerator.SetNotBefore(DateTime.Today);
+		certificateGenerator.SetNotAfter(DateTime.Today.AddYears(1000));
+		certificateGenerator.SetSignatureAlgorithm("SHA1WITHRSA");
 		
 		// Self-sign.
 		var gns = new GeneralNames(new GeneralName(dn));
 		var aki = new AuthorityKeyIdentifier(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keypair.Public), gns, serial);
-		issuer.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, aki);
+		certificateGenerator.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, aki);
 		
 		// Generate cert.
-		var cert = issuer.Generate(keypair.Private);
+		var cert = certificateGenerator.Generate(keypair.Private);
 		
 		// Write.
 		CreatePfxFile(pfxPath, "garvivo", cert, keypair.Private);
