@@ -140,10 +140,6 @@ public static class TlsCertificateProvider {
 	
 	private static void CreatePfxFile(string path, string password, Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey) {
 		var certEntry = new X509CertificateEntry(certificate);
-		var subjectDn = certificate.SubjectDN.ToString();
-		var privateKeyInfo = PrivateKeyInfoFactory.CreatePrivateKeyInfo(privateKey);
-		var privateKeyAsn = privateKeyInfo.ToAsn1Object() as Org.BouncyCastle.Asn1.Asn1Object;
-		var encodedKeyInfo = privateKeyAsn.GetEncoded();
 
 		var stBuild = new Pkcs12StoreBuilder();
 		stBuild.SetUseDerEncoding(true);
