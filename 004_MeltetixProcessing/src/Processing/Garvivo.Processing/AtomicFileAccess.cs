@@ -22,8 +22,8 @@ public static class AtomicFileAccess
 	public static byte[] Load(string path)
 	{
 		// First, get the destination folder and file name.
-		var destDir = Path.GetFileName(path);
-		if (destDir == null) throw new ArgumentException("Provided file path must include a file name.", nameof(path));
+		var fileName = Path.GetFileName(path);
+		if (fileName == null) throw new ArgumentException("Provided file path must include a file name.", nameof(path));
 		
 		var dirName = Path.GetDirectoryName(path);
 		if (dirName == null) throw new ArgumentException("Provided file path must contain the directory of the file.", nameof(path));
@@ -42,7 +42,7 @@ public static class AtomicFileAccess
 		try {
 			// If the main file exists, great; just clear out any incomplete/old versions just in case and then load it.
 			if (File.Exists(path)) {
-				return DoCleanAndRead(dirName, destDir);
+				return DoCleanAndRead(dirName, fileName);
 			}
 
 			// Rename
@@ -51,12 +51,12 @@ public static class AtomicFileAccess
 				if (otherName == null) throw new InvalidOperationException("Somehow got path with null filename from Directory.GetFiles. Shouldn't happen.");
 
 				// We have an oldie! Remove oldie, and rename newie to main.
-				if (otherName.StartsWith(destDir + ".") && otherName.EndsWith(".bak")) {
-					var base36Fragment = otherName.Substring(destDir.Length + 1, otherName.Length - (destDir.Length + 5));
-					var newName = path + "." + base36Fragment + ".new";
+				if (otherName.StartsWith(fileName + ".") && otherName.EndsWith(".bak")) {
+					var suffix = otherName.Substring(fileName.Length + 1, otherName.Length - (fileName.Length + 5));
+					var newName = path + "." + suffix + ".new";
 					if (File.Exists(newName)) {
 						RetryReplace(path, other, newName);
-						return DoCleanAndRead(dirName, destDir);
+						return DoCleanAndRead(dirName, fileName);
 					}
 				}
 			}
@@ -113,9 +113,9 @@ public static class AtomicFileAccess
 		try {
 			// Write file:
 			var suffix = (new Random()).Next(999999).ToString("D6");
-			var tempPath = path + "." + suffix + ".bak";
-			var tempRepl = path + "." + suffix + ".new";
-			var fStream = File.Create(tempRepl, 2048);
+			var backupPath = path + "." + suffix + ".bak";
+			var newPath = path + "." + suffix + ".new";
+			var fStream = File.Create(newPath, 2048);
 			fStream.Write(data, 0 , data.Length);
 			fStream.Flush(true);
 			fStream.Close();
@@ -125,7 +125,7 @@ public static class AtomicFileAccess
 				File.Move(path, path + "." + suffix + ".bak");
 			}
 	
-			RetryReplace(path, tempPath, tempRepl);
+			RetryReplace(path, backupPath, newPath);
 		} finally {
 			Monitor.Exit(fileLock);
 		}
@@ -136,8 +136,8 @@ public static class AtomicFileAccess
 	/// </summary>
 	/// <exception cref="ArgumentException">Thrown when filename missing (passed folder instead of file), or when the file has no containing directory.</exception>
 	public static void Delete(string path) {
-		var destDir = Path.GetFileName(path);
-		if (destDir == null) throw new ArgumentException("Provided file path must include a file name.", nameof(path));
+		var fileName = Path.GetFileName(path);
+		if (fileName == null) throw new ArgumentException("Provided file path must include a file name.", nameof(path));
 		
 		var dirName = Path.GetDirectoryName(path);
 		if (dirName == null) throw new ArgumentException("Provided file path must contain the directory of the file.", nameof(path));
@@ -154,10 +154,10 @@ public static class AtomicFileAccess
 		Monitor.Enter(fileLock);
 
 		try {
-			foreach(var newFile in Directory.GetFiles(dirName, destDir + ".*.new")) {
+			foreach(var newFile in Directory.GetFiles(dirName, fileName + ".*.new")) {
 				File.Delete(newFile);
 			}
-			foreach(var bakFile in Directory.GetFiles(dirName, destDir + ".*.bak")) {
+			foreach(var bakFile in Directory.GetFiles(dirName, fileName + ".*.bak")) {
 				File.Delete(bakFile);
 			}
 			File.Delete(path);
