@@ -55,7 +55,7 @@ public static class AtomicFileAccess
 					var suffix = otherName.Substring(fileName.Length + 1, otherName.Length - (fileName.Length + 5));
 					var newName = path + "." + suffix + ".new";
 					if (File.Exists(newName)) {
-						RetryReplace(path, other, newName);
+						MoveIntoPlace(path, other, newName);
 						return DoCleanAndRead(dirName, fileName);
 					}
 				}
@@ -125,7 +125,7 @@ public static class AtomicFileAccess
 				File.Move(path, path + "." + suffix + ".bak");
 			}
 	
-			RetryReplace(path, backupPath, newPath);
+			MoveIntoPlace(path, backupPath, newPath);
 		} finally {
 			Monitor.Exit(fileLock);
 		}
@@ -166,7 +166,7 @@ public static class AtomicFileAccess
 		}
 	}
 
-	private static void RetryReplace(string path, string oldPath, string newPath)
+	private static void MoveIntoPlace(string path, string oldPath, string newPath)
 	{
 		File.Move(newPath, path);
 		try
