@@ -436,23 +436,23 @@ namespace Garvivo.Processing
 		{
 			// See if there are any RemoveLinkOverlays for this existing - in which case we are simply re-adding an existing link.
 			bool foundRemoveLinkOverlay = false;
-			MetadataManager.LinkRemoveOverlay.TryGetValue(firstSphereId, out ListString list1);
-			if (list1 != null)
+			MetadataManager.LinkRemoveOverlay.TryGetValue(firstSphereId, out ListString firstRemoveOverlay);
+			if (firstRemoveOverlay != null)
 			{
-				int index = list1.ToList().IndexOf(secondSphereId);
+				int index = firstRemoveOverlay.ToList().IndexOf(secondSphereId);
 				if (index != -1)
 				{
-					list1.Remove(secondSphereId);
+					firstRemoveOverlay.Remove(secondSphereId);
 					foundRemoveLinkOverlay = true;
 				}
 			}
-			MetadataManager.LinkRemoveOverlay.TryGetValue(secondSphereId, out ListString list2);
-			if (list2 != null)
+			MetadataManager.LinkRemoveOverlay.TryGetValue(secondSphereId, out ListString secondRemoveOverlay);
+			if (secondRemoveOverlay != null)
 			{
-				int index = list2.ToList().IndexOf(firstSphereId);
+				int index = secondRemoveOverlay.ToList().IndexOf(firstSphereId);
 				if (index != -1)
 				{
-					list2.Remove(firstSphereId);
+					secondRemoveOverlay.Remove(firstSphereId);
 					foundRemoveLinkOverlay = true;
 				}
 			}
@@ -465,27 +465,27 @@ namespace Garvivo.Processing
 			}
 
 			// Ensure the AddLink overlay is created (or extended if it exists already).
-			MetadataManager.LinkAddOverlay.TryGetValue(firstSphereId, out ListString list);
-			if (list == null)
+			MetadataManager.LinkAddOverlay.TryGetValue(firstSphereId, out ListString firstAddOverlay);
+			if (firstAddOverlay == null)
 			{
-				list = new ListString();
+				firstAddOverlay = new ListString();
 			}
-			if (list.ToList().IndexOf(secondSphereId) == -1)
+			if (firstAddOverlay.ToList().IndexOf(secondSphereId) == -1)
 			{
-				list.Add(secondSphereId);
+				firstAddOverlay.Add(secondSphereId);
 			}
-			MetadataManager.LinkAddOverlay[firstSphereId] = list;
+			MetadataManager.LinkAddOverlay[firstSphereId] = firstAddOverlay;
 
-			MetadataManager.LinkAddOverlay.TryGetValue(secondSphereId, out ListString list3);
-			if (list3 == null)
+			MetadataManager.LinkAddOverlay.TryGetValue(secondSphereId, out ListString secondAddOverlay);
+			if (secondAddOverlay == null)
 			{
-				list3 = new ListString();
+				secondAddOverlay = new ListString();
 			}
-			if (list3.ToList().IndexOf(firstSphereId) == -1)
+			if (secondAddOverlay.ToList().IndexOf(firstSphereId) == -1)
 			{
-				list3.Add(firstSphereId);
+				secondAddOverlay.Add(firstSphereId);
 			}
-			MetadataManager.LinkAddOverlay[secondSphereId] = list3;
+			MetadataManager.LinkAddOverlay[secondSphereId] = secondAddOverlay;
 			MetadataManager.Save();
 
 			AddLinkSync(firstSphereId, secondSphereId, callback);
@@ -573,27 +573,27 @@ namespace Garvivo.Processing
 			else
 			{
 				// Add to the RemoveLinkOverlay in both directions.
-				MetadataManager.LinkRemoveOverlay.TryGetValue(firstSphereId, out ListString list);
-				if (list == null)
+				MetadataManager.LinkRemoveOverlay.TryGetValue(firstSphereId, out ListString firstRemoveOverlay);
+				if (firstRemoveOverlay == null)
 				{
-					list = new ListString();
+					firstRemoveOverlay = new ListString();
 				}
-				if (list.ToList().IndexOf(secondSphereId) == -1)
+				if (firstRemoveOverlay.ToList().IndexOf(secondSphereId) == -1)
 				{
-					list.Add(secondSphereId);
+					firstRemoveOverlay.Add(secondSphereId);
 				}
-				MetadataManager.LinkRemoveOverlay[firstSphereId] = list;
+				MetadataManager.LinkRemoveOverlay[firstSphereId] = firstRemoveOverlay;
 
-				MetadataManager.LinkRemoveOverlay.TryGetValue(secondSphereId, out ListString list2);
-				if (list2 == null)
+				MetadataManager.LinkRemoveOverlay.TryGetValue(secondSphereId, out ListString secondRemoveOverlay);
+				if (secondRemoveOverlay == null)
 				{
-					list2 = new ListString();
+					secondRemoveOverlay = new ListString();
 				}
-				if (list2.ToList().IndexOf(firstSphereId) == -1)
+				if (secondRemoveOverlay.ToList().IndexOf(firstSphereId) == -1)
 				{
-					list2.Add(firstSphereId);
+					secondRemoveOverlay.Add(firstSphereId);
 				}
-				MetadataManager.LinkRemoveOverlay[secondSphereId] = list2;
+				MetadataManager.LinkRemoveOverlay[secondSphereId] = secondRemoveOverlay;
 				MetadataManager.Save();
 
 				// Kick off the backend process to sync the link to the cloud.
