@@ -2717,7 +2717,7 @@ namespace Garvivo.Processing
 		{
 			if (!ChangeType.EntryChangeType.TryGetValue(change.Type, out ChangeType? changeType))
 				throw new InvalidOperationException("TLE change type does not have corresponding change type class.");
-			return (T)(object)changeType.Deserialize(change.Type, change.Data);
+			return (T)changeType.Deserialize(change.Type, change.Data);
 		}
 
 		private void HandleSharingEvent(object? sender, SharingEventArgs e)
@@ -3229,7 +3229,7 @@ namespace Garvivo.Processing
 						{
 							if (change.Type == TransactionLogEntryType.MeltetixApplyCategory)
 							{
-								PropertyChangeData<Pair<Guid, Guid>, Guid> data = (PropertyChangeData<Pair<Guid, Guid>, Guid>)(object)ChangeType.EntryChangeType[change.Type].Deserialize(change.Type, change.Data);
+								PropertyChangeData<Pair<Guid, Guid>, Guid> data = (PropertyChangeData<Pair<Guid, Guid>, Guid>)ChangeType.EntryChangeType[change.Type].Deserialize(change.Type, change.Data);
 								if (data.Change.After == Guid.Empty)
 									categoryClears++;
 								else
