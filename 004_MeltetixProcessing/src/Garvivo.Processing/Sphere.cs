@@ -879,8 +879,8 @@ namespace Garvivo.Processing
 						{
 							loadedSphere._conn = (ClientConn)e.Conn;
 							loadedSphere.BeginConnectionMonitoring(e.Conn);
-							((TsConn)loadedSphere._conn).StatusChange -= attempt.StatusCallback;
-							((TsConn)loadedSphere._conn).StatusChange += loadedSphere.HandleConnStatusChange;
+							loadedSphere._conn.StatusChange -= attempt.StatusCallback;
+							loadedSphere._conn.StatusChange += loadedSphere.HandleConnStatusChange;
 							// Set a default category based on the ID provided by the collaboration server.
 							CategorySet? cat = loadedSphere.Thoughts!.CategorySets.Find(o => o.Guid == loadedSphere.Users![1].CurrentCategorySet);
 							if (cat != null)
@@ -2498,7 +2498,7 @@ namespace Garvivo.Processing
 			BeginConnectionMonitoring(_conn);
 			_conn.SetStarter(BaseCloudVersion, _transactionLog);
 			Trace.WriteLine("★★★ LoadedSphere subscribing to _conn.StatusChange events for sphere " + Metadata?.Id + " ★★★");
-			((TsConn)_conn).StatusChange += HandleConnStatusChange;
+			_conn.StatusChange += HandleConnStatusChange;
 			_conn.SharingEvent += HandleSharingEvent;
 			_conn.InitializeConnection(IPAddress.Loopback, _server.TcpPort);
 		}
@@ -2824,7 +2824,7 @@ namespace Garvivo.Processing
 									if (change.Type != TransactionLogEntryType.MeltetixMove)
 										return false;
 									PropertyChangeData<Pair<Guid, Guid>, SerializableVector3> data = DeserializeChangeData<PropertyChangeData<Pair<Guid, Guid>, SerializableVector3>>(change);
-									if (!((MeltetixGroupLite)group).Thorts.Exists(o => o.Guid == data.Selector.Two))
+									if (!group.Thorts.Exists(o => o.Guid == data.Selector.Two))
 										return false;
 									return data.Change.After.ToVector3() != Vector3.Zero;
 								});
