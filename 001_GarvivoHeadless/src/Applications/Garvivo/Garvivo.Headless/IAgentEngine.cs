@@ -7,7 +7,7 @@ namespace Garvivo.Headless;
 
 /// <summary>The same high-level operations BOTH the MCP host and the built-in agent run against, over
 /// the open sphere on this host. Keeping the ops here coupled to <see cref="Gateway"/> + the
-/// domain model (never UI widgets) means an in-process agent (#28 phase 2) drives exactly the same
+/// domain model (never UI widgets) means an in-process agent drives exactly the same
 /// engine as external MCP clients, and an agent edit to the open sphere refreshes the UI because
 /// <see cref="Gateway"/> raises <see cref="SphereChanged"/>. Login/session/agent management are
 /// included so the built-in agent can run against a cloud sphere and call an LLM, exactly like a
@@ -93,73 +93,73 @@ public interface IAgentEngine
     /// <summary>Detach one meltetix from its group into its own standalone group in place (always its own
     /// group? + uniform dimension — never a dimension of its own; inherit the source group's scale).</summary>
     bool SeparateMeltetix(Guid meltetixId);
-    /// <summary>Search the web for IMAGES via the sphere server's /api/search/pictures (Brave, in-app #37,
-    /// triggered by the agent — uni-services #3 / uni-lattice #92). Returns ranked picture hits
+    /// <summary>Search the web for IMAGES via the sphere server's /api/search/pictures (Brave,
+    /// triggered by the agent). Returns ranked picture hits
     /// { title, url, thumbnailUrl, sourceUrl, width, height }.</summary>
     Task<object> SearchPicturesAsync(string query, int limit);
-    /// <summary>Attach a picture + optional name to a meltetix (uni-lattice #92) — thementhorts.md "Picture,
+    /// <summary>Attach a picture + optional name to a meltetix — thementhorts.md "Picture,
     /// picture size, nameable(?), dynamic context menu". The picture is a reference URL (thumbnailUrl drives
     /// the thumbnail-per-fullsize toggle); picSizeMode is auto → the aspect-safe default applies.</summary>
     Task<object> SetMeltetixPictureAsync(Guid meltetixId, string url, string thumbnailUrl, string name);
     /// <summary>Clear a meltetix's picture + name back to none.</summary>
     bool ClearMeltetixPicture(Guid meltetixId);
-    /// <summary>On-demand (the meltetix-link contextual menu, uni-lattice #90, discussion-decided): pack the open sphere's
+    /// <summary>On-demand (the meltetix-link contextual menu, discussion-decided): pack the open sphere's
     /// inter-group LINKS into the gather zone now (Untangler.TidyLinks) — bands + +Y-rail orbit + resize,
     /// capped, during a gesture or at rest. Arrange still triggers this automatically; this lets the
     /// contextual menu invoke it on demand. Returns the link count it arranged (0 if none / ≥ the safety cap).</summary>
     int ArrangeLinks();
     /// <summary>Delete a sphere from disk entirely (not just close it).</summary>
     bool DeleteSphere(string cloudOrLocalId);
-    /// <summary>Re-theme the open sphere (uni-lattice #96) — set the backdrop/sphere1/sphere2 colours.</summary>
+    /// <summary>Re-theme the open sphere — set the backdrop/sphere1/sphere2 colours.</summary>
     bool SetSphereTheme(int backdropR, int backdropG, int backdropB, int sphere1R, int sphere1G, int sphere1B, int sphere2R, int sphere2G, int sphere2B);
-    /// <summary>Apply a NAMED theme to the open sphere (uni-lattice #96) — themeName selects the palette;
+    /// <summary>Apply a NAMED theme to the open sphere — themeName selects the palette;
     /// if it's "custom" the optional r/g/b channels override. surfaceTexture overrides the sphere surface
     /// texture for this sphere ONLY when not null — an empty string clears the override back to the theme
     /// default. error receives a falsy-path message.</summary>
     bool SetTheme(string themeName, int? backdropR, int? backdropG, int? backdropB, int? sphere1R, int? sphere1G, int? sphere1B, int? sphere2R, int? sphere2G, int? sphere2B, string surfaceTexture, out string error);
-    /// <summary>List the available named themes (uni-lattice #96).</summary>
+    /// <summary>List the available named themes.</summary>
     object ListThemes();
     /// <summary>Set the open sphere's size — radius in world units. error receives the clamped-range message on refusal.</summary>
     bool SetSphereRadius(float radius, out string error);
-    /// <summary>uni-lattice #93: rename a group.</summary>
+    /// <summary>Rename a group.</summary>
     bool RenameGroup(Guid groupId, string name);
-    /// <summary>uni-lattice #101: create a new arrangement.</summary>
+    /// <summary>Create a new arrangement.</summary>
     Guid CreateArrangement(string name);
-    /// <summary>uni-lattice #101: switch the open sphere to another arrangement by id.</summary>
+    /// <summary>Switch the open sphere to another arrangement by id.</summary>
     bool SwitchArrangement(Guid arrangementId);
-    /// <summary>uni-lattice #101: rename an arrangement.</summary>
+    /// <summary>Rename an arrangement.</summary>
     bool RenameArrangement(Guid arrangementId, string name);
-    /// <summary>uni-lattice #93: move a meltetix to a group (or place anywhere with x/y when targetGroupId is null).</summary>
+    /// <summary>Move a meltetix to a group (or place anywhere with x/y when targetGroupId is null).</summary>
     bool MoveMeltetix(Guid meltetixId, Guid? targetGroupId, float? x, float? y);
-    /// <summary>uni-lattice #93: add a category to a set (categorySet null = the default palette).</summary>
+    /// <summary>Add a category to a set (categorySet null = the default palette).</summary>
     Guid AddCategory(string name, int? r, int? g, int? b, string categorySet = null);
-    /// <summary>uni-lattice #93: rename a category.</summary>
+    /// <summary>Rename a category.</summary>
     bool RenameCategory(Guid catId, string name);
-    /// <summary>uni-lattice #93: recolour a category (background + text colour).</summary>
+    /// <summary>Recolour a category (background + text colour).</summary>
     bool RecolourCategory(Guid catId, int r, int g, int b, int? textR = null, int? textG = null, int? textB = null);
-    /// <summary>uni-lattice #93: remove a category from its sphere.</summary>
+    /// <summary>Remove a category from its sphere.</summary>
     bool RemoveCategory(Guid catId);
-    /// <summary>uni-lattice #93: add a new (empty) category set.</summary>
+    /// <summary>Add a new (empty) category set.</summary>
     Guid AddCategorySet(string name);
-    /// <summary>uni-lattice #93: set the sphere's default category set.</summary>
+    /// <summary>Set the sphere's default category set.</summary>
     bool SetDefaultCategory(Guid catId);
-    /// <summary>uni-lattice #93: rename a path-type — type given by name or id.</summary>
+    /// <summary>Rename a path-type — type given by name or id.</summary>
     bool RenamePathType(string nameOrId, string newName);
-    /// <summary>uni-lattice #93: recolour a path-type.</summary>
+    /// <summary>Recolour a path-type.</summary>
     bool RecolourPathType(string nameOrId, int r, int g, int b);
-    /// <summary>uni-lattice #93: reorder path-types (creation order).</summary>
+    /// <summary>Reorder path-types (creation order).</summary>
     bool ReorderPathTypes(List<string> namesOrIds);
-    /// <summary>uni-lattice #93: delete an arrangement from the open sphere.</summary>
+    /// <summary>Delete an arrangement from the open sphere.</summary>
     bool DeleteArrangement(Guid arrangementId);
-    /// <summary>uni-lattice #93: reorder the open sphere's arrangements.</summary>
+    /// <summary>Reorder the open sphere's arrangements.</summary>
     bool ReorderArrangements(List<Guid> newOrder);
-    /// <summary>uni-lattice #93: rename a category set.</summary>
+    /// <summary>Rename a category set.</summary>
     bool RenameCategorySet(Guid setId, string name);
-    /// <summary>uni-lattice #93: delete an unreferenced category set.</summary>
+    /// <summary>Delete an unreferenced category set.</summary>
     bool RemoveCategorySet(Guid setId);
-    /// <summary>uni-lattice #93 part 2: rename the open sphere.</summary>
+    /// <summary>Rename the open sphere.</summary>
     bool RenameSphere(string name);
-    /// <summary>uni-lattice #93 part 2: flip the open sphere's public flag ("Transfer ownership" off → isPublic false).</summary>
+    /// <summary>Flip the open sphere's public flag ("Transfer ownership" off → isPublic false).</summary>
     bool SetSpherePublic(bool isPublic);
 
     // --- sphere composition — link / embed / agent ------------------------------------------
@@ -180,7 +180,7 @@ public interface IAgentEngine
     /// input reverts to plain text (search-only).</summary>
     void DisconnectAgent();
 
-    // --- journeys (uni-lattice milestone #121) ---------------------------------------
+    // --- journeys ---------------------------------------
     /// <summary>Create an empty journey in the open sphere and activate it + enter Present mode.
     /// Errors if the active sphere is read-only (e.g. someone else's public sphere). Returns the
     /// new journey id.</summary>
@@ -192,7 +192,7 @@ public interface IAgentEngine
     object ListTrips();
     /// <summary>Fetch one journey's full content — every step's description, arrangement, and focus —
     /// by id. So an agent can READ a journey (not just create/play it) and link others to a specific
-    /// one for context (uni-lattice 11.56 #120).</summary>
+    /// one for context.</summary>
     object GetTrip(string tripId);
     /// <summary>Delete a journey (and its steps) from the open sphere.</summary>
     bool DeleteTrip(string tripId);
@@ -201,12 +201,12 @@ public interface IAgentEngine
     /// <summary>Rename a journey in place.</summary>
     bool RenameTrip(string tripId, string name);
 
-    // --- public flag + step editing (uni-lattice milestone #122) ---------------------
+    // --- public flag + step editing ---------------------
     /// <summary>Set the public flag on a journey. Public journeys are visible to anyone
     /// with read access on the parent sphere (uni-cloud share model).</summary>
     bool SetTripPublic(string tripId, bool isPublic);
     /// <summary>Edit a journey step in place — name, description, arrangement, or focus. The only
-    /// focus is a Meltetix now (groups de-focused, uni-lattice 11.63); legacy FocusBoundaryId is ignored.</summary>
+    /// focus is a Meltetix now (groups de-focused); legacy FocusBoundaryId is ignored.</summary>
     bool EditTripStep(string tripId, int stepIndex, string description, string arrangementId, string focusGroupId, string focusMeltetixId, string name);
     /// <summary>Delete a journey step by index (0-based).</summary>
     bool DeleteTripStep(string tripId, int stepIndex);
@@ -214,10 +214,10 @@ public interface IAgentEngine
     bool ReorderTripSteps(string tripId, List<int> newOrder);
 
     /// <summary>Camera-navigate to a node by id (meltetix or group) with a smooth animated
-    /// move. uni-lattice milestone #124.</summary>
+    /// move.</summary>
     bool NavigateTo(Guid nodeId);
 
-    /// <summary>Switch between Create and Present modes. uni-lattice milestone #123.</summary>
+    /// <summary>Switch between Create and Present modes.</summary>
     bool SetWorkingMode(string mode);
 
     // --- guidance blocks (Present-mode gate-decision callouts) ------------------------------
@@ -237,7 +237,7 @@ public interface IAgentEngine
 
     /// <summary>Set what the in-app agent is ALLOWED to do: "guidance" (notice + flag only — no edit
     /// tools), "assist" (co-design — the user holds the pen), or "build" (draft openly; the user reviews
-    /// the draft before any save). Non-delegable (uni-lattice milestone #5): an agent cannot self-escalate;
+    /// the draft before any save). Non-delegable: an agent cannot self-escalate;
     /// the next chat turn is built from the new posture. Unknown values normalise to "guidance".
     /// </summary>
     void SetAiPosture(string mode);
@@ -253,9 +253,9 @@ public interface IAgentEngine
     void BeginEditBatch();
     /// <summary>Commit the current edit batch as one undo frame (no-op if nothing was edited). See Gateway.EndEditBatch.</summary>
     void EndEditBatch();
-    /// <summary>The agent's chat-sphere action (in-process, keeping the rest of the agent a drop-in for #28):
+    /// <summary>The agent's chat-sphere action (in-process, keeping the rest of the agent a drop-in):
     /// - empty + a VALID link joined → start guided onboarding; - a phrase matching one of the six fork
-    /// options → apply it; - otherwise → SMALL-TALK replies in place without advancing (uni-lattice milestone #5).</summary>
+    /// options → apply it; - otherwise → SMALL-TALK replies in place without advancing.</summary>
     bool SendChatMessage(string text);
 
     // --- onboarding script harness (headless only — returns clean JSON result/error lines) -----
@@ -264,10 +264,10 @@ public interface IAgentEngine
     /// programmatically against the open sphere and return a single JSON envelope:
     /// <c>{"status":"ok", "data":{"stage":..., "reply":..., "next_nudge":...}}</c> on success or
     /// <c>{"status":"error","error":"…"}</c> on failure. Used by scripts/onboarding_test.sh in CI to
-    /// drive a full onboarding run with no human at the UI (uni-lattice milestone #5).</summary>
+    /// drive a full onboarding run with no human at the UI.</summary>
     string OnboardingTest(string command);
 
-    /// <summary>Drive the in-app agent a sentence without the user typing it (#28 phase 3) — e.g.
+    /// <summary>Drive the in-app agent a sentence without the user typing it — e.g.
     /// "pretend to be a new user". Returns false on 1.9.**, which hasn't absorbed the second AI yet.</summary>
     bool TellAi(string text);
 
@@ -281,7 +281,7 @@ public interface IAgentEngine
     /// <summary>Snapshot of user context used by AI gating.</summary>
     object UserContext();
 
-    // --- frame stats (uni-lattice milestone #6 — F3 overlay) -----------------------------------
+    // --- frame stats (F3 overlay) -----------------------------------
     /// <summary>Tally this frame's draw work for the F3 overlay — the per-sphere draws batch-merge at
     /// present (today's SetVertexBuffer+DrawPrimitives), while the flat/disc-per-instance draws issue
     /// one DrawUserIndexedPrimitives per element and are what actually load the GPU. GPU ms is an ESTIMATE

@@ -11,8 +11,8 @@ public interface ILlmClient
     Task<string> CompleteAsync(string systemPrompt, string userMessage);
 }
 
-/// <summary>An LLM client that can be handed the agent's OWN <see cref="PromptAssembly"/> (uni-lattice #5,
-/// 2026-05-25). <see cref="TellAgentAsync"/> builds the prompt as a structured object — instruction +
+/// <summary>An LLM client that can be handed the agent's OWN <see cref="PromptAssembly"/>
+/// (2026-05-25). <see cref="TellAgentAsync"/> builds the prompt as a structured object — instruction +
 /// route steps + host context + stage payload + the message — once, and a client that implements this
 /// takes those parts directly as the provider's instruction + user message, rather than re-flattening a
 /// joined string the provider splits back apart (the duplication the 2026-05-25 fix removed). A plain
