@@ -381,8 +381,8 @@ namespace Garvivo.Headless {
 				string networkSphereId = null, string networkArrangementId = null, float? zoomOverride = null) {
 			if (!IsCloud) return false;
 			if (!Guid.TryParse(tripId, out var tg)) return false;
-			var sat = MetadataManager.GetTripsList().Find(o => o.Guid == tg);
-			if (sat == null) return false;
+			var stored = MetadataManager.GetTripsList().Find(o => o.Guid == tg);
+			if (stored == null) return false;
 
 			var th = Thoughts;
 			var arr = CurrentArrangementId;
@@ -417,7 +417,7 @@ namespace Garvivo.Headless {
 			var loc = StepCameraLocation(arr, focusMarker, zoom);
 			var up = StepUpVector(loc);
 			var step = new TripStep(Guid.NewGuid()) {
-				Name = string.IsNullOrEmpty(name) ? "Step " + (sat.TripSteps.Count + 1) : name,
+				Name = string.IsNullOrEmpty(name) ? "Step " + (stored.TripSteps.Count + 1) : name,
 				Description = description ?? "",
 				SphereId = _sphereId,
 				Arrangement = arr,
@@ -447,7 +447,7 @@ namespace Garvivo.Headless {
 				step.CameraLocation = StepCameraLocation(arr, focusMarker, step.Zoom);
 			}
 
-			var t = new Trip(sat);
+			var t = new Trip(stored);
 			t.AddTripStep(step);
 			MetadataManager.EditTrip(t.Serialize());
 			return true;
@@ -463,12 +463,12 @@ namespace Garvivo.Headless {
 
 		public object GetTrip(string tripId) {
 			if (!Guid.TryParse(tripId, out var tg)) return null;
-			var sat = MetadataManager.GetTripsList().Find(o => o.Guid == tg);
-			if (sat == null) return null;
+			var stored = MetadataManager.GetTripsList().Find(o => o.Guid == tg);
+			if (stored == null) return null;
 			return new {
-				id = sat.Guid.ToString(),
-				name = sat.Name,
-				steps = sat.TripSteps.ConvertAll<object>(s => new {
+				id = stored.Guid.ToString(),
+				name = stored.Name,
+				steps = stored.TripSteps.ConvertAll<object>(s => new {
 					name = s.Name,
 					description = s.Description,
 					sphereId = string.IsNullOrEmpty(s.SphereId) ? null : s.SphereId,
