@@ -211,7 +211,7 @@ internal sealed partial class SphereSession
     internal static Vector2 GoldenSpiralOffset(int index)
     {
         if (index <= 0) return Vector2.Zero;
-        double angle = 3.14159265358979323846 * (3 - System.Math.Sqrt(5)) * index;
+        double angle = System.Math.PI * (3 - System.Math.Sqrt(5)) * index;
         float rSpiral = 8.66025f * (1 + (index - 1) / 6.0f);
         return new Vector2((float)(System.Math.Cos(angle) * rSpiral), (float)(System.Math.Sin(angle) * rSpiral));
     }
