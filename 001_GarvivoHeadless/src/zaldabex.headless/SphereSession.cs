@@ -232,13 +232,13 @@ internal sealed partial class SphereSession
     // locations, else at the last of them. False when there is no such group.
     private bool ClusterPlaceNearExisting(MeltetixGroup group)
     {
-        var world = new List<MeltetixGroup>();
+        var placedGroups = new List<MeltetixGroup>();
         foreach (var g in CurrentArrangement.Groups)
-            if (g != group && g.Location.LengthSquared() >= 0.0001f) world.Add(g);   // skip groups still at the origin
-        if (world.Count == 0) return false;                                          // nothing placed to cluster near
+            if (g != group && g.Location.LengthSquared() >= 0.0001f) placedGroups.Add(g);   // skip groups still at the origin
+        if (placedGroups.Count == 0) return false;                                          // nothing placed to cluster near
         var target = new Vector3();
-        foreach (var g in world) target += g.Location;
-        if (target.LengthSquared() < 0.0001f) target = world[world.Count - 1].Location;
+        foreach (var g in placedGroups) target += g.Location;
+        if (target.LengthSquared() < 0.0001f) target = placedGroups[placedGroups.Count - 1].Location;
         PlaceGroupNear(group, target);
         return true;
     }
