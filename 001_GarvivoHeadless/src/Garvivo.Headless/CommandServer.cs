@@ -663,9 +663,9 @@ public sealed class CommandServer
                     {
                         var tMeltetix = TryGuid(args, "meltetixId");
                         if (tMeltetix is null) { origin.Send(new { id, ok = false, error = new { code = "set_meltetix_picture_failed", message = "meltetixId required" } }); break; }
-                        object civn = _engine.SetMeltetixPictureAsync(tMeltetix.Value,
+                        object pictureResult = _engine.SetMeltetixPictureAsync(tMeltetix.Value,
                             GetStr(args, "url"), GetStr(args, "thumbnailUrl"), GetStr(args, "name")).GetAwaiter().GetResult();
-                        origin.Send(new { id, ok = true, result = civn });
+                        origin.Send(new { id, ok = true, result = pictureResult });
                     }
                     break;
                 case "clear_meltetix_picture":
