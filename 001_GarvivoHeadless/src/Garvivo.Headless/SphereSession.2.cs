@@ -344,8 +344,8 @@ namespace Garvivo.Headless {
 				error = "radius must be a number";
 				return false;
 			}
-			if (radius < OverlapPush || radius > 420f) {
-				error = "radius must be between " + OverlapPush + " and " + 420f;
+			if (radius < Arrangement.LimitMinRadius || radius > Arrangement.LimitMaxRadius) {
+				error = "radius must be between " + Arrangement.LimitMinRadius + " and " + Arrangement.LimitMaxRadius;
 				return false;
 			}
 			arr.SetRadius(radius);

@@ -534,7 +534,7 @@ internal sealed partial class SphereSession
 					}
 
 					float capSpanFactor = (float)Math.Pow(1.0 / factor, CapRadiusCompensation);
-					float compensatedRadius = Math.Min(420f, radius * capSpanFactor);
+					float compensatedRadius = Math.Min(Arrangement.LimitMaxRadius, radius * capSpanFactor);
 					Thoughts.Arrangements[arrangementId].SetRadius(compensatedRadius);
 					radius = compensatedRadius;
 				}
