@@ -467,7 +467,7 @@ internal sealed partial class SphereSession
 
 		float[] halfChord = new float[n]; // per-group angular radius, growing with its meltetix count
 		for (int g = 0; g < n; g++)
-			halfChord[g] = 0.058f * (float)Math.Sqrt(Math.Max(1, groups[g].Thorts.Count()));
+			halfChord[g] = MinGroupSeparationK * (float)Math.Sqrt(Math.Max(1, groups[g].Thorts.Count()));
 
 		for (int it = 0; it < iterations; it++)
 		{

@@ -194,7 +194,7 @@ internal sealed partial class SphereSession
             }
             m.Members[group.Guid] = members;
             m.Slots[group.Guid] = members.Select(x => x.Item2.Location).ToArray();
-            m.Floor[group.Guid] = 0.058f * (float)Math.Sqrt(Math.Max(1, members.Count));
+            m.Floor[group.Guid] = FloorRadiusK * (float)Math.Sqrt(Math.Max(1, members.Count));
         }
         m.Dir = dirs.ToArray();
         m.Slot = slotOf.ToArray();
