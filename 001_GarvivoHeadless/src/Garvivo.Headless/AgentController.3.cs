@@ -14,7 +14,6 @@ public sealed partial class AgentController : IDisposable
     private async Task ThinkAsync()
     {
         const int budget = 190000;
-        const int maxDrops = 3;
 
         bool chatTurn = false;
         string trigger = null;
@@ -289,10 +288,10 @@ public sealed partial class AgentController : IDisposable
 
                 string after = null;
                 try { after = JsonSerializer.Serialize<object>(_engine.Snapshot()); } catch { }
-                if (after != null && Fingerprint(after) != fingerprint && _consecutiveDrops < maxDrops)
+                if (after != null && Fingerprint(after) != fingerprint && _consecutiveDrops < MaxStaleDrops)
                 {
                     _consecutiveDrops = _consecutiveDrops + 1;
-                    _log($"agent: sphere changed during the round-trip — dropping the stale reply and re-thinking (drop {_consecutiveDrops}/{maxDrops})");
+                    _log($"agent: sphere changed during the round-trip — dropping the stale reply and re-thinking (drop {_consecutiveDrops}/{MaxStaleDrops})");
                     if (chat != null && chat.Count > 0)
                     {
                         lock (_gate) { _chatInbox.InsertRange(0, chat); }
