@@ -941,7 +941,7 @@ namespace Garvivo.Headless
                 {
                     try { SearchSupport.Collect(collected, limit); }
                     catch (Exception e) { Log("search collect error: " + e); }
-                    if (++polls >= 4)
+                    if (++polls >= SearchSupport.Polls)
                     {
                         idx++;
                         if (idx < phases.Count)
@@ -952,7 +952,7 @@ namespace Garvivo.Headless
                         tcs.TrySetResult(new { count = collected.Count, spheres = new List<object>(collected.Values) });
                         return;
                     }
-                    Task.Delay(1300).ContinueWith(_ => _invoke(poll));
+                    Task.Delay(SearchSupport.PollMs).ContinueWith(_ => _invoke(poll));
                 };
                 poll();
             };

@@ -242,13 +242,13 @@ public sealed class HeadlessEngine : IAgentEngine
             void Poll()
             {
                 try { SearchSupport.Collect(collected, limit); } catch (Exception e) { Log("search collect error: " + e); }
-                if (++polls >= 4)
+                if (++polls >= SearchSupport.Polls)
                 {
                     if (++idx < phases.Count) RunPhase();
                     else tcs.TrySetResult(new { count = collected.Count, results = new List<object>(collected.Values) });
                     return;
                 }
-                Task.Delay(1300).ContinueWith(_ => _pump.Add(Poll));
+                Task.Delay(SearchSupport.PollMs).ContinueWith(_ => _pump.Add(Poll));
             }
             Poll();
         }
