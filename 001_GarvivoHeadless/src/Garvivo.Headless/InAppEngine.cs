@@ -708,7 +708,7 @@ namespace Garvivo.Headless
             {
                 if (_playTrip == null) return false;
                 if (!Guid.TryParse(tripId, out var tg)) return false;
-                if (!((List<SerializableTrip>)MetadataManager.GetTripsList()).Exists(o => o.Guid == tg)) return false;
+                if (!MetadataManager.GetTripsList().Exists(o => o.Guid == tg)) return false;
                 _playTrip(tripId);
                 return true;
             });
