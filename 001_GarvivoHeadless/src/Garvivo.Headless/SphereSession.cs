@@ -310,7 +310,7 @@ internal sealed partial class SphereSession
 
     public bool RecolourCategory(Guid catId, int r, int g, int b, int? textR = null, int? textG = null, int? textB = null)
     {
-        var c = FindCategory(catId, out var set);
+        var c = FindCategory(catId, out _);
         if (c == null) return false;
         Thoughts.CategoryChangeBackColor(c, new Color(r, g, b));
         if (textR != null && textG != null && textB != null)
