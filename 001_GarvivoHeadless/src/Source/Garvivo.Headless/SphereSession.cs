@@ -340,7 +340,7 @@ namespace Garvivo.Headless
             var linkLocations = (Thoughts.LinkLocations ?? new List<LinkLocation>()).FindAll(o => !o.IsNetworkDirection).ConvertAll(o =>
             {
                 var md = string.IsNullOrEmpty(o.Id) ? null : MetadataManager.Get(o.Id);
-                return (object)new { id = o.Id, name = md?.Name, cloudSynced = (bool?)md?.CloudSynced, hasMetadata = md != null };
+                return (object)new { id = o.Id, name = md?.Name, cloudSynced = md?.CloudSynced, hasMetadata = md != null };
             });
 
             var curArrId = CurrentArrangementId;
@@ -431,7 +431,7 @@ namespace Garvivo.Headless
                     shareAvailable = shareAvailable,  // sphere is on the cloud at all (gates the toggle)
                     cloudId = cloudId,
                     canEdit = canEdit,                // editor vs viewer
-                    tripsSync = (object)SafeTripsSync(),
+                    tripsSync = SafeTripsSync(),
                     // Snapshot-lock telemetry (delay-start / blocked-by):
                     cesNull = cesNull,
                     cDelayStart = cDelayStart,
@@ -441,7 +441,7 @@ namespace Garvivo.Headless
                     localOnly = l.LocalOnly,
                     requestingShare = l.RequestingCollaboration,
                     hasOfflineContent = HasOfflineContentReflect(l),
-                    sphereShareOverlay = (object)SafeLinkAddOverlay(l)
+                    sphereShareOverlay = SafeLinkAddOverlay(l)
                 };
             }
 
