@@ -311,12 +311,7 @@ public sealed class HeadlessEngine : IAgentEngine
     /// <summary>Make a loaded session current and wire its change events (session change events fire on the pump).</summary>
     private void BindSession(SphereSession session, string sphereId)
     {
-        var previous = _session?.Loaded;
-        if (!ReferenceEquals(previous, session.Loaded))
-        {
-            if (previous != null && (_wantCollaboration || previous.IsShared)) previous.StopNetworkedEditing(null);
-            _wantCollaboration = false;
-        }
+        LeaveCollaborationFor(session.Loaded);
         _session = session;
         CurrentSphereId = sphereId;
         var changePending = false;
@@ -334,14 +329,21 @@ public sealed class HeadlessEngine : IAgentEngine
         };
     }
 
+    /// <summary>The current sphere gives way to <paramref name="next"/>: a collaboration on it ends and is no longer wanted.</summary>
+    private void LeaveCollaborationFor(LoadedSphere next)
+    {
+        var previous = _session?.Loaded;
+        if (ReferenceEquals(previous, next)) return;
+        if (previous != null && (_wantCollaboration || previous.IsShared)) previous.StopNetworkedEditing(null);
+        _wantCollaboration = false;
+    }
+
     public void NewLocalSphere()
     {
         RunSync(() =>
         {
             // One sphere at a time: the new local session replaces the current one.
-            var previous = _session?.Loaded;
-            if (previous != null && (_wantCollaboration || previous.IsShared)) previous.StopNetworkedEditing(null);
-            _wantCollaboration = false;
+            LeaveCollaborationFor(null);
             _session = new SphereSession();
             CurrentSphereId = null;
         });
