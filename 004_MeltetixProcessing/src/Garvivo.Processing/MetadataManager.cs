@@ -2600,7 +2600,7 @@ namespace Garvivo.Processing
 
 				if (!_metadataState.CloudUserPictureNames.ContainsKey(cloudPictureId))
 				{
-					_metadataState.CloudUserPictureNames.Add(cloudPictureId, "");
+					_metadataState.CloudUserPictureNames.Add(cloudPictureId, new StreamReader(data).ReadToEnd());
 					PictureOperations.CheckForRedundantOverlays(GetPictureIdFromCloudPictureId(cloudPictureId));
 				}
 				Save();

@@ -186,7 +186,7 @@ public class PictureCacheFileManager
             {
                 AtomicFileAccess.Replace(PictureFilePath(_currentCreatedPictureCacheDir, pictureId), canonicalPictureData);
             }
-            catch { }
+            catch { callbackOnTaskThread?.Invoke(0, null); return; }
             callbackOnTaskThread?.Invoke(HttpStatusCode.OK, null);
         });
     }
